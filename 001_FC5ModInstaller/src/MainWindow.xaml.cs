@@ -1,0 +1,485 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media.Animation;
+using ModInstallerData;
+
+namespace FC5ModInstaller {
+    /// <summary>
+    /// Interaction logic for MainWindow.xaml
+    /// </summary>
+    public partial class MainWindow : Window {
+        MainClass mainClass;
+        private bool closeStoryBoardCompleted = false;
+        bool wiki = false;
+        bool rewardEditor = false;
+        bool weaponsEditor = false;
+        bool editor = false;
+
+        // Display 1 line dialog (for one input or no input needed). Dims the screen and block the mouse inputs until the user has clicked on one of the two buttons
+        private bool ShowDialog(string DialogHeader,
+            string DialogDescription,
+            string DialogOK,
+            bool DialogNOKShow = false,
+            string DialogNOK = "",            // this and all next parameters are optional
+            bool DialogInput = false,         //  dialog will pop up with one text edit field if this is 'true'
+            bool DialogOKShow = true, bool DialogLoadingVisible = false) {
+            // Dims the window while the modal dialog is open. Because this layer is visible,
+            // Window_KeyDown also ignores keys until the dialog returns.
+            headerPictureViewerBg.Visibility = Visibility.Visible;
+            bool? _newDialog = new InfoDialog() {
+                Owner = Window.GetWindow(this),
+                DialogHeader = DialogHeader,
+                DialogButtonOK = DialogOK,
+                DialogButtonNOK = DialogNOK,
+                DialogButtonOKVisible = DialogOKShow ? Visibility.Visible : Visibility.Hidden,
+                DialogButtonNOKVisible = DialogNOKShow ? Visibility.Visible : Visibility.Hidden,
+                DialogInputVisible = DialogInput ? Visibility.Visible : Visibility.Hidden,
+                DialogLoadingVisible = DialogLoadingVisible,
+                DialogDesc = DialogDescription,
+            }.ShowDialog();
+            // ShowDialog returns bool?, and a null result, for example a window closed without a
+            // button, counts as false just like the second button.
+            bool _retValue = (bool)(_newDialog == true);
+            headerPictureViewerBg.Visibility = Visibility.Hidden;
+            return _retValue;
+        }
+
+        // Special function for showing a dialog with some loading (dot) animations,
+        // the returned dialog is closed by the caller.
+        private InfoDialog ShowDialogLoading(string DialogHeader, string DialogDescription) {
+            // The window is shown non-modally so the caller keeps running while the dots animate.
+            // The caller owns the returned dialog and must close it.
+            InfoDialog _newDialog = new InfoDialog() {
+                Owner = Window.GetWindow(this),
+                DialogHeader = DialogHeader,
+                DialogButtonOK = "",
+                DialogButtonNOK = "",
+                DialogButtonOKVisible = Visibility.Hidden,
+                DialogButtonNOKVisible = Visibility.Hidden,
+                DialogInputVisible = Visibility.Hidden,
+                DialogLoadingVisible = true,
+                DialogDesc = DialogDescription,
+            };
+            _newDialog.Show();
+            return _newDialog;
+        }
+
+        public MainWindow() {
+            InitializeComponent();
+        }
+
+        private void MainWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e) {
+            // The first close request is cancelled so the 0.3 s "fadeout" animation can run. Its
+            // Completed event calls CloseWindow, which sets the flag, so the second Close passes
+            // through here without being cancelled.
+            if(!closeStoryBoardCompleted) {
+                // play close animation
+                Storyboard fade = FindResource("fadeout") as Storyboard;
+                fade.Begin();
+
+                // cancel close so we can run animation
+                e.Cancel = true;
+            }
+        }
+
+        private void Window_Loaded(object sender, RoutedEventArgs e) {
+            // Cleared before MainClass receives the control, so no text from the XAML shows before
+            // packages load.
+            packageDependencies.Content = "";
+            // Initialize mainClass
+            // (window handle sent and UI elements to fill)
+            mainClass = new MainClass(false,
+                ic,
+                this,
+                packageDescription,
+                headerPicture1,
+                headerPicture2,
+                packageDependencies,
+                fatPath,
+                headerPictureViewerBg,
+                headerPictureViewer,
+                headerPictureOuter1,
+                headerPictureOuter2,
+                packageDescriptionOuter,
+                packageOption,
+                packageOptionPanel,
+                packageOptionName,
+                packageOptionSelected,
+                ShowDialog,
+                ShowDialogLoading
+                );
+
+            // enable blur
+            mainClass.EnableBlur();
+
+            // set up
+            mainClass.ChangeUI(0);
+            mainClass.LoadSettingsAndPackages(false);
+
+            // Wiki:
+            mainClass.WikiLoadPages(wic, wikiButton);
+            search_input.Tag = Languages.GetString(48670);
+            packageDependencies.Tag = Languages.GetString(24074);
+            langEntrySettings.Content = Languages.GetString(56899);
+            fatPath.Tag = Languages.GetString(47879);
+            langEntryDep.Content = Languages.GetString(90924);
+            button_editor.Content = Languages.GetString(65459);
+            button_run.Content = Languages.GetString(12577);
+            button_clear.Content = Languages.GetString(90202);
+            button_restore.Content = Languages.GetString(51365);
+            button_pack.Content = Languages.GetString(53162);
+            langEntryHeader.Text = Languages.GetString(52202);
+            button_wclose.Content = Languages.GetString(94495);
+            langEntryNameHeader.Header = Languages.GetString(56695);
+            button_resave.Content = Languages.GetString(89860);
+            button_reclose.Content = Languages.GetString(18687);
+            packageInstallText.Text = Languages.GetString(77517);
+            button_redelete.Content = Languages.GetString(14999);
+            langEntryNameHeaderW.Header = Languages.GetString(98681);
+            button_wesave.Content = Languages.GetString(26588);
+            button_weclose.Content = Languages.GetString(34219);
+            button_wedelete.Content = Languages.GetString(78200);
+            buttonEditor1.Content = Languages.GetString(11573);
+            buttonEditor2.Content = Languages.GetString(93213);
+            buttonEditorBack.Content = Languages.GetString(88327);
+            langEntrySelEditor.Text = Languages.GetString(75226);
+            rewardsListSearch.Tag = Languages.GetString(63258);
+            weaponsListSearch.Tag = Languages.GetString(63258);
+        }
+
+        private void Window_MouseDown(object sender, MouseButtonEventArgs e) {
+            // DragMove is only valid while the left button is down, so other buttons are filtered
+            // out. The header TextBlock routes its MouseDown here as the drag handle.
+            if(e.ChangedButton == MouseButton.Left)
+                this.DragMove();
+        }
+        private void CloseWindow(object sender, EventArgs e) {
+            // The flag must be set before Close(). Otherwise Closing cancels again, restarts the
+            // fade, and the window never closes.
+            closeStoryBoardCompleted = true;
+            this.Close();
+        }
+
+        private void FatPath_Click(object sender, RoutedEventArgs e) {
+            mainClass.SelectPatchFile();
+        }
+
+#region button_click_events_for_app_mainwindow_buttons_topbar
+        private void Button_exit_Click(object sender, RoutedEventArgs e) {
+            this.Close();
+        }
+
+        private void MinimizeButton_Click(object sender, RoutedEventArgs e) {
+            this.WindowState = WindowState.Minimized;
+        }
+#endregion
+
+        private void Button_run_Click(object sender, RoutedEventArgs e) {
+            mainClass.RunTheGame();
+        }
+        private void Window_KeyDown(object sender, KeyEventArgs e) {
+
+            // Enter/Esc
+
+            if(search_input.IsFocused || weaponsListSearch.IsFocused || rewardsListSearch.IsFocused)
+                return;
+
+            // if in picture viewer
+            if(headerPictureViewerBg.Visibility == Visibility.Visible) return;
+
+            switch(e.Key) {
+                // Escape closes the innermost open view first, in this order: wiki, reward editor,
+                // weapon editor, editor selection. With none open, it presses the close button,
+                // which starts the fade-out close.
+                case Key.Escape:
+                    if(wiki) {
+                        button_wclose.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    } else
+                    if(rewardEditor) {
+                        button_reclose.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    } else
+                    if(weaponsEditor) {
+                        button_weclose.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    } else
+                    if(editor) {
+                        buttonEditorBack.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    } else {
+                        closeButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    }
+                    break;
+                // Enter for Save
+                case Key.Enter:
+                    if(rewardEditor) {
+                        button_resave.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    } else
+                    if(weaponsEditor) {
+                        button_wesave.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    } else {
+                        button_pack.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    }
+                    break;
+                case Key.R:
+                    button_editor.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    break;
+                case Key.F:
+                    button_run.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    break;
+                case Key.C:
+                    button_clear.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    break;
+                case Key.P:
+                    button_restore.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    break;
+            }
+        }
+
+        private void Button_MouseEnter(object sender, MouseEventArgs e) {
+            Button button = sender as Button;
+
+            // is index
+            if(!Int32.TryParse(button.Tag as String, out int itemIndex))
+                return;
+
+            button.Focus();
+            mainClass.ParseDescription(mainClass.packages[itemIndex]);
+        }
+
+        private void Button_MouseLeave(object sender, MouseEventArgs e) {
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e) {
+            Button button = sender as Button;
+
+            // is index
+            if(!Int32.TryParse(button.Tag as String, out int itemIndex))
+                return;
+
+            mainClass.ListItemSelect(itemIndex);
+        }
+
+#region button_events_for_app_functions
+        private void Button_pack_Click(object sender, RoutedEventArgs e) {
+            mainClass.Pack();
+        }
+
+        private void Button_clear_Click(object sender, RoutedEventArgs e) {
+            // This is the same loader used at startup, called with true instead of false. Settings
+            // are saved afterwards so the result of the reload is written out.
+            mainClass.LoadSettingsAndPackages(true);
+            mainClass.SaveSettings();
+        }
+        private void Button_restore_Click(object sender, RoutedEventArgs e) {
+            mainClass.RestorePatchFiles();
+        }
+        private void Search_input_TextChanged(object sender, TextChangedEventArgs e) {
+            mainClass.SearchPackages(search_input.Text);
+        }
+
+        private void Search_input_MouseEnter(object sender, MouseEventArgs e) {
+            (sender as TextBox).Focus();
+            mainClass.UIHelpDescriptions("search_field");
+        }
+        private void Button_editor_MouseEnter(object sender, MouseEventArgs e) {
+            Button button = sender as Button;
+            button.Focus();
+            mainClass.UIHelpDescriptions(button.Tag.ToString());
+        }
+        private void Button_editor_MouseLeave(object sender, MouseEventArgs e) {
+            mainClass.UIHelpDescriptions("");
+        }
+        private void FatPath_MouseEnter(object sender, MouseEventArgs e) {
+            (sender as Button).Focus();
+            mainClass.UIHelpDescriptions("fat_path");
+        }
+        private void FatPath_MouseLeave(object sender, MouseEventArgs e) {
+            mainClass.UIHelpDescriptions("");
+        }
+        private void PackageDependencies_MouseEnter(object sender, MouseEventArgs e) {
+            mainClass.UIHelpDescriptions("depen");
+        }
+        private void PackageDependencies_MouseLeave(object sender, MouseEventArgs e) {
+            mainClass.UIHelpDescriptions("");
+        }
+        private void HeaderPictureOuter_MouseUp(object sender, MouseButtonEventArgs e) {
+            Grid button = sender as Grid;
+            // The Grid Tag is "0" or "1" from the XAML and is passed on as an object. Closing the
+            // viewer passes -1.
+            mainClass.ShowHeaderPictureViewer(true, button.Tag);
+        }
+        /// <summary>
+        /// The background rectangle and the enlarged image both route MouseUp here, so clicking
+        /// either one closes the viewer.
+        /// </summary>
+        private void HeaderPictureViewerBg_MouseUp(object sender, MouseButtonEventArgs e) {
+            mainClass.ShowHeaderPictureViewer(false, -1);
+        }
+#endregion
+#region Wiki
+        private void WikiButton_Click(object sender, RoutedEventArgs e) {
+            mainClass.WikiToggle(true, mainControls, wikiControls);
+            // The flag routes Escape to the wiki close button while the wiki is open.
+            wiki = true;
+        }
+
+        private void Button_wclose_Click(object sender, RoutedEventArgs e) {
+            mainClass.WikiToggle(false, mainControls, wikiControls);
+            wiki = false;
+        }
+
+        private void wButton_MouseEnter(object sender, MouseEventArgs e) {
+            Button button = sender as Button;
+            button.Focus();
+            mainClass.WikiParseDescription(button);
+        }
+#endregion
+#region Editors
+        private void Button_editor_Click(object sender, RoutedEventArgs e) {
+            mainControls.Visibility = Visibility.Hidden;
+            // The selection panel becomes visible at once, and the storyboard fades its opacity
+            // from 0 to 1.
+            selectEditorControls.Visibility = Visibility.Visible;
+            packageDescriptionOuter.Visibility = Visibility.Hidden;
+            Storyboard fadeIn = FindResource("buttonsEditorIn") as Storyboard;
+            fadeIn.Begin();
+        }
+
+        private void Button_resave_Click(object sender, RoutedEventArgs e) {
+            mainClass.RewardEditorSave(rewardsList);
+        }
+
+        private void rewardsListSearch_TextChanged(object sender, TextChangedEventArgs e) {
+            mainClass.RewardEditorSearch(rewardsList, rewardsListSearch.Text);
+        }
+
+        private void Button_reclose_Click(object sender, RoutedEventArgs e) {
+            // Clearing the search first raises TextChanged with empty text, so the list is
+            // searched again with no filter before the editor closes.
+            rewardsListSearch.Text = "";
+            mainClass.RewardEditorClose(mainControls, rewardEditorControls, rewardsList);
+            // This resets Escape/Enter routing back to the main view.
+            rewardEditor = false;
+        }
+
+        private void button_weclose_Click(object sender, RoutedEventArgs e) {
+            // As with the reward editor, the empty search runs before the editor closes.
+            weaponsListSearch.Text = "";
+            mainClass.WeaponEditorClose(mainControls, weaponsEditorControls, weaponsList);
+            weaponsEditor = false;
+        }
+
+        private void button_wesave_Click(object sender, RoutedEventArgs e) {
+            mainClass.WeaponEditorSave(weaponsList);
+        }
+
+        private void weaponsListSearch_TextChanged(object sender, TextChangedEventArgs e) {
+            mainClass.WeaponEditorSearch(weaponsList, weaponsListSearch.Text);
+        }
+
+        /// <summary>
+        /// Setting Text here raises TextChanged again. On the second pass the text is "0", which
+        /// parses, so the recursion stops after one extra call.
+        /// </summary>
+        private void TextBox_TextChanged(object sender, TextChangedEventArgs e) {
+            TextBox textBox = (TextBox)sender;
+            // If it's just empty, then change that into '0'.
+            if(textBox.Text == "") {
+                textBox.Text = "0";
+            }
+            // If it's not a number, convert it into '0'.
+            if(!Int32.TryParse(textBox.Text, out _)) {
+                textBox.Text = "0";
+            }
+        }
+
+        #region drag_drop
+        private void main_Drop(object sender, DragEventArgs e) {
+            // The overlay is hidden here because a completed drop is not followed by DragLeave.
+            packageInstallText.Visibility = Visibility.Hidden;
+            headerPictureViewerBg.Visibility = Visibility.Hidden;
+            mainClass.DragDropInstallFile(e);
+        }
+        private void Grid_DragEnter(object sender, DragEventArgs e) {
+            // The picture-viewer background is reused as the dim layer while a file is dragged
+            // over the window.
+            packageInstallText.Visibility = Visibility.Visible;
+            headerPictureViewerBg.Visibility = Visibility.Visible;
+        }
+        private void Grid_DragLeave(object sender, DragEventArgs e) {
+            packageInstallText.Visibility = Visibility.Hidden;
+            headerPictureViewerBg.Visibility = Visibility.Hidden;
+        }
+        #endregion
+        private void buttonsEditor_Click(object sender, RoutedEventArgs e) {
+            Storyboard fade = FindResource("buttonsEditorOut") as Storyboard;
+            // The handler is declared as null first so the lambda can refer to itself and
+            // unsubscribe.
+            EventHandler completedHandler = null;
+
+            completedHandler = (object d, EventArgs f) => {
+                // The handler detaches itself after one run. The storyboard is a shared resource,
+                // so a handler left attached would fire again on every later editor-button click,
+                // running the old button's action as well. Stop() removes the animated opacity so
+                // the next "buttonsEditorIn" starts from its own values.
+                fade.Stop();
+                fade.Completed -= completedHandler;
+
+                // Hide control panel
+                selectEditorControls.Visibility = Visibility.Hidden;
+
+                // Get button Tag
+                int tag = int.Parse((string)(sender as Button).Tag);
+
+                // Any other tag value only hides the selection panel and shows nothing in its
+                // place.
+                switch(tag) {
+                    case 0: // Reward Editor
+                        mainClass.RewardEditorInit(rewardsList, mainControls, rewardEditorControls);
+                        rewardEditor = true;
+                        break;
+                    case 1: // Weapon Editor
+                        mainClass.WeaponEditorInit(weaponsList, mainControls, weaponsEditorControls);
+                        weaponsEditor = true;
+                        break;
+                    case 10: // Back button
+                        mainControls.Visibility = Visibility.Visible;
+                        packageDescriptionOuter.Visibility = Visibility.Visible;
+                        break;
+                }
+            };
+
+            fade.Completed += completedHandler;
+            fade.Begin();
+        }
+        private void buttonsEditor_MouseEnter(object sender, MouseEventArgs e) {
+            (sender as Button).Focus();
+        }
+        private void TextBox_MouseEnter(object sender, MouseEventArgs e) {
+            TextBox textBox = sender as TextBox;
+            mainClass.EditorSetColumnDesc((string)textBox.Tag, editorListColumnDesc);
+        }
+        private void TextBox_MouseLeave(object sender, MouseEventArgs e) {
+            mainClass.EditorSetColumnDesc("", editorListColumnDesc);
+        }
+        private void button_redelete_Click(object sender, RoutedEventArgs e) {
+            mainClass.RewardEditorDelete(mainControls, rewardEditorControls, rewardsList);
+        }
+        private void button_wedelete_Click(object sender, RoutedEventArgs e) {
+            mainClass.WeaponEditorDelete(mainControls, weaponsEditorControls, weaponsList);
+        }
+        #endregion
+        #region "Options" functions start from here
+        // option left
+        private void ButtonArrowOptionLeft_Click(object sender, RoutedEventArgs e) {
+            // 2 is passed for the left arrow and 1 for the right. The meaning of each value lies
+            // in OptionChangeSelected.
+            mainClass.OptionChangeSelected(2);
+        }
+        // option right
+        private void ButtonArrowOptionRight_Click(object sender, RoutedEventArgs e) {
+            mainClass.OptionChangeSelected(1);
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,29 @@
+using Gameloop.Vdf;
+using System.IO.Compression;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace ModInstallerData
+{
+    class Config
+    {
+        /// <summary>
+        /// Returns null when the package has no config.xml or it lacks the requested child under
+        /// the ModInstaller root.
+        /// </summary>
+        public static XElement GetConfig(string requestedElement)
+        {
+            XElement element = null;
+            var n = ZipFile.OpenRead(SharedFunctions.BaseDir + "ModInstaller.bin");
+            var cfg = n.Entries.Where(a => a.FullName == "config.xml").SingleOrDefault();
+
+            if (cfg != null)
+            {
+                element = XDocument.Load(cfg.Open()).Element("ModInstaller").Element(requestedElement);
+            }
+
+            n.Dispose();
+            return element;
+        }
+    }
+}
