@@ -1,4 +1,3 @@
-using Gameloop.Vdf;
 using System.IO.Compression;
 using System.Linq;
 using System.Xml.Linq;

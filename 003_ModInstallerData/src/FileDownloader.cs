@@ -1,5 +1,4 @@
 using IniParser.Model;
-using Nini.Config;
 using System.IO;
 using System.Net.Http;
 using System.Windows;

@@ -6,5 +6,10 @@ namespace ModInstallerData {
     /// </summary>
     public class LangRepl : Dictionary<string, string> {
         public LangRepl() { }
+
+        public static int Value(string group, string name, int index, bool flag = false)
+        {
+            throw new System.NotImplementedException("Issue 5: languages.");
+        }
     }
 }

@@ -390,7 +390,7 @@ namespace ModInstallerData
         /// Shows the help text for the control the pointer is over. Unknown names leave helpText
         /// empty and clear the description.
         /// </summary>
-        public void UIHelpDescriptions(string ui_control_name)
+        public void UIHelpDescriptions(string ui_control_name = "")
         {
             // While the installed packages page is open, only the side panel is reset.
             if (installedPackagesOpened) //if change the page quickly, the help parser will not be called

@@ -25,6 +25,10 @@ namespace ModInstallerData
 
         public string Category { get; set; }
         public string OwnCategory { get; set; }
+        /// <summary>File name of the package whose selection this one follows.</summary>
+        public string DependsOnPackage { get; set; }
+        /// <summary>File name of the game-version package that this one's RequiredFile paths must come from.</summary>
+        public string OnlyInGameVersion { get; set; }
 
         public List<PackageFile> Files { get; set; }
         public List<string> OnlyOne { get; set; }
@@ -40,6 +44,8 @@ namespace ModInstallerData
         public List<string> RequiredFile { get; set; }
         public List<XElement> Replace { get; set; }
         public IEnumerable<XElement> Templates { get; set; }
+        /// <summary>True when info_replace.xml stands in the archive's root, not in a subfolder.</summary>
+        public bool ToplevelReplaceXml { get; set; }
 
         public bool OptionExist { get; set; }
         public bool OptionForFileExist { get; set; }
@@ -49,6 +55,8 @@ namespace ModInstallerData
         public bool IsBinaryPackage { get; set; }
         public string BinaryReplaceFile { get; set; }
         public List<BinaryReplace> BinaryReplaces { get; set; }
+        /// <summary>True when info_binary.xml stands in the archive's root, not in a subfolder.</summary>
+        public bool ToplevelBinaryXml { get; set; }
 
         public List<RHReplace> RHReplaces { get; set; }
 

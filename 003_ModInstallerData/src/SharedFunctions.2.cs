@@ -108,6 +108,8 @@ namespace ModInstallerData
                             package.Category = xmlElement.Element("Category")?.Value ?? "0"; //CategoryID
 
                             package.OwnCategory = xmlElement.Element("OwnCategory")?.Value;
+                            package.DependsOnPackage = xmlElement.Element("DependsOnPackage")?.Value;
+                            package.OnlyInGameVersion = xmlElement.Element("OnlyInGameVersion")?.Value;
                             package.Category = package.OwnCategory != null ? "99999" : package.Category;
 
                             package.Plus18 = xmlElement.Element("Plus18")?.Value.ToLowerInvariant() == "true";
@@ -464,6 +466,7 @@ namespace ModInstallerData
                             if (packageType == "info_replace")
                             {
                                 package.IsReplacePackage = true;
+                                package.ToplevelReplaceXml = zipArchiveEntry.FullName == zipArchiveEntry.Name;
                                 package.Templates = xmlElement.Element("Templates")?.Elements();
                                 package.RequiredFile = new List<string>();
                                 package.Replace = new List<XmlElement>();
@@ -487,6 +490,7 @@ namespace ModInstallerData
                             if (packageType == "info_binary")
                             {
                                 package.IsBinaryPackage = true;
+                                package.ToplevelBinaryXml = zipArchiveEntry.FullName == zipArchiveEntry.Name;
                                 package.BinaryReplaceFile = xmlElement.Element("File").Value;
                                 package.BinaryReplaces = new List<BinaryReplace>();
                                 package.RHReplaces = new List<RHReplace>();

@@ -205,7 +205,7 @@ namespace ModInstallerData {
             };
         }
 
-        public byte[] GetFile(PackageFile fileToPack, ConcurrentDictionary<ulong, FatEntry> Entries,
+        public byte[] GetFile(PackageFile fileToPack, ConcurrentDictionary<ulong, FatEntry> Entries = null,
             FileStream stream = null) {
             var file = Array.Empty<byte>();
             // A FromDatFile naming the main table is looked up in Entries, and a missing hash

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Forms;
 using System.Xml.Linq;
+using System.Xml.XPath;
 using Microsoft.VisualBasic;
 using Microsoft.Win32;
 using MessageBox = System.Windows.Forms.MessageBox;

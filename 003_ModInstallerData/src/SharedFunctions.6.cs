@@ -48,7 +48,7 @@ namespace ModInstallerData
             // then do the children
             foreach (XElement xItem in parentObject.Elements("File").Where(e => e.Attribute("type")?.Value == "add"))
             {
-                string hash = Helpers.FileNameToHash(xItem.Attribute("name").Value);
+                ulong hash = Helpers.FileNameToHash(xItem.Attribute("name").Value);
                 foreach (DependencyLoaderItem dlItem in docParent.Where(e => e.FileName == hash))
                 {
                     // Within one file, renames run first and removals last. A removal can
@@ -116,7 +116,7 @@ namespace ModInstallerData
             // then do the children
             foreach (XElement xItem in parentObject.Elements("CBinaryResourceContainer").Where(e => e.Attribute("hash")?.Value == "add"))
             {
-                string hash = Helpers.FileNameToHash(xItem.Attribute("ID").Value);
+                ulong hash = Helpers.FileNameToHash(xItem.Attribute("ID").Value);
                 foreach (DependencyLoaderItem dlItem in docParent.Where(e => e.FileName == hash))
                 {
                     foreach (XElement xChild in xItem.Elements().Where(e => e.Attribute("hash")?.Value == "replace"))

@@ -58,6 +58,18 @@ namespace ModInstallerData
 
         private readonly string version;
 
+        /// <summary>The folder of the running exe with a trailing backslash; "?" until it is known.</summary>
+        public static string BaseDir = "?";
+        /// <summary>Marks the part of a log line that is meant for developers.</summary>
+        public static string devNote = " [dev note] ";
+
+        /// <summary>Enum values that each game's oasis strings hold more than once by design.</summary>
+        public readonly string[] OasisIDDuplicatesFC3 = Array.Empty<string>();
+        public readonly string[] OasisIDDuplicatesFC4 = Array.Empty<string>();
+        public readonly string[] OasisIDDuplicates = Array.Empty<string>();
+        public readonly string[] OasisIDDuplicatesND = Array.Empty<string>();
+        public readonly string[] OasisIDDuplicatesFC6 = Array.Empty<string>();
+
         /// <summary>
         /// All per-game values come from the one branch that matches gameType, and readonly fields
         /// can only be set here. If gameType matches none of the five branches, datFileSpacer,
