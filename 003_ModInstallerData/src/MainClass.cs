@@ -442,27 +442,7 @@ namespace ModInstallerData
                     string? packCreditsStr = settingsXml.Element("PackCredits")?.Value.ToLowerInvariant();
                     packCredits = packCreditsStr == null || packCreditsStr == "true";
 
-                    foreach (XElement element in settingsXml.Element("ZipPairs")?.Elements() ?? throw new InvalidOperationException())
-                    {
-                        string zipName = element.Attribute("FileName")?.Value ?? throw new InvalidOperationException();
-                        bool zipInclude = (element.Attribute("Include")?.Value.ToLowerInvariant() ?? throw new InvalidOperationException()) == "true";
-                        if (!sharedFunctions.IncludeFile.ContainsKey(zipName)) sharedFunctions.IncludeFile.Add(zipName, zipInclude);
-                        
-                        Dictionary<string, int> b = new();
-                        IEnumerable<XElement>? options = element.Elements("Options");
-                        // Every pair needs an Options element here; without one, null-coalescing
-                        // throws and settings loading stops.
-                        foreach (XElement option in options?.Elements("Option") ?? throw new InvalidOperationException())
-                        {
-                            string optionID = option.Attribute("ID")?.Value ?? throw new InvalidOperationException();
-                            b.Add(optionID, int.Parse(option.Value));
-                        }
-                        // Options are stored only when at least one exists, and only the first
-                        // entry for a file name counts, as with IncludeFile above.
-                        if (options != null && options.Elements("Option").Any() && !sharedFunctions.IncludeFileOption.ContainsKey(zipName)) sharedFunctions.IncludeFileOption.Add(zipName, b);
-
-                        Logging.Write("Package " + zipName + " is " + (zipInclude ? "enabled." : "disabled."));
-                    }
+                    sharedFunctions.LoadSettingsZipPairs(settingsXml);
 
                     var categoriesCollapsedXML = settingsXml.Element("Categories")?.Elements();
                     if (categoriesCollapsedXML != null)
