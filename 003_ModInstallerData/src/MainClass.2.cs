@@ -491,38 +491,9 @@ namespace ModInstallerData
                         {
                             Logging.Write("FAT files were changed, restoring original files...");
 
-                            if (File.Exists(backupPFatPath))
+                            foreach (string item2 in sharedFunctions.RestoreBackups())
                             {
-                                sharedFunctions.RestoreOnlyRtroBakBackup(false, backupPFatPath, originalPDatPath, originalPFatPath);
-                                Logging.Write("Patch file was restored.");
-                            }
-
-                            if (File.Exists(backupHDFatPath))
-                            {
-                                sharedFunctions.RestoreOnlyRtroBakBackup(false, backupHDFatPath, originalHDDatPath, originalHDFatPath);
-                                Logging.Write("HD file was restored.");
-                            }
-
-                            if (exoticDllchanged)
-                            {
-                                foreach (string item in backupDllFiles)
-                                {
-                                    string item2 = item.Replace(".rtroBak", "");
-                                    try //rare case ?
-                                    {
-                                        // File.Move fails if the target exists, so the current
-                                        // file is deleted first.
-                                        File.Delete(item2);
-                                        File.Move(item, item2);
-                                        Logging.Write("File " + item + " was restored.");
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        Logging.Write("AV probably blocking file " + item2 + SharedFunctions.devNote + e.ToString());
-
-                                        showDialog(Languages.GetString(27583), Languages.GetString(70023, new LangRepl { { "file", item2 } }), Languages.GetString(52086), false, "", false, true, false);
-                                    }
-                                }
+                                showDialog(Languages.GetString(27583), Languages.GetString(70023, new LangRepl { { "file", item2 } }), Languages.GetString(52086), false, "", false, true, false);
                             }
 
                             // Runs only after every restore step above has been attempted.

@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using Gibbed.Dunia2.FileFormats;
+using Xunit;
+
+namespace ModInstallerData.Tests
+{
+    [Collection("BaseDir")]
+    public class PackTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "mi-pk-" + Guid.NewGuid().ToString("N")) + "/";
+        private const string Credits = "<?xml version=\"1.0\" encoding=\"utf-8\"?><stringtable><section><string enum=\"Credit_Name_1\" value=\"Ubisoft\" /></section></stringtable>";
+
+        public PackTests()
+        {
+            Directory.CreateDirectory(dir + "game\\bin");
+            SharedFunctions.BaseDir = dir;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        /// <summary>A game folder whose patch.fat/patch.dat hold the given files uncompressed.</summary>
+        private SharedFunctions Game(GameType game, params (string name, string text)[] files)
+        {
+            var shared = new SharedFunctions("v1.0", game) { Packages = new List<Package>(), IncludeFile = new(), IncludeFileOption = new() };
+            shared.FatPath = dir + "game\\" + shared.FCDataPath + "patch.fat";
+            var entries = new SortedDictionary<ulong, FatEntry>();
+            using (FileStream dat = File.Create(shared.FatPath.Replace(".fat", ".dat")))
+            {
+                foreach (var (name, text) in files)
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(text);
+                    entries[CRC64.Hash(name)] = new FatEntry { NameHash = CRC64.Hash(name), UncompressedSize = (uint)bytes.Length, CompressedSize = (uint)bytes.Length, Offset = dat.Position };
+                    dat.Write(bytes);
+                    dat.Write(new byte[16 - bytes.Length % 16]);
+                }
+            }
+            shared.CreateNewFat(shared.FatPath, entries);
+            return shared;
+        }
+
+        /// <summary>
+        /// Writes the packages (name, pairs, files) and loads them all as the program does. Loading
+        /// lists the ModifiedFiles folder, packing opens BaseDir + folder + "\\" + name: on Linux
+        /// these are two files.
+        /// </summary>
+        private void Load(SharedFunctions shared, params (string name, string pairs, string[] files)[] packages)
+        {
+            shared.Packages.Clear();
+            int id = 0;
+            string errors = "", differentGame = "";
+            foreach (var (name, pairs, files) in packages)
+            {
+                string path = dir + shared.FCModifiedFiles + "/" + name;
+                Directory.CreateDirectory(dir + shared.FCModifiedFiles);
+                File.Delete(path);
+                using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+                {
+                    using (var writer = new StreamWriter(zip.CreateEntry("info.xml").Open()))
+                        writer.Write("<?xml version=\"1.0\" encoding=\"utf-8\"?><PackageInfo><Name>" + name + "</Name><Games><Game>" + shared.FCShortCode + "</Game></Games><DefaultInclude>true</DefaultInclude><Pairs>" + pairs + "</Pairs></PackageInfo>");
+                    for (int i = 0; i < files.Length; i += 2)
+                        using (var writer = new StreamWriter(zip.CreateEntry(files[i]).Open()))
+                            writer.Write(files[i + 1]);
+                }
+                File.Copy(path, dir + shared.FCModifiedFiles + "\\" + name, true);
+                shared.LoadAndParsePackage(new FileInfo(path), ref id, ref errors, shared.FCModifiedFiles, ref differentGame);
+            }
+            Assert.Equal("", errors);
+        }
+
+        private static string Pair(string source, string target) => "<Pair><Source>" + source + "</Source><Target>" + target + "</Target></Pair>";
+
+        private string Read(SharedFunctions shared, string name) => Encoding.UTF8.GetString(shared.GetFileFromDat(shared.FatPath, name));
+
+        [Fact]
+        public void PackRepackAndRestore()
+        {
+            SharedFunctions shared = Game(GameType.FarCry5, ("orig\\one.xml", "one"), (SharedFunctions.creditsFile, Credits));
+            string datPath = shared.FatPath.Replace(".fat", ".dat");
+            byte[] origFat = File.ReadAllBytes(shared.FatPath), origDat = File.ReadAllBytes(datPath);
+            string pairs = Pair("a.xml", "Data/A.xml") + Pair("b.xml", "data\\b.xml");
+            Load(shared, ("mod.a3", pairs, new[] { "a.xml", "first", "b.xml", "second file" }));
+
+            Assert.True(shared.PackPatch(true, dir));
+            Assert.Equal("first", Read(shared, "data\\a.xml"));
+            Assert.Equal("second file", Read(shared, "data\\b.xml"));
+            Assert.Equal("one", Read(shared, "orig\\one.xml"));
+            Assert.Contains("RESISTANCE MOD", Read(shared, SharedFunctions.creditsFile));
+            Assert.Contains("Ubisoft", Read(shared, SharedFunctions.creditsFile));
+            Assert.True(File.Exists(shared.FatPath + ".rtroBak"));
+            long packedLength = new FileInfo(datPath).Length;
+
+            // A second pack starts again from the game's data, not from the first pack's.
+            Load(shared, ("mod.a3", pairs, new[] { "a.xml", "other", "b.xml", "second file" }));
+            Assert.True(shared.PackPatch(true, dir));
+            Assert.Equal("other", Read(shared, "data\\a.xml"));
+            Assert.Equal(packedLength, new FileInfo(datPath).Length);
+            Assert.Equal(1, Read(shared, SharedFunctions.creditsFile).Split("FAR CRY 5 RESISTANCE MOD").Length - 1);
+
+            Assert.Empty(shared.RestoreBackups());
+            Assert.Equal(origFat, File.ReadAllBytes(shared.FatPath));
+            Assert.Equal(origDat, File.ReadAllBytes(datPath));
+            Assert.False(File.Exists(shared.FatPath + ".rtroBak"));
+        }
+
+        [Fact]
+        public void RefusedSelectionWritesNothing()
+        {
+            SharedFunctions shared = Game(GameType.FarCry5, ("orig\\one.xml", "one"));
+            byte[] origFat = File.ReadAllBytes(shared.FatPath), origDat = File.ReadAllBytes(shared.FatPath.Replace(".fat", ".dat"));
+            Load(shared, ("one.a3", Pair("a.xml", "same.xml"), new[] { "a.xml", "1" }), ("two.a3", Pair("a.xml", "same.xml"), new[] { "a.xml", "2" }));
+
+            Assert.False(shared.PackPatch(true, dir));
+            Assert.Equal(origFat, File.ReadAllBytes(shared.FatPath));
+            Assert.Equal(origDat, File.ReadAllBytes(shared.FatPath.Replace(".fat", ".dat")));
+            Assert.False(File.Exists(shared.FatPath + ".rtroBak"));
+        }
+
+        [Fact]
+        public void VerifyComparesTheGameFilesAsTheyWereBeforePacking()
+        {
+            SharedFunctions shared = Game(GameType.FarCry6, ("orig\\one.xml", "one"));
+            // The game's hashes are those of this folder (the .dat hash covers no bytes in FC6).
+            foreach (string key in shared.filesToCheckHashes.Keys.Where(k => k != "patch.dat").ToList())
+            {
+                string path = key == "patch.fat" ? shared.FatPath : dir + "game\\" + key;
+                if (key != "patch.fat")
+                    File.WriteAllText(path, key);
+                shared.filesToCheckHashes[key] = new List<string> { Convert.ToHexString(MD5.HashData(File.ReadAllBytes(path))) };
+            }
+            Assert.True(shared.VerifyPatchHashes());
+
+            Load(shared, ("mod.a3", Pair("a.xml", "a.xml"), new[] { "a.xml", "A" }));
+            Assert.True(shared.PackPatch(false, dir));
+            Assert.Equal("A", Read(shared, "a.xml"));
+            Assert.True(shared.VerifyPatchHashes());
+
+            shared.RestoreBackups();
+            Game(GameType.FarCry6, ("orig\\one.xml", "changed"));
+            Assert.False(shared.VerifyPatchHashes());
+        }
+    }
+}
