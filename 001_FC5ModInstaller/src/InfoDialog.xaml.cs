@@ -55,6 +55,8 @@ namespace FC5ModInstaller;
             set { this.dialog_input.Visibility = value; }
         }
         public bool DialogLoadingVisible { get; set; }
+        public string DialogCancelHeader { get; set; }
+        public string DialogCancelText { get; set; }
 
         public string DialogInput
         {
@@ -67,6 +69,14 @@ namespace FC5ModInstaller;
         }
 
         private void button_nok_Click(object sender, RoutedEventArgs e) {
+            // In a loading dialog (shown without waiting) the second button asks the work to stop.
+            if(DialogLoadingVisible) {
+                ModInstallerData.MainClass.cancelPacking = true;
+                dialog_header.Text = DialogCancelHeader;
+                dialog_desc.Text = DialogCancelText;
+                button_nok.Visibility = Visibility.Hidden;
+                return;
+            }
             this.DialogResult = false;
         }
 

@@ -16,6 +16,7 @@ namespace FC5ModInstaller {
         bool rewardEditor = false;
         bool weaponsEditor = false;
         bool editor = false;
+        bool saves = false;
 
         // Display 1 line dialog (for one input or no input needed). Dims the screen and block the mouse inputs until the user has clicked on one of the two buttons
         private bool ShowDialog(string DialogHeader,
@@ -48,22 +49,42 @@ namespace FC5ModInstaller {
 
         // Special function for showing a dialog with some loading (dot) animations,
         // the returned dialog is closed by the caller.
-        private InfoDialog ShowDialogLoading(string DialogHeader, string DialogDescription) {
+        private InfoDialog ShowDialogLoading(string DialogHeader, string DialogDescription, string DialogCancel = "", string DialogCancelHeader = "", string DialogCancelText = "") {
             // The window is shown non-modally so the caller keeps running while the dots animate.
             // The caller owns the returned dialog and must close it.
             InfoDialog _newDialog = new InfoDialog() {
                 Owner = Window.GetWindow(this),
                 DialogHeader = DialogHeader,
                 DialogButtonOK = "",
-                DialogButtonNOK = "",
+                DialogButtonNOK = DialogCancel,
                 DialogButtonOKVisible = Visibility.Hidden,
-                DialogButtonNOKVisible = Visibility.Hidden,
+                // The second button cancels the work (MainClass.cancelPacking) when a label is given.
+                DialogButtonNOKVisible = DialogCancel != "" ? Visibility.Visible : Visibility.Hidden,
                 DialogInputVisible = Visibility.Hidden,
                 DialogLoadingVisible = true,
                 DialogDesc = DialogDescription,
+                DialogCancelHeader = DialogCancelHeader,
+                DialogCancelText = DialogCancelText,
             };
             _newDialog.Show();
             return _newDialog;
+        }
+
+        // Modal dialog with one text field; input gets the typed text.
+        private bool ShowInputDialog(string DialogHeader, string DialogDescription, string DialogOK, string DialogNOK, out string input) {
+            headerPictureViewerBg.Visibility = Visibility.Visible;
+            InfoDialog _newDialog = new InfoDialog() {
+                Owner = Window.GetWindow(this),
+                DialogHeader = DialogHeader,
+                DialogDesc = DialogDescription,
+                DialogButtonOK = DialogOK,
+                DialogButtonNOK = DialogNOK,
+                DialogInputVisible = Visibility.Visible,
+            };
+            bool _retValue = _newDialog.ShowDialog() == true;
+            input = _newDialog.DialogInput;
+            headerPictureViewerBg.Visibility = Visibility.Hidden;
+            return _retValue;
         }
 
         public MainWindow() {
@@ -85,46 +106,38 @@ namespace FC5ModInstaller {
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e) {
-            // Cleared before MainClass receives the control, so no text from the XAML shows before
-            // packages load.
-            packageDependencies.Content = "";
             // Initialize mainClass
             // (window handle sent and UI elements to fill)
-            mainClass = new MainClass(false,
+            mainClass = new MainClass(GameType.FarCry5,
                 ic,
                 this,
                 packageDescription,
-                headerPicture1,
-                headerPicture2,
-                packageDependencies,
-                fatPath,
                 headerPictureViewerBg,
                 headerPictureViewer,
-                headerPictureOuter1,
-                headerPictureOuter2,
-                packageDescriptionOuter,
-                packageOption,
-                packageOptionPanel,
-                packageOptionName,
-                packageOptionSelected,
+                packageOptionScrollView,
+                packageOptionHeader,
+                savesButton,
+                button_conflicting,
+                button_pack,
+                update_button,
+                langEntryHeader,
+                versionText,
                 ShowDialog,
+                ShowInputDialog,
                 ShowDialogLoading
                 );
+            mainClass.GenerateOptionsList(packageOptionList);
 
             // enable blur
             mainClass.EnableBlur();
 
             // set up
             mainClass.ChangeUI(0);
-            mainClass.LoadSettingsAndPackages(false);
-
-            // Wiki:
-            mainClass.WikiLoadPages(wic, wikiButton);
+            mainClass.LoadSettings();
+            fatPath.Content = mainClass.sharedFunctions.FatPath;
             search_input.Tag = Languages.GetString(48670);
-            packageDependencies.Tag = Languages.GetString(24074);
             langEntrySettings.Content = Languages.GetString(56899);
             fatPath.Tag = Languages.GetString(47879);
-            langEntryDep.Content = Languages.GetString(90924);
             button_editor.Content = Languages.GetString(65459);
             button_run.Content = Languages.GetString(12577);
             button_clear.Content = Languages.GetString(90202);
@@ -147,6 +160,20 @@ namespace FC5ModInstaller {
             langEntrySelEditor.Text = Languages.GetString(75226);
             rewardsListSearch.Tag = Languages.GetString(63258);
             weaponsListSearch.Tag = Languages.GetString(63258);
+            update_button.Content = Languages.GetString(87025);
+            savesButton.Content = Languages.GetString(47110);
+            button_sadd.Content = Languages.GetString(45630);
+            button_suse.Content = Languages.GetString(27583);
+            button_sdelete.Content = Languages.GetString(88024);
+            button_sclose.Content = Languages.GetString(94495);
+
+            // Selects the patch file, reads the arguments, loads the wiki and the packages.
+            mainClass.InitWindow(wic);
+        }
+
+        private void Window_SizeChanged(object sender, SizeChangedEventArgs e) {
+            // The first layout comes before Loaded, when mainClass is not made yet.
+            mainClass?.ResizeWindow();
         }
 
         private void Window_MouseDown(object sender, MouseButtonEventArgs e) {
@@ -159,11 +186,12 @@ namespace FC5ModInstaller {
             // The flag must be set before Close(). Otherwise Closing cancels again, restarts the
             // fade, and the window never closes.
             closeStoryBoardCompleted = true;
+            mainClass.CloseWindow();
             this.Close();
         }
 
         private void FatPath_Click(object sender, RoutedEventArgs e) {
-            mainClass.SelectPatchFile();
+            mainClass.SelectPatchFile(() => fatPath.Content = mainClass.sharedFunctions.FatPath, true);
         }
 
 #region button_click_events_for_app_mainwindow_buttons_topbar
@@ -196,6 +224,9 @@ namespace FC5ModInstaller {
                 case Key.Escape:
                     if(wiki) {
                         button_wclose.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    } else
+                    if(saves) {
+                        button_sclose.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     } else
                     if(rewardEditor) {
                         button_reclose.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -243,7 +274,7 @@ namespace FC5ModInstaller {
                 return;
 
             button.Focus();
-            mainClass.ParseDescription(mainClass.packages[itemIndex]);
+            mainClass.ParseDescription(mainClass.sharedFunctions.Packages[itemIndex]);
         }
 
         private void Button_MouseLeave(object sender, MouseEventArgs e) {
@@ -251,6 +282,10 @@ namespace FC5ModInstaller {
 
         private void Button_Click(object sender, RoutedEventArgs e) {
             Button button = sender as Button;
+
+            // A category row ("category-" + its index) collapses or expands
+            if((button.Tag as String).StartsWith("category-"))
+                mainClass.ListItemCategory(int.Parse((button.Tag as String).Substring(9)));
 
             // is index
             if(!Int32.TryParse(button.Tag as String, out int itemIndex))
@@ -265,16 +300,15 @@ namespace FC5ModInstaller {
         }
 
         private void Button_clear_Click(object sender, RoutedEventArgs e) {
-            // This is the same loader used at startup, called with true instead of false. Settings
-            // are saved afterwards so the result of the reload is written out.
-            mainClass.LoadSettingsAndPackages(true);
-            mainClass.SaveSettings();
+            // This is the same loader used at startup, called with true instead of false; it saves
+            // the settings itself once the reload is done.
+            mainClass.LoadPackages(true);
         }
         private void Button_restore_Click(object sender, RoutedEventArgs e) {
             mainClass.RestorePatchFiles();
         }
         private void Search_input_TextChanged(object sender, TextChangedEventArgs e) {
-            mainClass.SearchPackages(search_input.Text);
+            mainClass.SearchPackages(search_input);
         }
 
         private void Search_input_MouseEnter(object sender, MouseEventArgs e) {
@@ -296,24 +330,18 @@ namespace FC5ModInstaller {
         private void FatPath_MouseLeave(object sender, MouseEventArgs e) {
             mainClass.UIHelpDescriptions("");
         }
-        private void PackageDependencies_MouseEnter(object sender, MouseEventArgs e) {
-            mainClass.UIHelpDescriptions("depen");
+        private void Button_conflicting_Click(object sender, RoutedEventArgs e) {
+            mainClass.ShowConflictingPackages(false);
         }
-        private void PackageDependencies_MouseLeave(object sender, MouseEventArgs e) {
-            mainClass.UIHelpDescriptions("");
-        }
-        private void HeaderPictureOuter_MouseUp(object sender, MouseButtonEventArgs e) {
-            Grid button = sender as Grid;
-            // The Grid Tag is "0" or "1" from the XAML and is passed on as an object. Closing the
-            // viewer passes -1.
-            mainClass.ShowHeaderPictureViewer(true, button.Tag);
+        private void Update_button_Click(object sender, RoutedEventArgs e) {
+            mainClass.Updater(false, update_button);
         }
         /// <summary>
         /// The background rectangle and the enlarged image both route MouseUp here, so clicking
-        /// either one closes the viewer.
+        /// either one closes the viewer. The description's header pictures open it (MainClass).
         /// </summary>
         private void HeaderPictureViewerBg_MouseUp(object sender, MouseButtonEventArgs e) {
-            mainClass.ShowHeaderPictureViewer(false, -1);
+            mainClass.ShowHeaderPictureViewer(false, null);
         }
 #endregion
 #region Wiki
@@ -340,7 +368,7 @@ namespace FC5ModInstaller {
             // The selection panel becomes visible at once, and the storyboard fades its opacity
             // from 0 to 1.
             selectEditorControls.Visibility = Visibility.Visible;
-            packageDescriptionOuter.Visibility = Visibility.Hidden;
+            packageDescription.Visibility = Visibility.Hidden;
             Storyboard fadeIn = FindResource("buttonsEditorIn") as Storyboard;
             fadeIn.Begin();
         }
@@ -444,7 +472,7 @@ namespace FC5ModInstaller {
                         break;
                     case 10: // Back button
                         mainControls.Visibility = Visibility.Visible;
-                        packageDescriptionOuter.Visibility = Visibility.Visible;
+                        packageDescription.Visibility = Visibility.Visible;
                         break;
                 }
             };
@@ -469,16 +497,41 @@ namespace FC5ModInstaller {
             mainClass.WeaponEditorDelete(mainControls, weaponsEditorControls, weaponsList);
         }
         #endregion
-        #region "Options" functions start from here
-        // option left
-        private void ButtonArrowOptionLeft_Click(object sender, RoutedEventArgs e) {
-            // 2 is passed for the left arrow and 1 for the right. The meaning of each value lies
-            // in OptionChangeSelected.
-            mainClass.OptionChangeSelected(2);
+        #region Saves
+        // The selected backup is the row marked with ButtonState 1; its ButtonID is its index.
+        private int SavesSelected() {
+            foreach(ListButton lb in savesList.Items)
+                if(lb.ButtonState == 1) return int.Parse(lb.ButtonID);
+            return -1;
         }
-        // option right
-        private void ButtonArrowOptionRight_Click(object sender, RoutedEventArgs e) {
-            mainClass.OptionChangeSelected(1);
+        private void SavesButton_Click(object sender, RoutedEventArgs e) {
+            mainClass.SavesToggle(true, mainControls, savesControls, savesList, savesLastSlot, profilePathButton);
+            saves = true;
+        }
+        private void Button_sclose_Click(object sender, RoutedEventArgs e) {
+            // Started with -saves, the window holds only the saves manager.
+            if(mainClass.OnlySaves) { this.Close(); return; }
+            mainClass.SavesToggle(false, mainControls, savesControls, savesList, savesLastSlot, profilePathButton);
+            saves = false;
+        }
+        private void SavesItem_Click(object sender, RoutedEventArgs e) {
+            foreach(ListButton lb in savesList.Items)
+                lb.ButtonState = lb.ButtonID == (sender as Button).Tag as string ? 1 : 0;
+        }
+        private void SavesItem_MouseEnter(object sender, MouseEventArgs e) {
+            mainClass.SavesParseDescription(int.Parse((sender as Button).Tag as string));
+        }
+        private void Button_sadd_Click(object sender, RoutedEventArgs e) {
+            mainClass.SavesAddCurrent(savesList);
+        }
+        private void Button_suse_Click(object sender, RoutedEventArgs e) {
+            if(SavesSelected() >= 0) mainClass.SavesUse(SavesSelected(), savesLastSlot);
+        }
+        private void Button_sdelete_Click(object sender, RoutedEventArgs e) {
+            mainClass.SavesDelete(SavesSelected(), savesList);
+        }
+        private void ProfilePath_Click(object sender, RoutedEventArgs e) {
+            mainClass.SelectProfilePath(profilePathButton);
         }
         #endregion
     }
