@@ -433,6 +433,9 @@ namespace ModInstallerData
             else
             {
                 vanillaBof.Deserialize(vanilla);
+                // A .rcache is an object file whose replace blocks work on its exported XML; it
+                // is imported back below.
+                if (isRcache) { Gibbed.Dunia2.ConvertBinaryObject.Exporting.Export(vanillaConverted, vanillaBof); }
             }
             vanilla.Close();
 
@@ -574,6 +577,7 @@ namespace ModInstallerData
             // XML from vanilla.
             if (vanillaConverted.Length > 0)
             {
+                if (isRcache) { vanillaBof.Root = new Gibbed.Dunia2.ConvertBinaryObject.Importing().Import(System.Xml.XPath.Extensions.CreateNavigator(vanillaXML)); }
                 vanilla = new MemoryStream();
                 vanillaXML.Save(vanilla);
                 vanillaXML = null!;

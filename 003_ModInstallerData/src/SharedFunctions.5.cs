@@ -380,13 +380,13 @@ namespace ModInstallerData
             }
             foreach (XElement sec in parentSection)
             {
-                foreach (XElement ncSec in docParent.Elements("section").Where((e) => e.Attribute("hash").Value.ToUpper() == sec.Attribute("hash").Value.ToUpper()).ToList())
+                foreach (XElement ncSec in docParent.Elements("section").Where((e) => e.Attribute("hash")?.Value.ToUpper() == sec.Attribute("hash").Value.ToUpper()).ToList())
                 {
                     foreach (XElement childString in sec.Elements("string"))
                     {
-                        // A string is matched on id, enum and main together. Mod strings with no
-                        // match are ignored, never added.
-                        XElement targetString = ncSec.Elements("string").Where((e) => e.Attribute("id").Value == childString.Attribute("id").Value && (e.Attribute("enum").Value == childString.Attribute("enum").Value) && (childString.Attribute("main").Value == e.Attribute("main").Value)).SingleOrDefault();
+                        // A string is matched on id, enum and main (Far Cry 4 only) together. Mod
+                        // strings with no match are ignored, never added.
+                        XElement targetString = ncSec.Elements("string").Where((e) => e.Attribute("id").Value == childString.Attribute("id").Value && (e.Attribute("enum").Value == childString.Attribute("enum").Value) && ((string)childString.Attribute("main") == (string)e.Attribute("main"))).SingleOrDefault();
                         if (targetString != null) // only replaces the matching strings in a section
                         {
                             targetString.Attribute("value").Value = childString.Attribute("value").Value;
