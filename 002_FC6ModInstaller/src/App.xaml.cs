@@ -46,6 +46,23 @@ public partial class App : Application
     private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
     /// <summary>
+    /// Brings the window of the instance already running (same process name) to the front.
+    /// </summary>
+    private static void ShowExistingWindow()
+    {
+        Process current = Process.GetCurrentProcess();
+        foreach (Process process in Process.GetProcessesByName(current.ProcessName))
+        {
+            if (process.Id != current.Id && process.MainWindowHandle != IntPtr.Zero)
+            {
+                ShowWindow(process.MainWindowHandle, SW_SHOWNORMAL);
+                SetForegroundWindow(process.MainWindowHandle);
+                return;
+            }
+        }
+    }
+
+    /// <summary>
     /// Fehlerdialog anzeigen
     /// </summary>
     /// <param name="sender"></param>

@@ -104,7 +104,7 @@ public partial class InfoDialog : Window
 
     public string DialogCancelText { get; set; }
 
-    public string DialogCancelBtn { get; set; }
+    public string DialogCancelBtn { get; set; } = "";
 
     public bool DialogLoadingVisible { get; set; }
 

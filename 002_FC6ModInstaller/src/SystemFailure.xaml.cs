@@ -55,7 +55,7 @@ namespace FC6ModInstaller
         {
             // The buttons are set up in Loaded rather than the constructor, so all three exist
             // before the helper gets them.
-            SystemFailureHelper.Init(this, GameType.FC6, button_1, button_2, button_3);
+            SystemFailureHelper.Init(this, GameType.FarCry6, button_1, button_2, button_3);
         }
 
         public void SetDesc(string d)

@@ -7,6 +7,19 @@ namespace ModInstallerData
 {
     public class FileDownloader
     {
+        /// <summary>
+        /// Sends the file's bytes as the body of a POST to url, e.g. the log as a crash report;
+        /// throws HttpRequestException on a non-success status.
+        /// </summary>
+        public static void UploadFile(string url, string filename)
+        {
+            HttpClient client = new HttpClient();
+            using (HttpResponseMessage response = client.PostAsync(url, new ByteArrayContent(File.ReadAllBytes(filename))).Result)
+            {
+                response.EnsureSuccessStatusCode();
+            }
+        }
+
         public static void DownloadFile(string url, string filename)
         {
             // The old file is removed before the request is made, so it is gone even when the
