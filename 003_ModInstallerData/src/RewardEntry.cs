@@ -1,12 +1,11 @@
-using System.Windows;
 using System.Windows.Media;
 
 namespace ModInstallerData
 {
     /// <summary>
     /// Each amount has a matching Default property that starts equal to zero like the others.
-    /// Visible and Edited are WPF objects, and an unfrozen brush can only be used on the thread
-    /// that created it.
+    /// Edited is a WPF object, and an unfrozen brush can only be used on the thread that created
+    /// it. The editor's search filters the list's view, so an entry holds no visibility of its own.
     /// </summary>
     public class RewardEntry
     {
@@ -37,7 +36,6 @@ namespace ModInstallerData
         public int ItemCircuitBoardDefault { get; set; }
         public int ItemDuctTapeDefault { get; set; }
         public int ItemEthanolDefault { get; set; }
-        public Visibility Visible { get; set; }
         public LinearGradientBrush Edited { get; set; }
     }
 }
