@@ -65,7 +65,7 @@ namespace ModInstallerData
             XmlDocument doc = EditorReplaceDocument(fileName, out XmlNode replace);
             foreach (RewardEntry re in entries.Where(RewardChanged))
             {
-                XmlNode reward = RewardNode(doc, replace, re.ID), added = null;
+                XmlNode reward = RewardNode(doc, replace, re.ID);
                 foreach (string[] v in RewardValues.Where(v => EditorChanged(re, v[0])))
                 {
                     EditorSaveWriteNode(doc, reward, 1, EditorHash(v[1]), EditorGet(re, v[0]).ToString(), v[2]);
@@ -75,13 +75,11 @@ namespace ModInstallerData
                     if (!EditorChanged(re, RewardItems[i])) { continue; }
                     // An item that the game's reward lacks (its default is 0) is added; one that
                     // it lists is found by its ID and changed. An item listed with a count of 0
-                    // therefore gets a second one. Added items go into a second element for the
-                    // reward: the engine also applies an added object as an edit to its namesakes
-                    // when the element that holds it has other child objects.
+                    // therefore gets a second one.
                     XmlNode item;
                     if (EditorGet(re, RewardItems[i] + "Default") == 0)
                     {
-                        item = EditorSaveWriteNode(doc, added = added ?? RewardNode(doc, replace, re.ID), 0, EditorHash("Item"));
+                        item = EditorSaveWriteNode(doc, reward, 0, EditorHash("Item"));
                         ((XmlElement)item).SetAttribute("addNode", "1");
                         EditorSaveWriteNode(doc, item, 1, EditorHash("disLibItemId"), itemIDs[i], "BinHex");
                     }

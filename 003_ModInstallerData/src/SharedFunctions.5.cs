@@ -25,7 +25,8 @@ namespace ModInstallerData
     {
         private void ReplacePackage_ReplaceObjectFields(XElement parentObject, List<BinaryObject> nodesToClear, IEnumerable<XElement> templates, BinaryObject docParent = null, Dictionary<string, string> options = null, bool first = false)
         {
-            foreach (XElement obj in parentObject.Elements("object"))
+            // Objects marked addNode are added by the object that holds them, never matched.
+            foreach (XElement obj in parentObject.Elements("object").Where(e => e.Attribute("addNode")?.Value != "1"))
             {
                 IEnumerable<XElement> primaryKeys = obj.Elements("primaryKey").ToList();
                 List<BinaryObject> objectInstances = new List<BinaryObject>();
