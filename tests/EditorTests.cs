@@ -11,23 +11,11 @@ using Xunit;
 namespace ModInstallerData.Tests
 {
     [Collection("BaseDir")]
-    public class EditorTests : IDisposable
+    public class EditorTests : TempBaseDir
     {
         private const string RewardFile = @"databases\generic\rewardobject.ndb", WeaponFile = @"generated\nomadobjecttemplates_rt.fcb";
         private static readonly string[] ItemIDs = { "9D78A1F366072000", "3545A4F366072000", "29E198F366072000", "D258A1F366072000", "B38AB6F364072000", "772CB7F364072000", "8216B7F364072000", "0603B7F364072000", "2318564A67072000" };
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "mi-edit-" + Guid.NewGuid().ToString("N")) + "/";
-        private readonly SharedFunctions shared = new SharedFunctions("v1.0", GameType.FarCry5) { Packages = new List<Package>(), IncludeFile = new(), IncludeFileOption = new() };
-
-        public EditorTests()
-        {
-            Directory.CreateDirectory(dir);
-            SharedFunctions.BaseDir = dir;
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
+        private readonly SharedFunctions shared = NewShared();
 
         private static BinaryObject Obj(BinaryObject parent, string name, params (string field, byte[] value)[] fields)
         {

@@ -11,26 +11,19 @@ using Xunit;
 namespace ModInstallerData.Tests
 {
     [Collection("BaseDir")]
-    public class PackTests : IDisposable
+    public class PackTests : TempBaseDir
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "mi-pk-" + Guid.NewGuid().ToString("N")) + "/";
         private const string Credits = "<?xml version=\"1.0\" encoding=\"utf-8\"?><stringtable><section><string enum=\"Credit_Name_1\" value=\"Ubisoft\" /></section></stringtable>";
 
         public PackTests()
         {
             Directory.CreateDirectory(dir + "game\\bin");
-            SharedFunctions.BaseDir = dir;
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
         }
 
         /// <summary>A game folder whose patch.fat/patch.dat hold the given files uncompressed.</summary>
         private SharedFunctions Game(GameType game, params (string name, string text)[] files)
         {
-            var shared = new SharedFunctions("v1.0", game) { Packages = new List<Package>(), IncludeFile = new(), IncludeFileOption = new() };
+            var shared = NewShared(game);
             shared.FatPath = dir + "game\\" + shared.FCDataPath + "patch.fat";
             var entries = new SortedDictionary<ulong, FatEntry>();
             using (FileStream dat = File.Create(shared.FatPath.Replace(".fat", ".dat")))

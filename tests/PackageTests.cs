@@ -10,24 +10,12 @@ using Xunit;
 namespace ModInstallerData.Tests
 {
     [Collection("BaseDir")]
-    public class PackageTests : IDisposable
+    public class PackageTests : TempBaseDir
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "mi-pkg-" + Guid.NewGuid().ToString("N")) + "/";
-
-        public PackageTests()
-        {
-            Directory.CreateDirectory(dir);
-            SharedFunctions.BaseDir = dir;
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
 
         private SharedFunctions Load(params (string name, string info)[] packages)
         {
-            var shared = new SharedFunctions("v1.0", GameType.FarCry5) { Packages = new List<Package>(), IncludeFile = new(), IncludeFileOption = new() };
+            var shared = NewShared();
             int id = 0;
             string errors = "", differentGame = "";
             foreach (var (name, info) in packages)

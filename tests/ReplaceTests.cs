@@ -11,25 +11,13 @@ using Xunit;
 namespace ModInstallerData.Tests
 {
     [Collection("BaseDir")]
-    public class ReplaceTests : IDisposable
+    public class ReplaceTests : TempBaseDir
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "mi-rep-" + Guid.NewGuid().ToString("N")) + "/";
-
-        public ReplaceTests()
-        {
-            Directory.CreateDirectory(dir);
-            SharedFunctions.BaseDir = dir;
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
 
         /// <summary>Writes each package as an .a3 with info_replace.xml and loads it as the program does.</summary>
         private SharedFunctions Load(params (string name, bool include, string replaces)[] packages)
         {
-            var shared = new SharedFunctions("v1.0", GameType.FarCry5) { Packages = new List<Package>(), IncludeFile = new(), IncludeFileOption = new() };
+            var shared = NewShared();
             int id = 0;
             string errors = "", differentGame = "";
             foreach (var (name, include, replaces) in packages)

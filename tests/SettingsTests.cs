@@ -12,23 +12,8 @@ using Xunit;
 namespace ModInstallerData.Tests
 {
     [Collection("BaseDir")]
-    public class SettingsTests : IDisposable
+    public class SettingsTests : TempBaseDir
     {
-        private readonly string dir = Path.Combine(Path.GetTempPath(), "mi-set-" + Guid.NewGuid().ToString("N")) + "/";
-
-        public SettingsTests()
-        {
-            Directory.CreateDirectory(dir);
-            SharedFunctions.BaseDir = dir;
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(dir, true);
-        }
-
-        private static SharedFunctions NewShared() => new SharedFunctions("v1.0", GameType.FarCry5) { Packages = new List<Package>(), IncludeFile = new(), IncludeFileOption = new() };
-
         // The zip goes where GetFile opens it (BaseDir + folder + "\\" + name); its copy in BaseDir is the FileInfo that gives the name.
         private static void LoadPackage(SharedFunctions shared, string name, string info, params (string entry, byte[] data)[] files)
         {
