@@ -15,6 +15,7 @@ namespace FC5ModInstaller {
         bool wiki = false;
         bool rewardEditor = false;
         bool weaponsEditor = false;
+        bool sightsEditor = false;
         bool editor = false;
         bool saves = false;
 
@@ -156,6 +157,10 @@ namespace FC5ModInstaller {
             button_wedelete.Content = Languages.GetString(78200);
             buttonEditor1.Content = Languages.GetString(11573);
             buttonEditor2.Content = Languages.GetString(93213);
+            buttonEditor3.Content = Languages.GetString(63705);
+            button_sisave.Content = Languages.GetString(26588);
+            button_siclose.Content = Languages.GetString(34219);
+            button_sidelete.Content = Languages.GetString(78200);
             buttonEditorBack.Content = Languages.GetString(88327);
             langEntrySelEditor.Text = Languages.GetString(75226);
             rewardsListSearch.Tag = Languages.GetString(63258);
@@ -218,8 +223,8 @@ namespace FC5ModInstaller {
             if(headerPictureViewerBg.Visibility == Visibility.Visible) return;
 
             switch(e.Key) {
-                // Escape closes the innermost open view first, in this order: wiki, reward editor,
-                // weapon editor, editor selection. With none open, it presses the close button,
+                // Escape closes the innermost open view first, in this order: wiki, saves, reward editor,
+                // weapon editor, sight editor, editor selection. With none open, it presses the close button,
                 // which starts the fade-out close.
                 case Key.Escape:
                     if(wiki) {
@@ -234,6 +239,9 @@ namespace FC5ModInstaller {
                     if(weaponsEditor) {
                         button_weclose.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     } else
+                    if(sightsEditor) {
+                        button_siclose.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    } else
                     if(editor) {
                         buttonEditorBack.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     } else {
@@ -247,6 +255,9 @@ namespace FC5ModInstaller {
                     } else
                     if(weaponsEditor) {
                         button_wesave.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+                    } else
+                    if(sightsEditor) {
+                        button_sisave.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     } else {
                         button_pack.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
                     }
@@ -369,6 +380,7 @@ namespace FC5ModInstaller {
             // from 0 to 1.
             selectEditorControls.Visibility = Visibility.Visible;
             packageDescription.Visibility = Visibility.Hidden;
+            editor = true;
             Storyboard fadeIn = FindResource("buttonsEditorIn") as Storyboard;
             fadeIn.Begin();
         }
@@ -455,6 +467,7 @@ namespace FC5ModInstaller {
 
                 // Hide control panel
                 selectEditorControls.Visibility = Visibility.Hidden;
+                editor = false;
 
                 // Get button Tag
                 int tag = int.Parse((string)(sender as Button).Tag);
@@ -469,6 +482,10 @@ namespace FC5ModInstaller {
                     case 1: // Weapon Editor
                         mainClass.WeaponEditorInit(weaponsList, mainControls, weaponsEditorControls);
                         weaponsEditor = true;
+                        break;
+                    case 2: // Sight Editor
+                        mainClass.SightEditorInit(sightsList, mainControls, sightsEditorControls);
+                        sightsEditor = true;
                         break;
                     case 10: // Back button
                         mainControls.Visibility = Visibility.Visible;
@@ -492,9 +509,23 @@ namespace FC5ModInstaller {
         }
         private void button_redelete_Click(object sender, RoutedEventArgs e) {
             mainClass.RewardEditorDelete(mainControls, rewardEditorControls, rewardsList);
+            // Delete closes the editor only when the package existed and the user confirmed.
+            rewardEditor = rewardEditorControls.Visibility == Visibility.Visible;
         }
         private void button_wedelete_Click(object sender, RoutedEventArgs e) {
             mainClass.WeaponEditorDelete(mainControls, weaponsEditorControls, weaponsList);
+            weaponsEditor = weaponsEditorControls.Visibility == Visibility.Visible;
+        }
+        private void button_sisave_Click(object sender, RoutedEventArgs e) {
+            mainClass.SightEditorSave(sightsList);
+        }
+        private void button_sidelete_Click(object sender, RoutedEventArgs e) {
+            mainClass.SightEditorDelete(mainControls, sightsEditorControls, sightsList);
+            sightsEditor = sightsEditorControls.Visibility == Visibility.Visible;
+        }
+        private void button_siclose_Click(object sender, RoutedEventArgs e) {
+            mainClass.SightEditorClose(mainControls, sightsEditorControls, sightsList);
+            sightsEditor = false;
         }
         #endregion
         #region Saves
