@@ -94,10 +94,13 @@ namespace FC5ModInstaller;
         private void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e) {
             switch (e.Key) {
                 case Key.Enter:
-                    button_ok.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                    // A loading dialog is not modal and has no result to set.
+                    if (!DialogLoadingVisible)
+                        button_ok.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                     break;
                 case Key.Escape:
-                    button_nok.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
+                    if (!DialogLoadingVisible || button_nok.Visibility == Visibility.Visible)
+                        button_nok.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                     break;
             }
         }

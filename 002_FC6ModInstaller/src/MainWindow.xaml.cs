@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -13,7 +14,6 @@ public partial class MainWindow : Window
 {
     private MainClass mainClass;
     // Position of the backup picked in the saves list (its ButtonID); -1 while none is picked.
-    private int selectedSave = -1;
 
     public MainWindow()
     {
@@ -132,7 +132,6 @@ public partial class MainWindow : Window
         else if (list == wic) mainClass.WikiParseDescription(row);
         else if (list == savesList)
         {
-            selectedSave = int.Parse(id);
             foreach (ListButton item in savesList.Items) item.ButtonState = item.ButtonID == id ? 1 : 0;
         }
         else mainClass.PrepareFirstRunWindowSelect(list == fric_langs ? 0 : 1, list, int.Parse(id));
@@ -185,9 +184,15 @@ public partial class MainWindow : Window
 
     private void Button_sadd_Click(object sender, RoutedEventArgs e) => mainClass.SavesAddCurrent(savesList);
 
-    private void Button_suse_Click(object sender, RoutedEventArgs e) => mainClass.SavesUse(selectedSave, lastSave);
+    // The selected backup is the row marked with ButtonState 1; its ButtonID is its index.
+    private int SelectedSave() => savesList.Items.Cast<ListButton>().Where(b => b.ButtonState == 1).Select(b => int.Parse(b.ButtonID)).DefaultIfEmpty(-1).First();
 
-    private void Button_sdelete_Click(object sender, RoutedEventArgs e) => mainClass.SavesDelete(selectedSave, savesList);
+    private void Button_suse_Click(object sender, RoutedEventArgs e)
+    {
+        if (SelectedSave() >= 0) mainClass.SavesUse(SelectedSave(), lastSave);
+    }
+
+    private void Button_sdelete_Click(object sender, RoutedEventArgs e) => mainClass.SavesDelete(SelectedSave(), savesList);
 
     private void Button_installed_Click(object sender, RoutedEventArgs e) => mainClass.InstalledPackagesOps(2, mainControls, installedControls);
 
