@@ -86,6 +86,9 @@ namespace ModInstallerData.Tests
         {
             Assert.Equal("<strong>Bold</strong> <a href=\"https://example.org\">site</a><ul><li>one</li><li>two</li></ul>",
                 BbCodeProcessor.Format("[b]Bold[/b] [url=https://example.org]site[/url][list][*]one[*]two[/list]"));
+            // The header and the dependency box that the library itself writes around a description.
+            Assert.Equal("<h2 class=\"header-text\">Mod</h2><table class=\"bdr\"><tr><td><strong class=\"header-text\">Needs</strong><br /><div>a<br />b</div></td></tr></table>",
+                BbCodeProcessor.Format("[mainheader]Mod[/mainheader][box][boxheader]Needs[/boxheader][boxdesc]a\nb[/boxdesc][/box]"));
         }
     }
 }

@@ -469,14 +469,11 @@ namespace ModInstallerData
                     Logging.Write("Restoring patch files...");
 
                     string originalPFatPath = sharedFunctions.FatPath;
-                    // Replace changes every ".fat" in the path, not only the extension.
-                    string originalPDatPath = originalPFatPath.Replace(".fat", ".dat");
                     string backupPFatPath = originalPFatPath + ".rtroBak";
 
                     // Removes "\<main file>.fat" to get the data folder, then appends HDFileName
                     // with no separator added.
                     string originalHDFatPath = sharedFunctions.FatPath.Replace("\\" + sharedFunctions.FCMainModifyFile + ".fat", "") + sharedFunctions.HDFileName;
-                    string originalHDDatPath = originalHDFatPath.Replace(".fat", ".dat");
                     string backupHDFatPath = originalHDFatPath + ".rtroBak";
 
                     string fcpath = sharedFunctions.FatPath.Replace(sharedFunctions.FCDataPath + sharedFunctions.FCMainModifyFile + ".fat", "") + "bin";

@@ -72,9 +72,7 @@ namespace ModInstallerData
     {
         NoProgress = 0,
         Indeterminate = 0x1,
-        Normal = 0x2,
         Error = 0x4,
-        Paused = 0x8,
     }
 
     /// <summary>The shell's taskbar list, up to the progress state that TaskbarStatus sets.</summary>

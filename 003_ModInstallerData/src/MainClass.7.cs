@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.IO;
 using System.Windows;
 
 namespace ModInstallerData
@@ -70,8 +69,6 @@ namespace ModInstallerData
                 TaskbarStatus(0);
                 enablePackHash = ea.Error == null && (bool)ea.Result;
                 Logging.Write("Patch files are " + (enablePackHash ? "" : "not ") + "original.");
-                if (!enablePackHash && File.Exists(sharedFunctions.FatPath))
-                    showDialog(Languages.GetString(85751), Languages.GetString(17749, new LangRepl { { "type", sharedFunctions.FCVer }, { "exefile", sharedFunctions.FCExe } }), Languages.GetString(52086));
                 afterDone();
             };
             verifyThread.RunWorkerAsync();

@@ -6,21 +6,16 @@ namespace Discord
 {
     public enum CreateFlags : ulong
     {
-        Default = 0,
         NoRequireDiscord = 1,
     }
 
     public enum LogLevel
     {
-        Error = 1,
-        Warn,
-        Info,
-        Debug,
+        Debug = 4,
     }
 
     public enum Result
     {
-        Ok = 0,
         NotRunning = 3,
     }
 

@@ -132,9 +132,8 @@ namespace Gibbed.Dunia2.FileFormats
 
         /// <summary>A deep copy of source (fields' bytes copied too). Its Parent is parent, or
         /// source.Parent when parent is null, so a copy meant to sit beside source (the callers
-        /// pass (null, obj, -10) and add it to obj.Parent.Children) knows its parent. It is put
-        /// into parent.Children at index position only when parent is given and position is not
-        /// negative; otherwise the caller adds it.</summary>
+        /// pass (null, obj, -10) and add it to obj.Parent.Children) knows its parent; the caller
+        /// adds it.</summary>
         public static BinaryObject MakeNewInstance(BinaryObject parent, BinaryObject source, int position)
         {
             var copy = new BinaryObject { NameHash = source.NameHash, Parent = parent ?? source.Parent };
@@ -145,10 +144,6 @@ namespace Gibbed.Dunia2.FileFormats
             foreach (var child in source.Children)
             {
                 copy.Children.Add(MakeNewInstance(copy, child, -1));
-            }
-            if (parent != null && position >= 0)
-            {
-                parent.Children.Insert(position, copy);
             }
             return copy;
         }

@@ -5,8 +5,8 @@
 //     <object hash="XXXXXXXX">...</object>        children, after the fields
 //   </object>
 // Export writes no type attribute, so what it writes is read back as BinHex. Import also accepts
-// name="..." in place of hash (its CRC-32) and type="..." on a field (a FieldType name, text as
-// FieldTypeSerializers reads it), and skips other elements (template, primaryKey) and attributes.
+// type="..." on a field (a FieldType name, text as FieldTypeSerializers reads it), and skips other
+// elements (template, primaryKey) and attributes.
 using System;
 using System.Globalization;
 using System.IO;
@@ -59,17 +59,7 @@ namespace Gibbed.Dunia2.ConvertBinaryObject
 
         private static uint ReadHash(XPathNavigator nav)
         {
-            string hash = nav.GetAttribute("hash", "");
-            if (hash != "")
-            {
-                return uint.Parse(hash, NumberStyles.HexNumber);
-            }
-            string name = nav.GetAttribute("name", "");
-            if (name != "")
-            {
-                return CRC32.Hash(name);
-            }
-            throw new FormatException($"<{nav.LocalName}> has neither a hash nor a name attribute.");
+            return uint.Parse(nav.GetAttribute("hash", ""), NumberStyles.HexNumber);
         }
     }
 

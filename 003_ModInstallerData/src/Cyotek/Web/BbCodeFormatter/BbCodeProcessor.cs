@@ -3,13 +3,18 @@ using System.Collections.Generic;
 namespace Cyotek.Web.BbCodeFormatter
 {
     /// <summary>
-    /// Turns the BBCode of package descriptions into HTML: one formatter for each tag, applied in
-    /// order, so list items are closed before their list and line breaks come last.
+    /// Turns the BBCode of package descriptions, and the library's own header and dependency box
+    /// tags, into HTML: one formatter for each tag, applied in order, so list items are closed
+    /// before their list and line breaks come last.
     /// </summary>
     public static class BbCodeProcessor
     {
         private static readonly List<IHtmlFormatter> _formatters = new List<IHtmlFormatter>
         {
+            new RegexFormatter(@"\[mainheader\]((?:.|\n)*?)\[/mainheader\]", "<h2 class=\"header-text\">$1</h2>"),
+            new RegexFormatter(@"\[box\]((?:.|\n)*?)\[/box\]", "<table class=\"bdr\"><tr><td>$1</td></tr></table>"),
+            new RegexFormatter(@"\[boxheader\]((?:.|\n)*?)\[/boxheader\]", "<strong class=\"header-text\">$1</strong><br />"),
+            new RegexFormatter(@"\[boxdesc\]((?:.|\n)*?)\[/boxdesc\]", "<div>$1</div>"),
             new RegexFormatter(@"\[b\]((?:.|\n)*?)\[/b\]", "<strong>$1</strong>"),
             new RegexFormatter(@"\[i\]((?:.|\n)*?)\[/i\]", "<em>$1</em>"),
             new RegexFormatter(@"\[u\]((?:.|\n)*?)\[/u\]", "<u>$1</u>"),
