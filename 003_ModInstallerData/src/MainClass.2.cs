@@ -600,9 +600,9 @@ namespace ModInstallerData
 
                             SaveSettings();
 
+                            // afterDone runs once, after SelectFile returns.
                             if (!WritePermission())
                             {
-                                afterDone();
                                 return;
                             }
 
@@ -610,9 +610,10 @@ namespace ModInstallerData
                             {
                                 // If the chosen folder still fails verification, the picker is
                                 // shown again with badVerify set. This repeats until a valid
-                                // folder is chosen or the dialog is cancelled.
+                                // folder is chosen or the dialog is cancelled; afterDone has run
+                                // already, so the repeat doesn't run it again.
                                 if (!enablePackHash)
-                                    SelectPatchFile(afterDone, forceSelect, true);
+                                    SelectPatchFile(delegate () { }, forceSelect, true);
                             });
                         }
                     }

@@ -50,35 +50,37 @@ namespace ModInstallerData {
                 ZipArchive archive = ZipFile.OpenRead(file);
                 foreach (ZipArchiveEntry entry in archive.Entries) {
                     if (entry.Name.ToLowerInvariant() == "info.xml" || entry.Name.ToLowerInvariant() == "info_replace.xml" || entry.Name.ToLowerInvariant() == "info_binary.xml") {
-                        // Only the first info file that yields a title is read. Within that one
-                        // document, a later root element (InfoReplace, then InfoBinary) overrides
-                        // the name taken from an earlier one.
+                        // Only the first info file that yields a title is read, with the root names
+                        // that LoadAndParsePackage accepts. Within that one document, a later root
+                        // element (InfoReplace, then InfoBinary) overrides the name taken from an
+                        // earlier one.
                         if (!titleFound) {
                             XDocument doc = XDocument.Load(entry.Open());
                             sharedFunctions.CheckXMLDeclaration(doc, filename);
 
-                            XElement root = doc.Element("Info");
-                            XElement rootReplace = doc.Element("InfoReplace");
-                            XElement rootBinary = doc.Element("InfoBinary");
+                            XElement root = doc.Element("PackageInfo") ?? doc.Element("Info");
+                            XElement rootReplace = doc.Element("PackageInfoReplace") ?? doc.Element("InfoReplace");
+                            XElement rootBinary = doc.Element("PackageInfoBinary") ?? doc.Element("InfoBinary");
                             if (root != null) {
-                                XElement descriptionElement = root.Element("Description");
+                                XElement descriptionElement = root.Element("Name") ?? root.Element("Description");
                                 if (descriptionElement != null) {
-                                    // Only the first line of the description is kept, whichever
-                                    // line-break style the text uses. For example, "Better
-                                    // guns\r\nAdds..." gives "Better guns".
+                                    // The Name is taken where the manifest has one, else only the
+                                    // first line of the description, whichever line-break style
+                                    // the text uses. For example, "Better guns\r\nAdds..." gives
+                                    // "Better guns".
                                     packageName = descriptionElement.Value.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None)[0];
                                     titleFound = true;
                                 }
                             }
                             if (rootReplace != null) {
-                                XElement descriptionElement = rootReplace.Element("Description");
+                                XElement descriptionElement = rootReplace.Element("Name") ?? rootReplace.Element("Description");
                                 if (descriptionElement != null) {
                                     packageName = descriptionElement.Value.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None)[0];
                                     titleFound = true;
                                 }
                             }
                             if (rootBinary != null) {
-                                XElement descriptionElement = rootBinary.Element("Description");
+                                XElement descriptionElement = rootBinary.Element("Name") ?? rootBinary.Element("Description");
                                 if (descriptionElement != null) {
                                     packageName = descriptionElement.Value.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None)[0];
                                     titleFound = true;
@@ -89,7 +91,7 @@ namespace ModInstallerData {
                 }
                 archive.Dispose();
 
-                // An archive with no info file, or with no Description element, is rejected here
+                // An archive with no info file, or with no Name or Description, is rejected here
                 // just like a wrong extension.
                 if (packageName == "") {
                     showDialog(Languages.GetString(LangRepl.Value("Toast", "Installator", 3, true)),

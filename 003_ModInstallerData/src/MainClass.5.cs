@@ -341,7 +341,7 @@ namespace ModInstallerData
 
         /// <summary>
         /// Stores the current save files as a new snapshot. Each file is stored under a fresh
-        /// random ID, and the snapshot's Index is the current count of saves.
+        /// random ID, and the snapshot's Index is one more than the highest in use (0 for the first).
         /// </summary>
         public void SavesAddCurrent(ItemsControl savesList)
         {
@@ -372,7 +372,7 @@ namespace ModInstallerData
                     XElement save1 = new XElement("Save");
 
                     save1.Add(new XAttribute("Name", saveName));
-                    save1.Add(new XAttribute("Index", saves.Count));
+                    save1.Add(new XAttribute("Index", saves.Select(s => s.Index).DefaultIfEmpty(-1).Max() + 1));
                     foreach (var file in sharedFunctions.savesFiles)
                     {
                         string filePath = profilePath + sharedFunctions.GetLauncherGameID(platformType) + @"\" + file;
