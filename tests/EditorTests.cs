@@ -13,8 +13,8 @@ namespace ModInstallerData.Tests
     [Collection("BaseDir")]
     public class EditorTests : TempBaseDir
     {
-        private const string RewardFile = @"databases\generic\rewardobject.ndb", WeaponFile = @"generated\nomadobjecttemplates_rt.fcb";
-        private static readonly string[] ItemIDs = { "9D78A1F366072000", "3545A4F366072000", "29E198F366072000", "D258A1F366072000", "B38AB6F364072000", "772CB7F364072000", "8216B7F364072000", "0603B7F364072000", "2318564A67072000" };
+        internal const string RewardFile = @"databases\generic\rewardobject.ndb", WeaponFile = @"generated\nomadobjecttemplates_rt.fcb";
+        internal static readonly string[] ItemIDs = { "9D78A1F366072000", "3545A4F366072000", "29E198F366072000", "D258A1F366072000", "B38AB6F364072000", "772CB7F364072000", "8216B7F364072000", "0603B7F364072000", "2318564A67072000" };
         private readonly SharedFunctions shared = NewShared();
 
         private static BinaryObject Obj(BinaryObject parent, string name, params (string field, byte[] value)[] fields)
@@ -37,7 +37,7 @@ namespace ModInstallerData.Tests
             return output.ToArray();
         }
 
-        private static byte[] RewardObjects()
+        internal static byte[] RewardObjects()
         {
             var root = Obj(null, "root");
             var bear = Obj(root, "ManagedObject", ("disLibItemId", Convert.FromHexString("0100000000000000")), ("hidName", Text("Bear hunt")),

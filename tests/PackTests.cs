@@ -20,7 +20,10 @@ namespace ModInstallerData.Tests
             Directory.CreateDirectory(dir + "game\\bin");
         }
 
-        /// <summary>A game folder whose patch.fat/patch.dat hold the given files uncompressed.</summary>
+        /// <summary>
+        /// A game folder whose patch.fat/patch.dat hold the given files uncompressed; each char of
+        /// a text is one byte (Latin1), so a binary file is given as Latin1 text.
+        /// </summary>
         private SharedFunctions Game(GameType game, params (string name, string text)[] files)
         {
             var shared = NewShared(game);
@@ -30,7 +33,7 @@ namespace ModInstallerData.Tests
             {
                 foreach (var (name, text) in files)
                 {
-                    byte[] bytes = Encoding.UTF8.GetBytes(text);
+                    byte[] bytes = Encoding.Latin1.GetBytes(text);
                     entries[CRC64.Hash(name)] = new FatEntry { NameHash = CRC64.Hash(name), UncompressedSize = (uint)bytes.Length, CompressedSize = (uint)bytes.Length, Offset = dat.Position };
                     dat.Write(bytes);
                     dat.Write(new byte[16 - bytes.Length % 16]);
@@ -139,6 +142,32 @@ namespace ModInstallerData.Tests
             shared.RestoreBackups();
             Game(GameType.FarCry6, ("orig\\one.xml", "changed"));
             Assert.False(shared.VerifyPatchHashes());
+        }
+
+        [Fact]
+        public void AnEditorsPackageFollowsItsRow()
+        {
+            SharedFunctions shared = Game(GameType.FarCry5, (EditorTests.RewardFile, Encoding.Latin1.GetString(EditorTests.RewardObjects())));
+            byte[] file = shared.GetFileFromDat(shared.FatPath, EditorTests.RewardFile);
+            List<RewardEntry> entries = shared.RewardEditorRead(EditorTests.RewardFile, file, "rewards.a3", EditorTests.ItemIDs);
+            entries[0].Money = 500;
+            shared.RewardEditorWrite(EditorTests.RewardFile, "rewards.a3", entries, EditorTests.ItemIDs);
+            // The list loads the ModifiedFiles folder: on Linux the package is beside it.
+            Directory.CreateDirectory(dir + shared.FCModifiedFiles);
+            File.Copy(dir + shared.FCModifiedFiles + "\\rewards.a3", dir + shared.FCModifiedFiles + "/rewards.a3");
+            int id = 0;
+            string errors = "", differentGame = "";
+            shared.LoadAndParsePackage(new FileInfo(dir + shared.FCModifiedFiles + "/rewards.a3"), ref id, ref errors, shared.FCModifiedFiles, ref differentGame);
+            Package row = shared.Packages.Single(p => p.Name != SharedFunctions.noName);
+
+            foreach (int money in new[] { 500, 100 })
+            {
+                row.Include = !row.Include;
+                Assert.True(shared.PackPatch(false, dir));
+                var packed = new BinaryObjectFile();
+                packed.Deserialize(new MemoryStream(shared.GetFileFromDat(shared.FatPath, EditorTests.RewardFile)));
+                Assert.Equal(money, BitConverter.ToInt32(packed.Root.Children[0].Fields[CRC32.Hash("iMoney")]));
+            }
         }
     }
 }

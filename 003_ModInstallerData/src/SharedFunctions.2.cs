@@ -624,8 +624,8 @@ namespace ModInstallerData
                 {
                     // This runs after list is built, so files of packages switched on here are not
                     // in list or dupls. Their Include and State follow the package named by
-                    // DependsOnPackage.
-                    foreach (Package package in Packages.Where(x => x.DependsOnPackage == Packages[i].Filename))
+                    // DependsOnPackage; the nameless manifests of an archive follow its named one.
+                    foreach (Package package in Packages.Where(x => x.DependsOnPackage == Packages[i].Filename || (x.Name == noName && Packages[i].Name != noName && x.Filename == Packages[i].Filename)))
                     {
                         package.Include = Packages[i].Include;
                         package.State = Packages[i].Include ? 1 : 0;
