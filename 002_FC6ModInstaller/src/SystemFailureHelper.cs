@@ -39,9 +39,8 @@ public static class SystemFailureHelper
     public static void SystemFailureSend(TextBlock header, TextBlock desc, Button button1, Button button2, Button button3, InfoDialog dialog)
     {
         button1.IsEnabled = false;
-        string url = "https://updates.example/" + new SharedFunctions("", game).FCShortCode + "/";
         BackgroundWorker worker = new();
-        worker.DoWork += (o, ea) => FileDownloader.UploadFile(url, Logging.logName);
+        worker.DoWork += (o, ea) => FileDownloader.UploadFile(Config.GetConfig("UpdateServer").Value + new SharedFunctions("", game).FCShortCode + "/", Logging.logName);
         worker.RunWorkerCompleted += (o, ea) =>
         {
             dialog.Close();

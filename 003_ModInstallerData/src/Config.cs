@@ -4,7 +4,7 @@ using System.Xml.Linq;
 
 namespace ModInstallerData
 {
-    class Config
+    public class Config
     {
         /// <summary>
         /// Returns null when the package has no config.xml or it lacks the requested child under

@@ -498,7 +498,7 @@ namespace ModInstallerData
 				diolog = showDialogLoading(Languages.GetString(87025), Languages.GetString(47039), Languages.GetString(28301), Languages.GetString(87025));
 			}
 
-			string remoteURL = "https://updates.example/" + sharedFunctions.FCShortCode + "/";
+			string remoteURL = Config.GetConfig("UpdateServer").Value + sharedFunctions.FCShortCode + "/";
 			string error = "";
 			cancelPacking = false;
 			BackgroundWorker updaterThread = new BackgroundWorker();
