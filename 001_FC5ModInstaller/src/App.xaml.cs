@@ -18,6 +18,9 @@ public partial class App : Application
     {
         // Exception in main thread
         Dispatcher.UnhandledException += OnDispatcherUnhandledException;
+        // The editors' cells update their entry on each change; a cell keeps what is typed, so a
+        // decimal point typed last in a sight's value is not cut off by the update.
+        FrameworkCompatibilityPreferences.KeepTextBoxDisplaySynchronizedWithTextProperty = false;
     }
 
     /// <summary>

@@ -531,7 +531,7 @@ namespace FC5ModInstaller {
         #region Saves
         // The selected backup is the row marked with ButtonState 1; its ButtonID is its index.
         private int SavesSelected() {
-            foreach(ListButton lb in savesList.Items)
+            foreach(ModInstallerData.ListButton lb in savesList.Items)
                 if(lb.ButtonState == 1) return int.Parse(lb.ButtonID);
             return -1;
         }
@@ -546,7 +546,7 @@ namespace FC5ModInstaller {
             saves = false;
         }
         private void SavesItem_Click(object sender, RoutedEventArgs e) {
-            foreach(ListButton lb in savesList.Items)
+            foreach(ModInstallerData.ListButton lb in savesList.Items)
                 lb.ButtonState = lb.ButtonID == (sender as Button).Tag as string ? 1 : 0;
         }
         private void SavesItem_MouseEnter(object sender, MouseEventArgs e) {
