@@ -144,6 +144,7 @@ namespace FC5ModInstaller;
                 // interval to 1 second.
                 dispatcherTimer.Interval = new TimeSpan(0, 0, 15);
                 dispatcherTimer.Start();
+                Closed += (s, a) => dispatcherTimer.Stop();
             }
         }
 

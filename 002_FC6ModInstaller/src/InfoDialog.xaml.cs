@@ -178,9 +178,10 @@ public partial class InfoDialog : Window
         // Keeps a fixed aspect ratio of about 2.55 to 1, e.g. a main window height of 850 gives
         // 550 by about 1400.
         Width = Height * 2.5454;
-        // ActualWidth and ActualHeight are used for centring on the main window.
-        Left = main.Left + ((main.Width - ActualWidth) / 2);
-        Top = main.Top + ((main.Height - ActualHeight) / 2);
+        // The size just set is used for centring on the main window: ActualWidth and ActualHeight
+        // still hold the layout's old size here.
+        Left = main.Left + ((main.Width - Width) / 2);
+        Top = main.Top + ((main.Height - Height) / 2);
 
         Keyboard.Focus(this);
 
@@ -221,6 +222,7 @@ public partial class InfoDialog : Window
             dispatcherTimer2.Tick += dispatcherTimer2_Tick;
             dispatcherTimer2.Interval = new TimeSpan(0, 0, 5);
             dispatcherTimer2.Start();
+            Closed += (s, a) => { dispatcherTimer.Stop(); dispatcherTimer2.Stop(); };
 
             Cursor = Cursors.Wait;
 
