@@ -145,6 +145,38 @@ namespace ModInstallerData.Tests
         }
 
         [Fact]
+        public void MainTableFileIsCopiedFromItsLzoEntry()
+        {
+            SharedFunctions shared = Game(GameType.FarCry3);
+            // LZO1X: the literal 'a', a 19-byte copy of it, the end marker.
+            File.WriteAllBytes(shared.FatPath.Replace(".fat", ".dat"), new byte[] { 18, (byte)'a', 49, 0, 0, 17, 0, 0 });
+            shared.CreateNewFat(shared.FatPath, new SortedDictionary<ulong, FatEntry> { [CRC64.Hash("a.xml")] = new FatEntry { NameHash = CRC64.Hash("a.xml"), UncompressedSize = 20, CompressedSize = 8, CompressionScheme = CompressionScheme.LZO1x } });
+            Load(shared, ("copy.a3", "<Pair><Source>a.xml</Source><Target>b.xml</Target><FromDatFile>patch.fat</FromDatFile></Pair>", new string[0]));
+
+            Assert.True(shared.PackPatch(false, dir));
+            Assert.Equal(new string('a', 20), Read(shared, "b.xml"));
+        }
+
+        [Fact]
+        public void BinaryPackagePatchesTheExeWhereAFalseStartOverlapsTheMatch()
+        {
+            SharedFunctions shared = Game(GameType.FarCry5);
+            string exe = dir + "game\\bin\\FarCry5.exe";
+            File.WriteAllBytes(exe, new byte[] { 9, 1, 1, 1, 2, 9 });
+            string path = dir + shared.FCModifiedFiles + "\\bin.a3";
+            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry("info_binary.xml").Open()))
+                writer.Write("<?xml version=\"1.0\" encoding=\"utf-8\"?><PackageInfoBinary><Name>bin.a3</Name><Games><Game>FC5</Game></Games><DefaultInclude>true</DefaultInclude><File>FarCry5.exe</File>" +
+                    "<BinaryReplaces><BinaryReplace><FindBytes>010102</FindBytes><ReplaceBytes>030303</ReplaceBytes></BinaryReplace></BinaryReplaces></PackageInfoBinary>");
+            int id = 0;
+            string errors = "", differentGame = "";
+            shared.LoadAndParsePackage(new FileInfo(path), ref id, ref errors, shared.FCModifiedFiles, ref differentGame);
+
+            Assert.True(shared.PackPatch(false, dir));
+            Assert.Equal(new byte[] { 9, 1, 3, 3, 3, 9 }, File.ReadAllBytes(exe));
+        }
+
+        [Fact]
         public void AnEditorsPackageFollowsItsRow()
         {
             SharedFunctions shared = Game(GameType.FarCry5, (EditorTests.RewardFile, Encoding.Latin1.GetString(EditorTests.RewardObjects())));

@@ -14,8 +14,10 @@ namespace ModInstallerData.Tests
     public class ReplaceTests : TempBaseDir
     {
 
-        /// <summary>Writes each package as an .a3 with info_replace.xml and loads it as the program does.</summary>
-        private SharedFunctions Load(params (string name, bool include, string replaces)[] packages)
+        private SharedFunctions Load(params (string name, bool include, string replaces)[] packages) => Load("", packages);
+
+        /// <summary>Writes each package as an .a3 with info_replace.xml (and the given Options) and loads it as the program does.</summary>
+        private SharedFunctions Load(string options, params (string name, bool include, string replaces)[] packages)
         {
             var shared = NewShared();
             int id = 0;
@@ -26,7 +28,7 @@ namespace ModInstallerData.Tests
                 using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
                 using (var writer = new StreamWriter(zip.CreateEntry("info_replace.xml").Open()))
                 {
-                    writer.Write($"<?xml version=\"1.0\" encoding=\"utf-8\"?><PackageInfoReplace><Name>{name}</Name><Games><Game>FC5</Game></Games><DefaultInclude>{include}</DefaultInclude><Replaces>{replaces}</Replaces></PackageInfoReplace>");
+                    writer.Write($"<?xml version=\"1.0\" encoding=\"utf-8\"?><PackageInfoReplace><Name>{name}</Name><Games><Game>FC5</Game></Games><DefaultInclude>{include}</DefaultInclude>{options}<Replaces>{replaces}</Replaces></PackageInfoReplace>");
                 }
                 shared.LoadAndParsePackage(new FileInfo(path), ref id, ref errors, shared.FCModifiedFiles, ref differentGame);
             }
@@ -67,6 +69,18 @@ namespace ModInstallerData.Tests
             BinaryObject child = Assert.Single(root.Children);
             Assert.Equal(BitConverter.GetBytes(2.5f), child.Fields[0xBBBBBBBB]);
             Assert.Equal(new byte[] { 5 }, child.Fields[0xCCCCCCCC]);
+        }
+
+        [Fact]
+        public void NewFieldTakesTheSelectedOptionValue()
+        {
+            SharedFunctions shared = Load("<Options><Option ID=\"0\" name=\"Zoom\"><option name=\"Near\" value=\"0000803F\"/><option name=\"Far\" value=\"00002040\"/></Option></Options>",
+                ("zoom.a3", true, "<Replace RequiredFile=\"weapons\\test.fcb\"><object hash=\"22222222\"><field hash=\"DDDDDDDD\" addNode=\"1\" ModInstallerOption=\"1\"/></object></Replace>"));
+            shared.Packages[0].Options[0].OptionSelected = 1;
+
+            BinaryObject child = ReadObjectFile(shared.ReplacePackage_ProccessOnFile("weapons\\test.fcb", ObjectFile())).Children[0];
+
+            Assert.Equal(BitConverter.GetBytes(2.5f), child.Fields[0xDDDDDDDD]);
         }
 
         [Fact]
@@ -123,6 +137,69 @@ namespace ModInstallerData.Tests
             Assert.Equal(BitConverter.GetBytes(2), result.Fields[0x44186B66]);
             byte[] files = result.Children[0].Fields[0x6F0AC77A];
             Assert.Equal(new[] { 2UL, 7UL, CRC64.Hash("a\\b.xbt") }, new[] { BitConverter.ToUInt32(files, 0), BitConverter.ToUInt64(files, 4), BitConverter.ToUInt64(files, 12) });
+        }
+
+        [Fact]
+        public void OasisGetsItsStringChangedAndANewSectionAdded()
+        {
+            const string file = "languages\\english\\oasisstrings_compressed.bin";
+            SharedFunctions shared = Load(("strings.a3", true, "<Replace RequiredFile=\"" + file + "\"><section hash=\"0000000A\"><string enum=\"1\" id=\"5\" value=\"new\"/></section>" +
+                "<section hash=\"E52B7B7C\" name=\"Added\"><string enum=\"2\" id=\"6\" value=\"added\"/></section></Replace>"));
+            var oasis = new MemoryStream();
+            ModInstaller_Data.OasisNew.OasisSerialize(new MemoryStream(Encoding.UTF8.GetBytes("<stringtable><section hash=\"0000000A\" name=\"Menu\"><string enum=\"1\" id=\"5\" value=\"old\"/></section></stringtable>")), oasis, GameType.FarCry5);
+
+            var xml = new MemoryStream();
+            ModInstaller_Data.OasisNew.OasisDeserialize(new MemoryStream(shared.ReplacePackage_ProccessOnFile(file, oasis.ToArray())), xml, GameType.FarCry5);
+            xml.Seek(0, SeekOrigin.Begin);
+
+            Assert.Equal(new[] { "0000000A:Menu:new", CRC32.Hash("Added").ToString("X8") + ":Added:added" },
+                XDocument.Load(xml).Root.Elements("section").Select(e => e.Attribute("hash").Value + ":" + e.Attribute("name").Value + ":" + e.Element("string").Attribute("value").Value));
+        }
+
+        /// <summary>A dependency loader file: each file's children, all of type CTextureResource.</summary>
+        private static byte[] Depload(params (string file, string[] deps)[] items)
+        {
+            var output = new MemoryStream();
+            var w = new BinaryWriter(output);
+            w.Write(items.Length);
+            int start = 0;
+            foreach (var (file, deps) in items)
+            {
+                w.Write(start);
+                w.Write(deps.Length);
+                w.Write(CRC64.Hash(file));
+                start += deps.Length;
+            }
+            w.Write(start);
+            foreach (string dep in items.SelectMany(i => i.deps))
+                w.Write(CRC64.Hash(dep));
+            w.Write(start);
+            w.Write(new byte[start]);
+            w.Write(1);
+            w.Write(CRC32.Hash("CTextureResource"));
+            return output.ToArray();
+        }
+
+        /// <summary>Each file's hash with the hashes of its children.</summary>
+        private static Dictionary<ulong, ulong[]> ReadDepload(byte[] bytes)
+        {
+            var r = new BinaryReader(new MemoryStream(bytes));
+            var items = Enumerable.Range(0, r.ReadInt32()).Select(_ => (start: r.ReadInt32(), count: r.ReadInt32(), hash: r.ReadUInt64())).ToList();
+            ulong[] names = Enumerable.Range(0, r.ReadInt32()).Select(_ => r.ReadUInt64()).ToArray();
+            return items.ToDictionary(i => i.hash, i => names.Skip(i.start).Take(i.count).ToArray());
+        }
+
+        [Theory]
+        [InlineData("<File name=\"a.ent\" type=\"add\"><Dependency fileName=\"b.ent\" type=\"remove\"/><Dependency fileName=\"d.xbt\" type=\"add\"/></File>")]
+        [InlineData("<CBinaryResourceContainer ID=\"a.ent\" hash=\"add\"><CTextureResource ID=\"b.ent\" hash=\"remove\"/><CTextureResource ID=\"d.xbt\" hash=\"add\"/></CBinaryResourceContainer>")]
+        public void DeploadChangesOnlyTheNamedFile(string file)
+        {
+            SharedFunctions shared = Load(("deps.a3", true, "<Replace RequiredFile=\"generated\\test_depload.dat\">" + file + "</Replace>"));
+
+            Dictionary<ulong, ulong[]> result = ReadDepload(shared.ReplacePackage_ProccessOnFile("generated\\test_depload.dat", Depload(("a.ent", new[] { "b.ent" }), ("b.ent", new[] { "c.xbt" }))));
+
+            Assert.Equal(new[] { CRC64.Hash("d.xbt") }, result[CRC64.Hash("a.ent")]);
+            Assert.Equal(new[] { CRC64.Hash("c.xbt") }, result[CRC64.Hash("b.ent")]);
         }
     }
 }

@@ -130,9 +130,12 @@ namespace ModInstallerData
                     }
                     matchIndex++;
                 }
-                else if(src[i] == find[0])
+                else if(matchIndex > 0)
                 {
-                    matchIndex = 1;
+                    // Start again one byte after the failed candidate, so overlapping
+                    // candidates are not skipped.
+                    i -= matchIndex;
+                    matchIndex = 0;
                 }
                 else
                 {
@@ -227,9 +230,10 @@ namespace ModInstallerData
         }
 
         /// <summary>
-        /// Draws again until the result is not already in strings, and each retry recurses.
+        /// Draws again until the result is not already in strings, and each retry recurses. The
+        /// result is added to strings, so the next call does not draw it again.
         /// </summary>
-        public static string RandomString(IEnumerable<string> strings)
+        public static string RandomString(ICollection<string> strings)
         {
             var random = new Random();
             int length = 40;
@@ -244,7 +248,7 @@ namespace ModInstallerData
                 return RandomString(strings);
             }
 
-            strings.Append(randomString);
+            strings.Add(randomString);
             return randomString;
         }
 

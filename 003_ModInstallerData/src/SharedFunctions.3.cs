@@ -65,7 +65,7 @@ namespace ModInstallerData {
         public SortedDictionary<ulong, FatEntry> GetFatEntries(string fatFile, bool isRtroBak, out long datLength) {
             datLength = 0;
             SortedDictionary<ulong, FatEntry> Entries = new SortedDictionary<ulong, FatEntry>();
-            FileStream fatstream = new FileStream(fatFile, FileMode.Open, FileAccess.Read);
+            using FileStream fatstream = new FileStream(fatFile, FileMode.Open, FileAccess.Read);
             BinaryReader fatreader = new BinaryReader(fatstream);
             // A backup starts with a 4-byte marker, the original data length and the stored table
             // length, as written by CreateRtroBak.
@@ -334,7 +334,9 @@ namespace ModInstallerData {
             // same stream after the read.
             var tmpOffset = outputDat.Position;
             outputDat.Seek(fileEntry.Offset, SeekOrigin.Begin);
-            var file = new byte[CurrentGame == GameType.FarCry3 || CurrentGame == GameType.FarCry4 ? fileEntry.CompressedSize : fileEntry.UncompressedSize];
+            // As in GetFileFromDatByEntry, only an uncompressed FC3/FC4 entry is sized from
+            // CompressedSize.
+            var file = new byte[(CurrentGame == GameType.FarCry3 || CurrentGame == GameType.FarCry4) && fileEntry.CompressionScheme == CompressionScheme.None ? fileEntry.CompressedSize : fileEntry.UncompressedSize];
             switch (fileEntry.CompressionScheme) {
                 case CompressionScheme.None:
                     outputDat.Read(file, 0,
@@ -517,7 +519,7 @@ namespace ModInstallerData {
             // Nothing happens while isUsing is set or if any of the three files is missing.
             if (!isUsing && File.Exists(FatBak) && File.Exists(dat) && File.Exists(fat)) {
                 Logging.Write("Restoring original " + dat + "...");
-                var filestream = new FileStream(FatBak,
+                using var filestream = new FileStream(FatBak,
                     FileMode.Open);
                 var br = new BinaryReader(filestream);
                 if (br.ReadInt32() != fatBakHeader) {

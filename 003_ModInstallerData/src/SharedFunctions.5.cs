@@ -173,9 +173,10 @@ namespace ModInstallerData
                             // Matching children are pulled out and appended sorted, which moves
                             // them after all other children. Sorting compares hex text, not
                             // numeric value. A target lacking the reorder_by field makes the
-                            // indexer throw.
+                            // indexer throw. Any other reorder_type leaves them in place.
                             var targets = objectInstance.Children.Where(e => e.NameHash == reorder_object.ToUInt()).ToList();
-                            objectInstance.Children.RemoveAll(e => e.NameHash == reorder_object.ToUInt());
+                            if (reorder_type == "asc" || reorder_type == "desc")
+                                objectInstance.Children.RemoveAll(e => e.NameHash == reorder_object.ToUInt());
                             if (reorder_type == "asc")
                             {
                                 var targetsOrder = targets.OrderBy(e => e.Fields[reorder_by.ToUInt()].ByteArrayToHexViaLookup32()).ToList();
@@ -187,7 +188,7 @@ namespace ModInstallerData
                                 objectInstance.Children.AddRange(targetsOrder);
                             }
                         }
-                        ReplacePackage_ProcessTemplate(obj, templates, false, objectInstance);
+                        ReplacePackage_ProcessTemplate(obj, templates, false, objectInstance, nodesToClear);
                         foreach (XElement node in obj.Elements("object").Where(e => e.Attribute("addNode")?.Value == "1"))
                         {
                             // Expanding a copy keeps the mod's XML untouched. The add-mode
@@ -225,10 +226,9 @@ namespace ModInstallerData
                             var uh = newField.Attribute("ModInstallerOption");
                             if (uh != null)
                             {
-                                // Here option "1" writes the literal "0". The edit path below
-                                // reads options["0"] instead. options must be non-null whenever
-                                // ModInstallerOption is present.
-                                newField.Value = uh.Value == "1" ? "0" : options[uh.Value];
+                                // As in the edit path below, option "1" reads options["0"].
+                                // options must be non-null whenever ModInstallerOption is present.
+                                newField.Value = uh.Value == "1" ? options["0"] : options[uh.Value];
                             }
                             var fieldType = newField.Attribute("type")?.Value;
                             if (fieldType == null)
@@ -295,7 +295,7 @@ namespace ModInstallerData
                 }
             }
         }
-        private void ReplacePackage_ProcessTemplate(XElement obj, IEnumerable<XElement> templates, bool isAdd, BinaryObject docObject = null)
+        private void ReplacePackage_ProcessTemplate(XElement obj, IEnumerable<XElement> templates, bool isAdd, BinaryObject docObject = null, List<BinaryObject> nodesToClear = null)
         {
             IEnumerable<XElement> childrenTemplates;
             if (isAdd)
@@ -343,11 +343,11 @@ namespace ModInstallerData
                             var o = import.Import(replacedTemplate.CreateNavigator());
                             // With process="1", the template's objects are run as edit
                             // instructions against docObject instead of being added as new
-                            // children.
+                            // children; what they remove joins the caller's removal queue.
                             if (template.Parent.Attribute("process")?.Value == "1")
                             {
                                 var newSchema = new XElement("tmp", replacedTemplate);
-                                ReplacePackage_ReplaceObjectFields(newSchema, new List<BinaryObject>(), null, docObject);
+                                ReplacePackage_ReplaceObjectFields(newSchema, nodesToClear, null, docObject);
                             }
                             else
                             {

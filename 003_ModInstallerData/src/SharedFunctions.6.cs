@@ -49,7 +49,8 @@ namespace ModInstallerData
             foreach (XElement xItem in parentObject.Elements("File").Where(e => e.Attribute("type")?.Value == "add"))
             {
                 ulong hash = Helpers.FileNameToHash(xItem.Attribute("name").Value);
-                foreach (DependencyLoaderItem dlItem in docParent.Where(e => e.FileName == hash))
+                // Listed before hash is reused for the dependencies below.
+                foreach (DependencyLoaderItem dlItem in docParent.Where(e => e.FileName == hash).ToList())
                 {
                     // Within one file, renames run first and removals last. A removal can
                     // therefore drop a dependency added by the same patch, while a newly added
@@ -117,7 +118,8 @@ namespace ModInstallerData
             foreach (XElement xItem in parentObject.Elements("CBinaryResourceContainer").Where(e => e.Attribute("hash")?.Value == "add"))
             {
                 ulong hash = Helpers.FileNameToHash(xItem.Attribute("ID").Value);
-                foreach (DependencyLoaderItem dlItem in docParent.Where(e => e.FileName == hash))
+                // Listed before hash is reused for the dependencies below.
+                foreach (DependencyLoaderItem dlItem in docParent.Where(e => e.FileName == hash).ToList())
                 {
                     foreach (XElement xChild in xItem.Elements().Where(e => e.Attribute("hash")?.Value == "replace"))
                     {
