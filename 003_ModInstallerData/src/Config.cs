@@ -13,7 +13,7 @@ namespace ModInstallerData
         public static XElement GetConfig(string requestedElement)
         {
             XElement element = null;
-            var n = ZipFile.OpenRead(SharedFunctions.BaseDir + "ModInstaller.bin");
+            using var n = ZipFile.OpenRead(SharedFunctions.BaseDir + "ModInstaller.bin");
             var cfg = n.Entries.Where(a => a.FullName == "config.xml").SingleOrDefault();
 
             if (cfg != null)

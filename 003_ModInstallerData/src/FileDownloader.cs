@@ -13,7 +13,7 @@ namespace ModInstallerData
         /// </summary>
         public static void UploadFile(string url, string filename)
         {
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             using (HttpResponseMessage response = client.PostAsync(url, new ByteArrayContent(File.ReadAllBytes(filename))).Result)
             {
                 response.EnsureSuccessStatusCode();
@@ -29,7 +29,7 @@ namespace ModInstallerData
                 File.Delete(filename);
             }
 
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             // ResponseHeadersRead returns once the headers arrive, so the body is streamed to disk
             // in chunks instead of being buffered whole. Result blocks the calling thread.
             using (HttpResponseMessage response = client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead).Result)
@@ -63,8 +63,10 @@ namespace ModInstallerData
                                 totalReads += 1;
 
                                 // Progress is exposed through a static field. totalSize comes from
-                                // Content-Length, or is -1 when the server sends none.
-                                MainClass.progressValue = (((totalRead * 1d) / (totalSize * 1d)) * 100d);                                   
+                                // Content-Length, or is -1 when the server sends none, and then
+                                // no progress is reported.
+                                if (totalSize > 0)
+                                    MainClass.progressValue = (((totalRead * 1d) / (totalSize * 1d)) * 100d);
                             }
                         }
                         while (isMoreToRead && (MainClass.cancelPacking == true ? false : true));

@@ -57,7 +57,7 @@ namespace ModInstallerData {
             using (ZipArchive archive = ZipFile.OpenRead(SharedFunctions.BaseDir + "ModInstaller.bin")) {
                 foreach (XElement lang in langList) {
                     ZipArchiveEntry langFile = archive.Entries.Where(a => a.FullName == lang.Attribute("file").Value).Single();
-                    Stream stream = langFile.Open();
+                    using Stream stream = langFile.Open();
 
                     XElement info = XDocument.Load(stream).Element("ModInstallerLanguage").Element("Info");
                     string iso = info.Element("iso").Value;
@@ -83,7 +83,7 @@ namespace ModInstallerData {
                 }
 
                 ZipArchiveEntry languageFile = archive.Entries.Where(a => a.FullName == filename).Single();
-                Stream stream2 = languageFile.Open();
+                using Stream stream2 = languageFile.Open();
                 XDocument languageDocument = XDocument.Load(stream2);
 
                 XElement info2 = languageDocument.Element("ModInstallerLanguage").Element("Info");
@@ -117,7 +117,7 @@ namespace ModInstallerData {
                 currentLanguage = iso;
 
                 var defaultFile = archive.Entries.Where(a => a.FullName == defaultLang).Single();
-                Stream stream3 = defaultFile.Open();
+                using Stream stream3 = defaultFile.Open();
                 IEnumerable<XElement> defaultStrings = XDocument.Load(stream3).Root.Element("Strings").Descendants("string");
 
                 // Fills IDs missing from the chosen language with the default texts; IDs already
@@ -145,7 +145,7 @@ namespace ModInstallerData {
             using (ZipArchive archive = ZipFile.OpenRead(SharedFunctions.BaseDir + "ModInstaller.bin")) {
                 foreach (XElement lang in langList) {
                     ZipArchiveEntry langFile = archive.Entries.Where(a => a.FullName == lang.Attribute("file").Value).Single();
-                    Stream stream = langFile.Open();
+                    using Stream stream = langFile.Open();
 
                     XElement info = XDocument.Load(stream).Element("ModInstallerLanguage").Element("Info");
                     string name = info.Element("name").Value;

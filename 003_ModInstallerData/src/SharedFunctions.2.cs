@@ -29,7 +29,7 @@ namespace ModInstallerData
             Logging.Write("Loading package " + file.Name + "...");
             try
             {
-                ZipArchive zipArchive = ZipFile.OpenRead(file.FullName);
+                using ZipArchive zipArchive = ZipFile.OpenRead(file.FullName);
                 foreach (ZipArchiveEntry zipArchiveEntry in zipArchive.Entries)
                 {
                     // Entry Name carries no folder path, so manifests in subfolders match as well.
@@ -172,12 +172,13 @@ namespace ModInstallerData
                                 {
                                     parsed[i] = parsed[i].Trim();
                                 }
-                                // Each line is trimmed and rejoined with "\n", and then only the
-                                // first "\n" is removed. With no Name element, "Title\r\n  Line
-                                // A\nLine B" gives Name "Title" and Description "Line A\nLine B".
+                                // Each line is trimmed and rejoined with "\n". Without a Name
+                                // element the first "\n", left by the blanked name line, is
+                                // removed: "Title\r\n  Line A\nLine B" gives Name "Title" and
+                                // Description "Line A\nLine B".
                                 var test2 = string.Join("\n", parsed);
                                 var regex2 = new Regex(Regex.Escape("\n"));
-                                package.Description = regex2.Replace(test2, "", 1);
+                                package.Description = xEName == null ? regex2.Replace(test2, "", 1) : test2;
                             }
                             //name parsing end
 

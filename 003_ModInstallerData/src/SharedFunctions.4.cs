@@ -79,7 +79,7 @@ namespace ModInstallerData
                 if (EntriesS != null) { EntriesS[fatEntry.NameHash] = fatEntry; }
             }
 
-            ZipArchive zip = ZipFile.OpenRead(BaseDir + prepackedFile.Internal_ModifiedFilesDir + "\\" + prepackedFile.Internal_PackageFileName);
+            using ZipArchive zip = ZipFile.OpenRead(BaseDir + prepackedFile.Internal_ModifiedFilesDir + "\\" + prepackedFile.Internal_PackageFileName);
 
             // A normal package is matched by file name alone. An alternative package is matched by
             // its full path inside the zip. Both comparisons ignore case.
@@ -116,14 +116,14 @@ namespace ModInstallerData
 
             string packageFilePath = fileName;
 
-            ZipArchive zip = ZipFile.OpenRead(BaseDir + package.Internal_ModifiedFilesDir + "\\" + package.Filename);
+            using ZipArchive zip = ZipFile.OpenRead(BaseDir + package.Internal_ModifiedFilesDir + "\\" + package.Filename);
             zip.Entries
                 .Where(e => e.Name == resourceFileName).SingleOrDefault().ExtractToFile(tempPathRsc, true);
             zip.Dispose();
 
             var assembly = GetType().Assembly;
             // The resource name is the assembly name plus ".Resources.ResourceHacker.exe".
-            Stream tempRhFile = assembly.GetManifestResourceStream(assembly.GetName().Name + ".Resources.ResourceHacker.exe");
+            using Stream tempRhFile = assembly.GetManifestResourceStream(assembly.GetName().Name + ".Resources.ResourceHacker.exe");
             var tempRh = new byte[tempRhFile.Length];
             tempRhFile.Read(tempRh, 0, tempRh.Length);
             File.WriteAllBytes(tempPath, tempRh);
@@ -132,7 +132,7 @@ namespace ModInstallerData
             // ":resource:" placeholder.
             rhParam = rhParam.Replace(":resource:", tempPathRsc);
 
-            Process rh = new Process();
+            using Process rh = new Process();
             rh.StartInfo.FileName = @tempPath;
             rh.StartInfo.Arguments = "-open \"" + fileName + "\" -save \"" + packageFilePath + "\" " + rhParam;
             rh.Start();
@@ -143,6 +143,7 @@ namespace ModInstallerData
             try
             {
                 File.Delete(tempPath);
+                File.Delete(tempPathRsc);
             }
             catch (Exception ex)
             {
