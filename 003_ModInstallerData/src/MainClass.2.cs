@@ -532,7 +532,7 @@ namespace ModInstallerData
 
                 // Wow6432Node is the 32-bit registry view on 64-bit Windows, where this launcher
                 // key is read from.
-                RegistryKey regkey_game = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Ubisoft\Launcher\Installs\" + uplayID);
+                using RegistryKey regkey_game = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\Ubisoft\Launcher\Installs\" + uplayID);
                 if (regkey_game != null)
                 {
                     Object res = regkey_game.GetValue("InstallDir");

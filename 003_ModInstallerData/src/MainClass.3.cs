@@ -47,7 +47,7 @@ namespace ModInstallerData {
 
             try {
                 bool titleFound = false;
-                ZipArchive archive = ZipFile.OpenRead(file);
+                using ZipArchive archive = ZipFile.OpenRead(file);
                 foreach (ZipArchiveEntry entry in archive.Entries) {
                     if (entry.Name.ToLowerInvariant() == "info.xml" || entry.Name.ToLowerInvariant() == "info_replace.xml" || entry.Name.ToLowerInvariant() == "info_binary.xml") {
                         // Only the first info file that yields a title is read, with the root names

@@ -512,7 +512,7 @@ namespace ModInstallerData
 					TimeSpan unixTime = epochTime.Subtract(new DateTime(1970, 1, 1));
 					int unixTimestamp = (int)(unixTime.TotalSeconds);
 
-					HttpClient httpClient = new HttpClient();
+					using HttpClient httpClient = new HttpClient();
 
 					string[] hashes = Array.Empty<string>();
 					byte downloadTries = 0;
@@ -525,11 +525,12 @@ namespace ModInstallerData
 						downloadTries++;
 					}
 					while (hashes[hashes.Length - 1] != "END" && downloadTries < 3);
-					// After three incomplete fetches nothing is updated and error stays empty, so
-					// in update mode the completion handler reports success and exits.
+					// After three incomplete fetches nothing is updated, and in update mode the
+					// completion handler reports the failure and exits.
 					if (hashes[hashes.Length - 1] != "END")
 					{
 						Logging.Write("Downloaded hashes file was not complete. Canceling update.");
+						error = "incomplete";
 						return;
 					}
 

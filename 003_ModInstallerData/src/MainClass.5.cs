@@ -109,7 +109,7 @@ namespace ModInstallerData
                     #region reading
 
                     // Opened in Update mode because an old-format index may be rewritten below.
-                    ZipArchive savesArchive = ZipFile.Open(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile, ZipArchiveMode.Update);
+                    using ZipArchive savesArchive = ZipFile.Open(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile, ZipArchiveMode.Update);
                     ZipArchiveEntry savesList = savesArchive.Entries.Where(a => a.FullName.ToLowerInvariant() == "saves.xml").SingleOrDefault();
                     if (savesList != null)
                     {
@@ -259,6 +259,14 @@ namespace ModInstallerData
 
                     headerPictureViewerBg.Visibility = Visibility.Hidden;
                     window.IsEnabled = true;
+                    // A failure while reading leaves no list rather than a partial one.
+                    if (ea.Error != null)
+                    {
+                        savesList.ItemsSource = null;
+                        Logging.Write("Saves were not loaded!" + SharedFunctions.devNote + ea.Error.ToString());
+                        showDialog(Languages.GetString(54002), Languages.GetString(44930), Languages.GetString(52086));
+                        return;
+                    }
                     // Assigned on the UI thread; buttons was filled by the worker thread.
                     savesList.ItemsSource = buttons;
                     Logging.Write("Saves loaded.");
@@ -297,6 +305,7 @@ namespace ModInstallerData
                 // The trailing backslash is needed because the launcher game ID is concatenated
                 // directly onto this path.
                 string newPath = folderBrowser.SelectedPath + @"\";
+                string oldPath = profilePath, oldPlatform = platformType;
 
                 if (showDialog(Languages.GetString(98501), Languages.GetString(77410), Languages.GetString(99745), true, Languages.GetString(20013), false))
                 {
@@ -319,6 +328,9 @@ namespace ModInstallerData
                 }
                 else
                 {
+                    // A refused folder is forgotten, so a cancelled retry keeps the old path.
+                    profilePath = oldPath;
+                    platformType = oldPlatform;
                     SelectProfilePath(profilePathB);
                 }
             }
@@ -353,7 +365,7 @@ namespace ModInstallerData
             string saveName;
             if (showInputDialog(Languages.GetString(45630), Languages.GetString(44522), Languages.GetString(77586), Languages.GetString(65869), out saveName))
             {
-                ZipArchive savesArchive = ZipFile.Open(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile, ZipArchiveMode.Update);
+                using ZipArchive savesArchive = ZipFile.Open(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile, ZipArchiveMode.Update);
                 ZipArchiveEntry savesXml = savesArchive.Entries.Where(a => a.FullName.ToLowerInvariant() == "saves.xml").SingleOrDefault();
                 if (savesXml != null)
                 {
@@ -429,7 +441,7 @@ namespace ModInstallerData
                 Languages.GetString(49607)
             ))
             {
-                ZipArchive savesArchive = ZipFile.Open(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile, ZipArchiveMode.Update);
+                using ZipArchive savesArchive = ZipFile.Open(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile, ZipArchiveMode.Update);
                 ZipArchiveEntry savesXml = savesArchive.Entries.Where(a => a.FullName.ToLowerInvariant() == "saves.xml").SingleOrDefault();
                 if (savesXml != null)
                 {
@@ -483,7 +495,7 @@ namespace ModInstallerData
             {
                 try
                 {
-                    ZipArchive savesArchive = ZipFile.OpenRead(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile);
+                    using ZipArchive savesArchive = ZipFile.OpenRead(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile);
                     ZipArchiveEntry savesList = savesArchive.Entries.Where(a => a.FullName.ToLowerInvariant() == "saves.xml").SingleOrDefault();
                     if (savesList != null)
                     {

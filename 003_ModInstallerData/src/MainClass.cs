@@ -343,6 +343,13 @@ namespace ModInstallerData
             // and not in DoWork; the error dialogs come after the window is enabled again.
             worker.RunWorkerCompleted += (o, ea) =>
             {
+                // A failure in DoWork (e.g. a malformed .md5 list) is logged and reported with
+                // the packages that could not be loaded.
+                if (ea.Error != null)
+                {
+                    Logging.Write("Packages were not loaded!" + SharedFunctions.devNote + ea.Error.ToString());
+                    errorPackages = errorPackages + (errorPackages == "" ? "" : ", ") + ea.Error.Message;
+                }
                 UpdateList();
                 ic.ItemsSource = listViewButton;
                 idd.Close();
@@ -499,7 +506,7 @@ namespace ModInstallerData
                     }
                 }
             }
-            else if (searchTerm.Length <= minCharsToSearch)
+            else if (searchTerm.Length < minCharsToSearch)
             {
                 int cnt = 0;
                 for (int i = 0; i < categories.Count; i++)

@@ -264,6 +264,13 @@ namespace ModInstallerData
                 idd.Close();
                 headerPictureViewerBg.Visibility = Visibility.Hidden;
                 window.IsEnabled = true;
+                // A failure leaves the list unbound, so a save can't drop the sights not loaded.
+                if (ea.Error != null)
+                {
+                    Logging.Write(SharedFunctions.devNote + ea.Error.ToString(), false);
+                    showDialog(Languages.GetString(54002), Languages.GetString(44930), Languages.GetString(52086), false, "", false, true, false); // Error === File browsing or access is in conflict. === OK
+                    return;
+                }
                 sightsList.ItemsSource = sightEntries;
                 Logging.Write("SightEditor - Opened.", false);
                 return;
@@ -286,6 +293,7 @@ namespace ModInstallerData
 
         public void SightEditorSave(ListView sightsList)
         {
+            if (sightsList.ItemsSource == null) { return; }
             // A fixed "." separator makes floats written the same way under any user culture. For
             // example, 1.5 is saved as "1.5" and not "1,5". This must match the invariant-culture
             // parse in SightEditorInit.
