@@ -255,16 +255,10 @@ namespace ModInstallerData
                 });
                 readingArchive.RunWorkerCompleted += new RunWorkerCompletedEventHandler(delegate (object o, RunWorkerCompletedEventArgs ea)
                 {
-                    idd.Close();
-
-                    headerPictureViewerBg.Visibility = Visibility.Hidden;
-                    window.IsEnabled = true;
                     // A failure while reading leaves no list rather than a partial one.
-                    if (ea.Error != null)
+                    if (!LoadingDone(idd, ea))
                     {
                         savesList.ItemsSource = null;
-                        Logging.Write("Saves were not loaded!" + SharedFunctions.devNote + ea.Error.ToString());
-                        showDialog(Languages.GetString(54002), Languages.GetString(44930), Languages.GetString(52086));
                         return;
                     }
                     // Assigned on the UI thread; buttons was filled by the worker thread.

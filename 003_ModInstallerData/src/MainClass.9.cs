@@ -127,21 +127,31 @@ namespace ModInstallerData
             };
             bw.RunWorkerCompleted += (o, ea) =>
             {
-                idd.Close();
-                headerPictureViewerBg.Visibility = Visibility.Hidden;
-                window.IsEnabled = true;
-                if (ea.Error != null)
-                {
-                    Logging.Write(SharedFunctions.devNote + ea.Error.ToString(), false);
-                    showDialog(Languages.GetString(54002), Languages.GetString(44930), Languages.GetString(52086), false, "", false, true, false); // Error === File browsing or access is in conflict. === OK
-                    return;
-                }
+                if (!LoadingDone(idd, ea)) { return; }
                 // The brush is set here, on the thread that shows it.
                 markEdited(entries);
                 list.ItemsSource = entries;
                 Logging.Write("Editor for " + fileName + " - Opened.", false);
             };
             bw.RunWorkerAsync();
+        }
+
+        /// <summary>
+        /// Closes a background load's dialog and enables the window again. A failure of the
+        /// worker is logged and shown, and false tells the caller to bind nothing.
+        /// </summary>
+        private bool LoadingDone(Window idd, RunWorkerCompletedEventArgs ea)
+        {
+            idd.Close();
+            headerPictureViewerBg.Visibility = Visibility.Hidden;
+            window.IsEnabled = true;
+            if (ea.Error != null)
+            {
+                Logging.Write(SharedFunctions.devNote + ea.Error.ToString(), false);
+                showDialog(Languages.GetString(54002), Languages.GetString(44930), Languages.GetString(52086), false, "", false, true, false); // Error === File browsing or access is in conflict. === OK
+                return false;
+            }
+            return true;
         }
 
         private void EditorDelete(string packageFile, int question, Grid mainControls, Grid editorControls, ListView list)

@@ -261,16 +261,8 @@ namespace ModInstallerData
             // elements can be touched directly.
             bw.RunWorkerCompleted += (o, ea) =>
             {
-                idd.Close();
-                headerPictureViewerBg.Visibility = Visibility.Hidden;
-                window.IsEnabled = true;
                 // A failure leaves the list unbound, so a save can't drop the sights not loaded.
-                if (ea.Error != null)
-                {
-                    Logging.Write(SharedFunctions.devNote + ea.Error.ToString(), false);
-                    showDialog(Languages.GetString(54002), Languages.GetString(44930), Languages.GetString(52086), false, "", false, true, false); // Error === File browsing or access is in conflict. === OK
-                    return;
-                }
+                if (!LoadingDone(idd, ea)) { return; }
                 sightsList.ItemsSource = sightEntries;
                 Logging.Write("SightEditor - Opened.", false);
                 return;
