@@ -112,7 +112,7 @@ namespace ModInstallerData.Tests
         {
             LoadShippedLanguage();
             string root = Path.GetDirectoryName(Path.GetDirectoryName(ThisFile()));
-            string code = string.Concat(new[] { "001_FC5ModInstaller", "002_FC6ModInstaller", "003_ModInstallerData" }
+            string code = string.Concat(new[] { "FC5ModInstaller", "FC6ModInstaller", "ModInstallerData" }
                 .SelectMany(p => Directory.GetFiles(Path.Combine(root, p), "*.cs", SearchOption.AllDirectories)).Select(File.ReadAllText));
             using ZipArchive bin = ZipFile.OpenRead(dir + "ModInstaller.bin");
             var ids = Regex.Matches(code, @"GetString\(([^,)]*)").SelectMany(m => Regex.Matches(m.Groups[1].Value, @"\b\d{5}\b")).Select(m => m.Value)
