@@ -257,7 +257,7 @@ namespace ModInstallerData
             // the Packages list is being rebuilt.
             window.IsEnabled = false;
             headerPictureViewerBg.Visibility = Visibility.Visible;
-            Window idd = showDialogLoading(Languages.GetString(75890), Languages.GetString(50970));
+            Window loadingDialog = showDialogLoading(Languages.GetString(75890), Languages.GetString(50970));
 
 
 
@@ -274,26 +274,26 @@ namespace ModInstallerData
                 Dictionary<FileInfo, string> files = new();
                 if (System.IO.Directory.Exists(SharedFunctions.BaseDir + sharedFunctions.FCModifiedFiles))
                 {
-                    DirectoryInfo dirPath1 = new(SharedFunctions.BaseDir + sharedFunctions.FCModifiedFiles);
-                    foreach (FileInfo file in dirPath1.GetFiles("*." + dirModifiedFilesExt)) files.Add(file, sharedFunctions.FCModifiedFiles);
+                    DirectoryInfo modifiedFilesDir = new(SharedFunctions.BaseDir + sharedFunctions.FCModifiedFiles);
+                    foreach (FileInfo file in modifiedFilesDir.GetFiles("*." + dirModifiedFilesExt)) files.Add(file, sharedFunctions.FCModifiedFiles);
                 }
 
-                DirectoryInfo dirPath = new(SharedFunctions.BaseDir);
-                foreach (DirectoryInfo ii in dirPath.GetDirectories(sharedFunctions.FCModifiedFiles + "_*"))
+                DirectoryInfo baseDir = new(SharedFunctions.BaseDir);
+                foreach (DirectoryInfo archiveDir in baseDir.GetDirectories(sharedFunctions.FCModifiedFiles + "_*"))
                 {
-                    Logging.Write("Detected next archive directory " + ii.Name);
-                    var md5s = LoadAndParseMD5(ii.Name);
-                    foreach (var archi in md5s)
+                    Logging.Write("Detected next archive directory " + archiveDir.Name);
+                    var md5s = LoadAndParseMD5(archiveDir.Name);
+                    foreach (var md5Entry in md5s)
                     {
                         // A file already found in the main modified-files folder wins over one of
                         // the same name in a numbered archive folder, and the first archive folder
                         // listed wins over later ones, so each package name is loaded once.
-                        if (files.Count(e => e.Key.Name == archi.Key) <= 0)
+                        if (files.Count(e => e.Key.Name == md5Entry.Key) <= 0)
                         {
-                            string p = SharedFunctions.BaseDir + ii.Name + "\\" + archi.Key;
-                            if (File.Exists(p))
+                            string archivePath = SharedFunctions.BaseDir + archiveDir.Name + "\\" + md5Entry.Key;
+                            if (File.Exists(archivePath))
                             {
-                                Stream? fs = File.Open(p, FileMode.Open, FileAccess.Read, FileShare.Read);
+                                Stream? fs = File.Open(archivePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                                 // Only the last hashSize bytes (10,000,000) are hashed for large
                                 // archives, so the .md5 list must hold tail hashes for files
                                 // larger than that; a 25 MB file is hashed from byte 15,000,000 to
@@ -307,8 +307,8 @@ namespace ModInstallerData
                                 // upper- or lower-case hex; a mismatch only logs the file and
                                 // skips it, and a listed file that is absent is skipped without a
                                 // log line.
-                                if (hash == archi.Value.ToLowerInvariant()) files.Add(new FileInfo(p), ii.Name);
-                                else Logging.Write("Bad MD5 in " + archi.Key);
+                                if (hash == md5Entry.Value.ToLowerInvariant()) files.Add(new FileInfo(archivePath), archiveDir.Name);
+                                else Logging.Write("Bad MD5 in " + md5Entry.Key);
                             }
                         }
                     }
@@ -317,12 +317,12 @@ namespace ModInstallerData
                 // Packages are loaded in name order using NameLengthComparer on names without the
                 // extension, and index counts up through LoadAndParsePackage, so package IDs
                 // depend on this order.
-                files = files.OrderBy(@as => @as.Key.Name.Replace("." + dirModifiedFilesExt, ""), new NameLengthComparer()).ToDictionary(t => t.Key, t => t.Value);
+                files = files.OrderBy(file => file.Key.Name.Replace("." + dirModifiedFilesExt, ""), new NameLengthComparer()).ToDictionary(t => t.Key, t => t.Value);
 
                 int index = 0;
-                foreach (KeyValuePair<FileInfo, string> ii in files)
+                foreach (KeyValuePair<FileInfo, string> file in files)
                 {
-                    sharedFunctions.LoadAndParsePackage(ii.Key, ref index, ref errorPackages, ii.Value, ref differentGame);
+                    sharedFunctions.LoadAndParsePackage(file.Key, ref index, ref errorPackages, file.Value, ref differentGame);
                 }
 
 
@@ -352,7 +352,7 @@ namespace ModInstallerData
                 }
                 UpdateList();
                 ic.ItemsSource = listViewButton;
-                idd.Close();
+                loadingDialog.Close();
                 headerPictureViewerBg.Visibility = Visibility.Hidden;
 
                 window.IsEnabled = true;
@@ -514,8 +514,8 @@ namespace ModInstallerData
                     // A package joins a category by matching ID or by its own category name, so
                     // one package can show under two categories; a category with no listed
                     // packages gets no header.
-                    IEnumerable<Package>? si = sharedFunctions.Packages.Where(pkg => ((pkg.Category == categories[i].ID || pkg.OwnCategory == categories[i].Name) && pkg.Name != "--noname--"));
-                    if (si != null && si.Any())
+                    IEnumerable<Package>? categoryPackages = sharedFunctions.Packages.Where(pkg => ((pkg.Category == categories[i].ID || pkg.OwnCategory == categories[i].Name) && pkg.Name != "--noname--"));
+                    if (categoryPackages != null && categoryPackages.Any())
                     {
                         listViewButton.Add(new ListButton { ButtonContent = categories[i].Name, ButtonID = "category-" + categories[i].ListID, ButtonState = 0, ButtonStyle = Application.Current.FindResource("ListButtonHeader") as Style, ButtonIsCollapsed = categories[i].IsCollapsed });
                         // Header rows use a slot too, so ListItemIndex matches the index in
@@ -525,7 +525,7 @@ namespace ModInstallerData
 
                         if (!categories[i].IsCollapsed)
                         {
-                            foreach (Package item in si)
+                            foreach (Package item in categoryPackages)
                             {
                                 string name = item.Name;
                                 if (debug)
