@@ -427,15 +427,14 @@ namespace ModInstallerData
                     // missing the catch below logs it and the settings read up to that point are
                     // kept.
                     sharedFunctions.FatPath = settingsXml.Element("PatchLocation")?.Value.ToLowerInvariant() ?? throw new InvalidOperationException();
-                    string? debugVar = settingsXml.Element("Debug")?.Value.ToLowerInvariant();
-                    debug = debugVar == "true";
+                    debug = settingsXml.Element("Debug")?.Value.ToLowerInvariant() == "true";
 
                     // A language chosen earlier takes priority over the saved one.
-                    if (currentLanguage == "") { string? language = settingsXml.Element("Language")?.Value.ToLowerInvariant(); currentLanguage = language ?? ""; }
+                    if (currentLanguage == "") { currentLanguage = settingsXml.Element("Language")?.Value.ToLowerInvariant() ?? ""; }
 
-                    string? profilePathTemp = settingsXml.Element("ProfileLocation")?.Value.ToLowerInvariant(); profilePath = profilePathTemp ?? "";
-                    string? savesLastSlotTemp = settingsXml.Element("LastSelectedSaveSlot")?.Value.ToLowerInvariant(); savesLastSlot = savesLastSlotTemp ?? "";
-                    string? platformTypeTemp = settingsXml.Element("PlatformType")?.Value.ToLowerInvariant(); platformType = platformTypeTemp ?? "";
+                    profilePath = settingsXml.Element("ProfileLocation")?.Value.ToLowerInvariant() ?? "";
+                    savesLastSlot = settingsXml.Element("LastSelectedSaveSlot")?.Value.ToLowerInvariant() ?? "";
+                    platformType = settingsXml.Element("PlatformType")?.Value.ToLowerInvariant() ?? "";
                     // A missing Scale counts as 0, but text that is not a number throws and ends
                     // the load at this point.
                     scale = int.Parse(settingsXml.Element("Scale")?.Value.ToLowerInvariant() ?? "0");
