@@ -117,7 +117,7 @@ namespace ModInstallerData
 
             window.IsEnabled = false;
             headerPictureViewerBg.Visibility = Visibility.Visible;
-            Window idd = showDialogLoading(Languages.GetString(47012), Languages.GetString(55411), "", "", ""); // Working... === Extracting and caching data.
+            Window loadingDialog = showDialogLoading(Languages.GetString(47012), Languages.GetString(55411), "", "", ""); // Working... === Extracting and caching data.
             List<T> entries = null;
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += (o, ea) =>
@@ -127,7 +127,7 @@ namespace ModInstallerData
             };
             bw.RunWorkerCompleted += (o, ea) =>
             {
-                if (!LoadingDone(idd, ea)) { return; }
+                if (!LoadingDone(loadingDialog, ea)) { return; }
                 // The brush is set here, on the thread that shows it.
                 markEdited(entries);
                 list.ItemsSource = entries;
@@ -140,9 +140,9 @@ namespace ModInstallerData
         /// Closes a background load's dialog and enables the window again. A failure of the
         /// worker is logged and shown, and false tells the caller to bind nothing.
         /// </summary>
-        private bool LoadingDone(Window idd, RunWorkerCompletedEventArgs ea)
+        private bool LoadingDone(Window loadingDialog, RunWorkerCompletedEventArgs ea)
         {
-            idd.Close();
+            loadingDialog.Close();
             headerPictureViewerBg.Visibility = Visibility.Hidden;
             window.IsEnabled = true;
             if (ea.Error != null)
