@@ -115,16 +115,16 @@ namespace ModInstallerData
                 if (head1 || head2)
                     headers = $"<table width=100%><tr><td style=\"text-align:center;{(sharedFunctions.CurrentGame == GameType.FarCry5 ? "font-family:'FCZ Title';" : "font-weight:bold;")}font-size:18px;color:#{(sharedFunctions.CurrentGame == GameType.FarCry4 ? "f0cf28" : "fff")}\">" + (head1 ? package.Header1 : "") + "</td><td style=\"text-align:center;" + (sharedFunctions.CurrentGame == GameType.FarCry5 ? "font-family:'FCZ Title';" : "font-weight:bold;") + $"font-size:18px;color:#{(sharedFunctions.CurrentGame == GameType.FarCry4 ? "f0cf28" : "fff")}" + "\">" + (head2 ? package.Header2 : "") + "</td></tr></table>";
 
-                bool i1 = (package.HeaderPicture1 != null && package.HeaderPicture1 != ""), i2 = (package.HeaderPicture2 != null && package.HeaderPicture2 != "");
+                bool pic1 = (package.HeaderPicture1 != null && package.HeaderPicture1 != ""), pic2 = (package.HeaderPicture2 != null && package.HeaderPicture2 != "");
                 // A missing picture is replaced by the [hdrimgpath] placeholder, so the second
                 // picture never shifts into the first cell.
-                if (i1 || i2)
-                    headers += "<table width=100% style=\"margin-bottom:10px\"><tr><td>" + (i1 ? "<a href=\"[imgpath]" + package.HeaderPicture1 + "[/imgpath]\" isHeader=\"1\"><img src=\"[imgpath]" + package.HeaderPicture1 + "[/imgpath]\" style=\"width:320px;height:180px;\" /></a>" : "<img src=\"[hdrimgpath]\" style=\"width:320px;height:180px;\" />") + "</td><td>" + (i2 ? "<a href=\"[imgpath]" + package.HeaderPicture2 + "[/imgpath]\" isHeader=\"1\"><img src=\"[imgpath]" + package.HeaderPicture2 + "[/imgpath]\" style=\"width:318px;height:178px;\" /></a>" : "<img src=\"[hdrimgpath]\" style=\"width:320px;height:180px;\" />") + "</td></tr></table>";
+                if (pic1 || pic2)
+                    headers += "<table width=100% style=\"margin-bottom:10px\"><tr><td>" + (pic1 ? "<a href=\"[imgpath]" + package.HeaderPicture1 + "[/imgpath]\" isHeader=\"1\"><img src=\"[imgpath]" + package.HeaderPicture1 + "[/imgpath]\" style=\"width:320px;height:180px;\" /></a>" : "<img src=\"[hdrimgpath]\" style=\"width:320px;height:180px;\" />") + "</td><td>" + (pic2 ? "<a href=\"[imgpath]" + package.HeaderPicture2 + "[/imgpath]\" isHeader=\"1\"><img src=\"[imgpath]" + package.HeaderPicture2 + "[/imgpath]\" style=\"width:318px;height:178px;\" /></a>" : "<img src=\"[hdrimgpath]\" style=\"width:320px;height:180px;\" />") + "</td></tr></table>";
                 #endregion
 
                 #region Geps
 
-                string IDescription = "[mainheader]" + package.Name + "[/mainheader]";
+                string title = "[mainheader]" + package.Name + "[/mainheader]";
                 string strdeps = "";
                 if (package.Dependencies != null)
                 {
@@ -154,7 +154,7 @@ namespace ModInstallerData
 
                 // Order of the combined text: title, dependencies box, debug block, then the
                 // package's own description.
-                ParseDescription(IDescription + strdeps + debug_info + package.Description, SharedFunctions.BaseDir + package.Internal_ModifiedFilesDir + "\\" + package.Filename, headers);
+                ParseDescription(title + strdeps + debug_info + package.Description, SharedFunctions.BaseDir + package.Internal_ModifiedFilesDir + "\\" + package.Filename, headers);
             };
 
             // BackgroundWorker raises this on the thread that called RunWorkerAsync, so UI
@@ -249,23 +249,23 @@ namespace ModInstallerData
             bool collapsed;
 
             //Add "own categories" first
-            var ocategs = from pkg in sharedFunctions.Packages where pkg.OwnCategory != null select pkg;
-            if (ocategs.Count() > 0)
+            var ownCategoryPackages = from pkg in sharedFunctions.Packages where pkg.OwnCategory != null select pkg;
+            if (ownCategoryPackages.Count() > 0)
             {
-                foreach (Package package in ocategs)
+                foreach (Package package in ownCategoryPackages)
                 {
                     if (categories.Where(ctg => ctg.Name == package.OwnCategory).Count() == 0)
                     {
                         // Own-category IDs are 100000 plus the number of categories added so far
                         // (100000, 100001, ...). This keeps them apart from configured IDs such as
                         // "0" and "99".
-                        Category newocateg = new Category { ID = (categories.Count() + 100000).ToString(), ListID = listid, Name = package.OwnCategory };
+                        Category ownCategory = new Category { ID = (categories.Count() + 100000).ToString(), ListID = listid, Name = package.OwnCategory };
                         // When no saved state exists, TryGetValue yields false, so the category is
                         // expanded.
-                        categoriesCollapsed.TryGetValue(newocateg.ID, out collapsed);
-                        newocateg.IsCollapsed = collapsed;
+                        categoriesCollapsed.TryGetValue(ownCategory.ID, out collapsed);
+                        ownCategory.IsCollapsed = collapsed;
 
-                        categories.Add(newocateg);
+                        categories.Add(ownCategory);
 
                         listid++;
 
@@ -333,14 +333,14 @@ namespace ModInstallerData
             }
 
             //Last item "other"
-            Category categ2 = new Category();
+            Category otherCategory = new Category();
             // "0" is always added last, so it always has the highest ListID.
-            categ2.ID = "0";
-            categ2.ListID = listid;
-            categ2.Name = Languages.GetString(97361);
-            categoriesCollapsed.TryGetValue(categ2.ID, out collapsed);
-            categ2.IsCollapsed = collapsed;
-            this.categories.Add(categ2);
+            otherCategory.ID = "0";
+            otherCategory.ListID = listid;
+            otherCategory.Name = Languages.GetString(97361);
+            categoriesCollapsed.TryGetValue(otherCategory.ID, out collapsed);
+            otherCategory.IsCollapsed = collapsed;
+            this.categories.Add(otherCategory);
 
             Logging.Write("Loading categories completed.");
         }
@@ -488,9 +488,9 @@ namespace ModInstallerData
                         {
                             Logging.Write("FAT files were changed, restoring original files...");
 
-                            foreach (string item2 in sharedFunctions.RestoreBackups())
+                            foreach (string failedFile in sharedFunctions.RestoreBackups())
                             {
-                                showDialog(Languages.GetString(27583), Languages.GetString(70023, new LangRepl { { "file", item2 } }), Languages.GetString(52086), false, "", false, true, false);
+                                showDialog(Languages.GetString(27583), Languages.GetString(70023, new LangRepl { { "file", failedFile } }), Languages.GetString(52086), false, "", false, true, false);
                             }
 
                             // Runs only after every restore step above has been attempted.
