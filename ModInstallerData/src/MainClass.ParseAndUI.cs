@@ -299,7 +299,7 @@ namespace ModInstallerData
                     {
                         // An empty element text takes its name from the language table through
                         // stringID. int.Parse throws if that attribute is missing or not numeric.
-                        string categName = ((string)category.Value == "" || (string)category.Value == null ? Languages.GetString(int.Parse(category.Attribute("stringID").Value)) : category.Value);
+                        string categName = (category.Value == "" || category.Value == null ? Languages.GetString(int.Parse(category.Attribute("stringID").Value)) : category.Value);
 
                         //Join OwnCategory with same name...
                         Category ctg = this.categories.Where(i => i.Name == categName).FirstOrDefault();
