@@ -164,14 +164,14 @@ namespace ModInstallerData {
             try {
                 p = sharedFunctions.Packages[optionSelectedPackage];
                 PackageOption o = p.Options.Where(o => o.OptionInternalID == optionInternalID).FirstOrDefault();
-                Panel pp = packageOptionUIs.PackageOptionPanels[optionInternalID];
-                TextBlock tt = packageOptionUIs.PackageOptionSelecteds[optionInternalID];
+                Panel optionPanel = packageOptionUIs.PackageOptionPanels[optionInternalID];
+                TextBlock selectedText = packageOptionUIs.PackageOptionSelecteds[optionInternalID];
                 string[] opts = o.OptionNames.ToArray();
 
                 if (fwd == 0) {
-                    pp.Children.Clear();
+                    optionPanel.Children.Clear();
                     for (int j = 0; j < o.OptionNames.Count; j++) {
-                        pp.Children.Add(new Rectangle());
+                        optionPanel.Children.Add(new Rectangle());
                     }
                 }
                 else if (fwd == 1) {
@@ -194,20 +194,20 @@ namespace ModInstallerData {
                 if (o.OptionSelected >= opts.Length || o.OptionSelected < 0)
                     o.OptionSelected = 0;
 
-                tt.Text = opts[o.OptionSelected];
-                Style s1 = Application.Current.FindResource("SelectButtonRect") as Style,
-                    s2 = Application.Current.FindResource("SelectButtonRectSel") as Style;
+                selectedText.Text = opts[o.OptionSelected];
+                Style rectStyle = Application.Current.FindResource("SelectButtonRect") as Style,
+                    selectedRectStyle = Application.Current.FindResource("SelectButtonRectSel") as Style;
 
 
                 // At most seven indicator rectangles are styled. With ten options and index 8
                 // selected, no rectangle is highlighted.
-                int max = pp.Children.Count > 7 ? 7 : pp.Children.Count;
+                int max = optionPanel.Children.Count > 7 ? 7 : optionPanel.Children.Count;
                 for (int l = 0; l < max; l++) {
                     if (l == o.OptionSelected) {
-                        ((Rectangle)pp.Children[l]).Style = s2;
+                        ((Rectangle)optionPanel.Children[l]).Style = selectedRectStyle;
                     }
                     else {
-                        ((Rectangle)pp.Children[l]).Style = s1;
+                        ((Rectangle)optionPanel.Children[l]).Style = rectStyle;
                     }
                 }
 
@@ -271,8 +271,8 @@ namespace ModInstallerData {
         /// </summary>
         public void DisableMaximize() {
             IntPtr hwnd = new WindowInteropHelper(window).Handle;
-            int GWLSTYLE = GetWindowLong(hwnd, GWL_STYLE);
-            _ = SetWindowLong(hwnd, GWL_STYLE, GWLSTYLE & ~0x10000); // WS_MAXIMIZEBOX
+            int style = GetWindowLong(hwnd, GWL_STYLE);
+            _ = SetWindowLong(hwnd, GWL_STYLE, style & ~0x10000); // WS_MAXIMIZEBOX
         }
 
         /// <summary>
@@ -390,34 +390,34 @@ namespace ModInstallerData {
                 // Process names are matched without the ".exe" suffix. "Playing the game" is shown
                 // only while such a process runs.
                 Process[] processes = Process.GetProcessesByName(sharedFunctions.FCExe.Replace(".exe", ""));
-                string dtu = "", didfc = "";
+                string gameName = "", imageKey = "";
                 if (sharedFunctions.CurrentGame == GameType.FarCry3) {
-                    dtu = "Far Cry 3";
-                    didfc = "fc3mi";
+                    gameName = "Far Cry 3";
+                    imageKey = "fc3mi";
                 }
                 if (sharedFunctions.CurrentGame == GameType.FarCry4) {
-                    dtu = "Far Cry 4";
-                    didfc = "fc4mi";
+                    gameName = "Far Cry 4";
+                    imageKey = "fc4mi";
                 }
                 if (sharedFunctions.CurrentGame == GameType.FarCry5) {
-                    dtu = "Far Cry 5";
-                    didfc = "fc5mi";
+                    gameName = "Far Cry 5";
+                    imageKey = "fc5mi";
                 }
                 if (sharedFunctions.CurrentGame == GameType.FarCryNewDawn) {
-                    dtu = "Far Cry New Dawn";
-                    didfc = "fcndmi";
+                    gameName = "Far Cry New Dawn";
+                    imageKey = "fcndmi";
                 }
                 if (sharedFunctions.CurrentGame == GameType.FarCry6) {
-                    dtu = "Far Cry 6";
-                    didfc = "fc6mi";
+                    gameName = "Far Cry 6";
+                    imageKey = "fc6mi";
                 }
                 var activityManager = discordClient.GetActivityManager();
                 var activity = new Discord.Activity {
                     State = processes.Length != 0 ? "Playing the game" : "",
-                    Details = "Game: " + dtu,
+                    Details = "Game: " + gameName,
                     Assets = {
-                        LargeImage = didfc,
-                        LargeText = "Mod Installer for " + dtu
+                        LargeImage = imageKey,
+                        LargeText = "Mod Installer for " + gameName
                     },
                     Timestamps = {
                         Start = startTimestamp
@@ -550,15 +550,15 @@ namespace ModInstallerData {
                     // inside the directory it describes.
                     md5l.Add(fhash + " *" + archive.Name);
 
-                    string fx = dm.Name + "\\" + archive.Name;
+                    string archiveRelPath = dm.Name + "\\" + archive.Name;
                     // A matched rule prefixes the combined entry with "<prefix>_". For example,
                     // rule "X*Dir\a.a3" gives "<hash> *X_Dir\a.a3".
-                    string fsoe = hashRules.Keys.Contains(fx) ? hashRules[fx] + "_" : "";
+                    string rulePrefix = hashRules.Keys.Contains(archiveRelPath) ? hashRules[archiveRelPath] + "_" : "";
 
                     // The prefix "D" drops the entry from the combined list, while the
                     // per-directory list above still keeps it.
-                    if (fsoe != "D_") {
-                        md5List.Add(fhash + " *" + fsoe + fx);
+                    if (rulePrefix != "D_") {
+                        md5List.Add(fhash + " *" + rulePrefix + archiveRelPath);
                     }
                 }
 
@@ -568,9 +568,9 @@ namespace ModInstallerData {
                 // records the hash of its new content.
                 File.WriteAllLines(fpath, md5l.ToArray());
 
-                string fsoe2 = hashRules.Keys.Contains(fpathrel) ? hashRules[fpathrel] + "_" : "";
-                if (fsoe2 != "D_") {
-                    md5List.Add(CalculateMD5File(fpath) + " *" + fsoe2 + fpathrel);
+                string md5RulePrefix = hashRules.Keys.Contains(fpathrel) ? hashRules[fpathrel] + "_" : "";
+                if (md5RulePrefix != "D_") {
+                    md5List.Add(CalculateMD5File(fpath) + " *" + md5RulePrefix + fpathrel);
                 }
 
                 Logging.Write("MD5 for the directory " + dm.Name + " has been created!");
