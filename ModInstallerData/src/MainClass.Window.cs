@@ -272,7 +272,7 @@ namespace ModInstallerData {
         public void DisableMaximize() {
             IntPtr hwnd = new WindowInteropHelper(window).Handle;
             int style = GetWindowLong(hwnd, GWL_STYLE);
-            _ = SetWindowLong(hwnd, GWL_STYLE, style & ~0x10000); // WS_MAXIMIZEBOX
+            _ = SetWindowLong(hwnd, GWL_STYLE, style & ~WS_MAXIMIZEBOX);
         }
 
         /// <summary>
@@ -476,8 +476,8 @@ namespace ModInstallerData {
                     File.Move(pathdat, pathdat + "test");
                     File.Move(pathdat + "test", pathdat);
 
-                    if (File.Exists(sharedFunctions.FatPath + ".rtroBak")) {
-                        string rtro = sharedFunctions.FatPath + ".rtroBak";
+                    if (File.Exists(sharedFunctions.FatPath + SharedFunctions.fatBakExt)) {
+                        string rtro = sharedFunctions.FatPath + SharedFunctions.fatBakExt;
                         File.Move(rtro, rtro + "test");
                         File.Move(rtro + "test", rtro);
                     }
@@ -594,8 +594,8 @@ namespace ModInstallerData {
         private string CalculateMD5File(string filename) {
 
             Stream fileStream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            if (fileStream.Length > 10000000)
-                fileStream.Seek(fileStream.Length - 10000000, SeekOrigin.Begin);
+            if (fileStream.Length > hashSize)
+                fileStream.Seek(fileStream.Length - hashSize, SeekOrigin.Begin);
             else
                 fileStream.Seek(0, SeekOrigin.Begin);
             // The result is 32 lowercase hex characters with the dashes from BitConverter removed,
@@ -762,7 +762,7 @@ namespace ModInstallerData {
 
                     XElement packages = new XElement("Packages");
                     foreach (Package pkg in sharedFunctions.Packages) {
-                        if (pkg.Name != "--noname--" && pkg.Include) {
+                        if (pkg.Name != SharedFunctions.noName && pkg.Include) {
                             XElement x = new XElement("Package");
                             x.Add(new XAttribute("FileName", pkg.Filename));
                             if (pkg.OptionExist) {
@@ -826,7 +826,7 @@ namespace ModInstallerData {
                             continue;
 
                         Package p = sharedFunctions.Packages
-                            .Where(p => p.Name != "--noname--" && p.Filename.ToLower() == filename.ToLower()).SingleOrDefault();
+                            .Where(p => p.Name != SharedFunctions.noName && p.Filename.ToLower() == filename.ToLower()).SingleOrDefault();
 
                         if (p == null) {
                             missingFiles += (missingFiles != "" ? ", " : "") + filename;
