@@ -508,8 +508,8 @@ namespace ModInstallerData
 				{
 					// One timestamp is added to every request so caches cannot serve a stale hash
 					// list or file.
-					DateTime epochTime = DateTime.UtcNow;
-					TimeSpan unixTime = epochTime.Subtract(new DateTime(1970, 1, 1));
+					DateTime utcNow = DateTime.UtcNow;
+					TimeSpan unixTime = utcNow.Subtract(new DateTime(1970, 1, 1));
 					int unixTimestamp = (int)(unixTime.TotalSeconds);
 
 					using HttpClient httpClient = new HttpClient();
@@ -540,26 +540,26 @@ namespace ModInstallerData
 					}
 					List<string> remoteFiles = new List<string>();
 
-					foreach (string finfo in hashes)
+					foreach (string hashLine in hashes)
 					{
 						// Each line is "hash*path"; lines with no '*' (including the "END" marker)
 						// are skipped.
-						string[] fInfo = finfo.Split('*');
-						if (fInfo.Length < 2) { continue; }
-						string info1 = fInfo[1].Trim();
-						string info2 = fInfo[0].Trim();
-						remoteFiles.Add(info1);
+						string[] lineParts = hashLine.Split('*');
+						if (lineParts.Length < 2) { continue; }
+						string listedPath = lineParts[1].Trim();
+						string listedHash = lineParts[0].Trim();
+						remoteFiles.Add(listedPath);
 
 						// An "O_" prefix marks a file that is refreshed only if it already exists
 						// locally; Substring(1) drops just the "O", so "O_x.a3" maps to "_x.a3".
-						bool optional = info1.StartsWith("O_");
-						string localFileName = SharedFunctions.BaseDir + (optional ? info1.Substring(1, info1.Length - 1) : info1);
-						string remoteFileName = (optional ? info1.Substring(1, info1.Length - 1) : info1).Replace("\\", "/");
+						bool optional = listedPath.StartsWith("O_");
+						string localFileName = SharedFunctions.BaseDir + (optional ? listedPath.Substring(1, listedPath.Length - 1) : listedPath);
+						string remoteFileName = (optional ? listedPath.Substring(1, listedPath.Length - 1) : listedPath).Replace("\\", "/");
 						string pkgDir = new FileInfo(localFileName).DirectoryName;
 						// '#' is escaped by hand because Uri would otherwise read it as the start
 						// of a fragment and cut the file name off.
 						string remoteFileUrl = new Uri((remoteURL + remoteFileName).Replace("#", "%23")).AbsoluteUri;
-						bool updateNeeded = !UpdaterVerifyFile(localFileName, info2, optional, pkgDir);
+						bool updateNeeded = !UpdaterVerifyFile(localFileName, listedHash, optional, pkgDir);
 
 						// In check mode the first outdated file is enough to show the update
 						// button, so the scan stops there.
@@ -571,7 +571,7 @@ namespace ModInstallerData
 						}
 						if (!onlyInform & updateNeeded)
 						{
-							UpdaterUpdateFile(localFileName, optional, remoteFileUrl, info2, unixTimestamp, pkgDir);
+							UpdaterUpdateFile(localFileName, optional, remoteFileUrl, listedHash, unixTimestamp, pkgDir);
 						}
 						if (cancelPacking)
 						{
