@@ -150,7 +150,7 @@ namespace ModInstallerData
 							string tempDepNames = "";
 							foreach (var depPkgFile in dep.Packages)
 							{
-								var depPkg = (from p in sharedFunctions.Packages where p.Filename == depPkgFile && p.Name != "--noname--" select p).FirstOrDefault();
+								var depPkg = (from p in sharedFunctions.Packages where p.Filename == depPkgFile && p.Name != SharedFunctions.noName select p).FirstOrDefault();
 								// Joins the packages' names with the bold AND/OR word between
 								// them, e.g. "A [b]and[/b] B". An unmatched file adds an empty
 								// name.
@@ -194,7 +194,7 @@ namespace ModInstallerData
 				foreach (var package in sharedFunctions.Packages)
 				{
 					// Placeholder "--noname--" entries and unselected packages are not recorded.
-					if (package.Name == "--noname--" || !package.Include)
+					if (package.Name == SharedFunctions.noName || !package.Include)
 					{
 						continue;
 					}
@@ -259,7 +259,7 @@ namespace ModInstallerData
 					IEnumerable<XElement> options = thisPackage.Element("Options")?.Elements("Option");
 					// File names match case-insensitively; entries with no loaded package are
 					// listed as unknown.
-					bool knownFile = sharedFunctions.Packages.Where(p => p.Name != "--noname--" && p.Filename.ToLower() == filename.ToLower()).Any();
+					bool knownFile = sharedFunctions.Packages.Where(p => p.Name != SharedFunctions.noName && p.Filename.ToLower() == filename.ToLower()).Any();
 
 					string toWrite = "<li>" + name;
 					if (options != null)
@@ -340,7 +340,7 @@ namespace ModInstallerData
 						string filename = thisPackage.Attribute("FileName").Value;
 						// SingleOrDefault throws if two loaded packages share a file name that
 						// differs only in case.
-						Package tempPackage = sharedFunctions.Packages.Where(p => p.Name != "--noname--" && p.Filename.ToLower() == filename.ToLower()).SingleOrDefault();
+						Package tempPackage = sharedFunctions.Packages.Where(p => p.Name != SharedFunctions.noName && p.Filename.ToLower() == filename.ToLower()).SingleOrDefault();
 						if (tempPackage != null)
 						{
 							tempPackage.Include = true;
@@ -383,7 +383,7 @@ namespace ModInstallerData
 			foreach (var pkgsCheck in pkgsToCheck)
 			{
 				string[] pkgsList = pkgsCheck.ToLower().Split('*');
-				var tempPkgs = sharedFunctions.Packages.Where(p => p.Name != "--noname--" && pkgsList.Contains(p.Filename.ToLower()));
+				var tempPkgs = sharedFunctions.Packages.Where(p => p.Name != SharedFunctions.noName && pkgsList.Contains(p.Filename.ToLower()));
 				if (tempPkgs.Any())
 				{
 					bool found = false;
