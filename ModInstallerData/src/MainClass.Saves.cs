@@ -101,7 +101,7 @@ namespace ModInstallerData
                 window.IsEnabled = false;
                 headerPictureViewerBg.Visibility = Visibility.Visible;
 
-                Window idd = showDialogLoading(Languages.GetString(47110), Languages.GetString(44001), "", "", "");
+                Window loadingDialog = showDialogLoading(Languages.GetString(47110), Languages.GetString(44001), "", "", "");
 
                 BackgroundWorker readingArchive = new BackgroundWorker();
                 readingArchive.DoWork += new DoWorkEventHandler(delegate (object o, DoWorkEventArgs ea)
@@ -110,10 +110,10 @@ namespace ModInstallerData
 
                     // Opened in Update mode because an old-format index may be rewritten below.
                     using ZipArchive savesArchive = ZipFile.Open(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile, ZipArchiveMode.Update);
-                    ZipArchiveEntry savesList = savesArchive.Entries.Where(a => a.FullName.ToLowerInvariant() == "saves.xml").SingleOrDefault();
-                    if (savesList != null)
+                    ZipArchiveEntry savesXml = savesArchive.Entries.Where(a => a.FullName.ToLowerInvariant() == "saves.xml").SingleOrDefault();
+                    if (savesXml != null)
                     {
-                        Stream fileStream = savesList.Open();
+                        Stream fileStream = savesXml.Open();
                         XDocument xml = XDocument.Load(fileStream);
                         fileStream.Close();
 
@@ -223,7 +223,7 @@ namespace ModInstallerData
                             // A zip entry cannot be truncated in place, so saves.xml is deleted
                             // and created again; the new content is written when the archive is
                             // disposed.
-                            savesList.Delete();
+                            savesXml.Delete();
                             Stream saveArchiveReader = savesArchive.CreateEntry("saves.xml").Open();
                             xml.Save(saveArchiveReader);
 
@@ -256,7 +256,7 @@ namespace ModInstallerData
                 readingArchive.RunWorkerCompleted += new RunWorkerCompletedEventHandler(delegate (object o, RunWorkerCompletedEventArgs ea)
                 {
                     // A failure while reading leaves no list rather than a partial one.
-                    if (!LoadingDone(idd, ea))
+                    if (!LoadingDone(loadingDialog, ea))
                     {
                         savesList.ItemsSource = null;
                         return;
@@ -490,10 +490,10 @@ namespace ModInstallerData
                 try
                 {
                     using ZipArchive savesArchive = ZipFile.OpenRead(SharedFunctions.BaseDir + sharedFunctions.FCSavesFile);
-                    ZipArchiveEntry savesList = savesArchive.Entries.Where(a => a.FullName.ToLowerInvariant() == "saves.xml").SingleOrDefault();
-                    if (savesList != null)
+                    ZipArchiveEntry savesXml = savesArchive.Entries.Where(a => a.FullName.ToLowerInvariant() == "saves.xml").SingleOrDefault();
+                    if (savesXml != null)
                     {
-                        Stream fileStream = savesList.Open();
+                        Stream fileStream = savesXml.Open();
                         XDocument xml = XDocument.Load(fileStream);
                         fileStream.Close();
 
