@@ -224,8 +224,7 @@ namespace ModInstallerData
                             // and created again; the new content is written when the archive is
                             // disposed.
                             savesXml.Delete();
-                            Stream saveArchiveReader = savesArchive.CreateEntry("saves.xml").Open();
-                            xml.Save(saveArchiveReader);
+                            xml.Save(savesArchive.CreateEntry("saves.xml").Open());
 
                             #endregion save to new saves archive structure
                         }
@@ -273,8 +272,7 @@ namespace ModInstallerData
                 XDocument xml = new XDocument();
                 XElement root = new XElement("ModInstallerSaves");
                 xml.Add(root);
-                Stream saveArchiveReader = savesArchive.CreateEntry("saves.xml").Open();
-                xml.Save(saveArchiveReader);
+                xml.Save(savesArchive.CreateEntry("saves.xml").Open());
                 savesArchive.Dispose();
                 Logging.Write("No savegame file. Created empty archive.");
             }
@@ -403,8 +401,7 @@ namespace ModInstallerData
                     xml.Element("ModInstallerSaves").Add(save1);
 
                     savesXml.Delete();
-                    Stream saveArchiveReader = savesArchive.CreateEntry("saves.xml").Open();
-                    xml.Save(saveArchiveReader);
+                    xml.Save(savesArchive.CreateEntry("saves.xml").Open());
                     savesArchive.Dispose();
 
                     // The list is reloaded from disk so button positions match the new order.
@@ -453,8 +450,7 @@ namespace ModInstallerData
                     }
 
                     savesXml.Delete();
-                    Stream saveArchiveReader = savesArchive.CreateEntry("saves.xml").Open();
-                    xml.Save(saveArchiveReader);
+                    xml.Save(savesArchive.CreateEntry("saves.xml").Open());
                     savesArchive.Dispose();
 
                     SavesLoadArchive(savesList);
