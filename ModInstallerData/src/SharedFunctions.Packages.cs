@@ -3,8 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
-using XmlAttribute = System.Xml.Linq.XAttribute;
-using XmlElement = System.Xml.Linq.XElement;
 using System.Text.RegularExpressions;
 using System.IO.Compression;
 using System.IO;
@@ -40,7 +38,7 @@ namespace ModInstallerData
                         XDocument xdocument = XDocument.Load(zipArchiveEntry.Open());
                         bool isAppropriateXML = CheckXMLDeclaration(xdocument, file.Name);
 
-                        XmlElement xmlElement = null;
+                        XElement xmlElement = null;
                         string packageType = "";
                         bool isOldFormat = false;
                         switch (text)
@@ -120,7 +118,7 @@ namespace ModInstallerData
                             var onlyOneElements = xmlElement.Element("OnlyOnes")?.Elements("OnlyOne");
                             if (onlyOneElements != null)
                             {
-                                foreach (XmlElement onlyOneElement in onlyOneElements)
+                                foreach (XElement onlyOneElement in onlyOneElements)
                                 {
                                     package.OnlyOne.Add(onlyOneElement.Value);
                                 }
@@ -137,7 +135,7 @@ namespace ModInstallerData
                                     {
                                         throw new Exception("New type of package contains old definition of OnlyOne.");
                                     }
-                                    foreach (XmlElement onlyOneElement in oldOnlyOneElement)
+                                    foreach (XElement onlyOneElement in oldOnlyOneElement)
                                     {
                                         package.OnlyOne.Add(onlyOneElement.Value);
                                     }
@@ -185,7 +183,7 @@ namespace ModInstallerData
                             if (package.Name != noName)
                             {
                                 //game check
-                                IEnumerable<XmlElement> gameElements;
+                                IEnumerable<XElement> gameElements;
                                 // New format requires a Games element, and a missing one throws;
                                 // old format may omit it. An empty Games list means any game.
                                 if (isOldFormat)
@@ -199,7 +197,7 @@ namespace ModInstallerData
                                 package.Games = new List<string>();
                                 if (gameElements != null)
                                 {
-                                    foreach (XmlElement gameElement in gameElements)
+                                    foreach (XElement gameElement in gameElements)
                                     {
                                         package.Games.Add(gameElement.Value);
                                     }
@@ -233,7 +231,7 @@ namespace ModInstallerData
                             {
                                 package.Dependencies = new List<PackageDependency>();
 
-                                foreach (XmlElement dependencyPackage in dependencyElements)
+                                foreach (XElement dependencyPackage in dependencyElements)
                                 {
                                     PackageDependency dependency = new PackageDependency();
 
@@ -271,7 +269,7 @@ namespace ModInstallerData
 
 
                                     dependency.Packages = new List<string>();
-                                    foreach (XmlElement packages in dependencyPackage.Elements("Package"))
+                                    foreach (XElement packages in dependencyPackage.Elements("Package"))
                                     {
                                         dependency.Packages.Add(packages.Value);
                                     }
@@ -314,7 +312,7 @@ namespace ModInstallerData
                                 package.OptionExist = true;
                                 package.Options = new List<PackageOption>();
 
-                                foreach (XmlElement optionElement in optionElements)
+                                foreach (XElement optionElement in optionElements)
                                 {
                                     PackageOption option = new PackageOption();
                                     // OptionInternalID is the 0-based position within Options.
@@ -389,7 +387,7 @@ namespace ModInstallerData
 
                             if (packageType == "info")
                             {
-                                IEnumerable<XmlElement> pairElements = xmlElement.Element("Pairs")?.Elements();
+                                IEnumerable<XElement> pairElements = xmlElement.Element("Pairs")?.Elements();
                                 package.Internal_PrepackedFiles = new List<string>();
 
                                 // Without Pairs, the file list is built from the archive entries
@@ -404,7 +402,7 @@ namespace ModInstallerData
                                 {
                                     Logging.Write("Loading package files...");
                                     package.Files = new List<PackageFile>();
-                                    foreach (XmlElement pairElement in pairElements)
+                                    foreach (XElement pairElement in pairElements)
                                     {
                                         PackageFile packageFile = new PackageFile();
 
@@ -470,10 +468,10 @@ namespace ModInstallerData
                                 package.ToplevelReplaceXml = zipArchiveEntry.FullName == zipArchiveEntry.Name;
                                 package.Templates = xmlElement.Element("Templates")?.Elements();
                                 package.RequiredFile = new List<string>();
-                                package.Replace = new List<XmlElement>();
+                                package.Replace = new List<XElement>();
                                 // Replaces and each RequiredFile attribute are required; a missing
                                 // one throws.
-                                foreach (XmlElement replaceElement in xmlElement.Element("Replaces").Elements("Replace"))
+                                foreach (XElement replaceElement in xmlElement.Element("Replaces").Elements("Replace"))
                                 {
                                     // For example, " Data/A.xml,\tb/C.xml" gives "data\a.xml" and
                                     // "b\c.xml", the same form as file Targets in list. Spaces
