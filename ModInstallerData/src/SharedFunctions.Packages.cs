@@ -32,8 +32,8 @@ namespace ModInstallerData
                 {
                     // Entry Name carries no folder path, so manifests in subfolders match as well.
                     // Lowercasing makes the match case-insensitive.
-                    string text = zipArchiveEntry.Name.ToLowerInvariant();
-                    if (text == "info.xml" || text == "info_replace.xml" || text == "info_binary.xml")
+                    string entryName = zipArchiveEntry.Name.ToLowerInvariant();
+                    if (entryName == "info.xml" || entryName == "info_replace.xml" || entryName == "info_binary.xml")
                     {
                         XDocument xdocument = XDocument.Load(zipArchiveEntry.Open());
                         bool isAppropriateXML = CheckXMLDeclaration(xdocument, file.Name);
@@ -41,7 +41,7 @@ namespace ModInstallerData
                         XElement xmlElement = null;
                         string packageType = "";
                         bool isOldFormat = false;
-                        switch (text)
+                        switch (entryName)
                         {
                             case "info.xml":
                                 // If neither root element exists, xmlElement stays null and
@@ -128,14 +128,14 @@ namespace ModInstallerData
                                 // Bare OnlyOne children directly under the root are the legacy
                                 // form only. A new-format manifest using them throws, and the
                                 // archive is reported as failed.
-                                var oldOnlyOneElement = xmlElement.Elements("OnlyOne");
-                                if (oldOnlyOneElement != null && oldOnlyOneElement.Any())
+                                var oldOnlyOneElements = xmlElement.Elements("OnlyOne");
+                                if (oldOnlyOneElements != null && oldOnlyOneElements.Any())
                                 {
                                     if (!isOldFormat)
                                     {
                                         throw new Exception("New type of package contains old definition of OnlyOne.");
                                     }
-                                    foreach (XElement onlyOneElement in oldOnlyOneElement)
+                                    foreach (XElement onlyOneElement in oldOnlyOneElements)
                                     {
                                         package.OnlyOne.Add(onlyOneElement.Value);
                                     }
@@ -145,38 +145,38 @@ namespace ModInstallerData
                             //name parsing
                             package.Name = noName;
                             package.Description = "";
-                            var xEName = xmlElement.Element("Name");
-                            if (xEName != null)
+                            var nameElement = xmlElement.Element("Name");
+                            if (nameElement != null)
                             {
                                 if (isOldFormat == false)//isOldFormat : old format doesnt contain any Name element
                                 {
-                                    package.Name = xEName.Value;
+                                    package.Name = nameElement.Value;
                                 }
                             }
-                            var oldDescriptionElement = xmlElement.Element("Description");
-                            if (oldDescriptionElement != null)
+                            var descriptionElement = xmlElement.Element("Description");
+                            if (descriptionElement != null)
                             {
-                                var parsed = oldDescriptionElement.Value.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                                var descriptionLines = descriptionElement.Value.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
                                 // Without a Name element, the first Description line becomes the
                                 // name, also for old format. An old-format manifest that does have
                                 // a Name element keeps noName, which also skips the game check
                                 // below.
-                                if (xEName == null)
+                                if (nameElement == null)
                                 {
-                                    package.Name = parsed[0];
-                                    parsed[0] = "";
+                                    package.Name = descriptionLines[0];
+                                    descriptionLines[0] = "";
                                 }
-                                for (int i = 0; i < parsed.Length; i++)
+                                for (int i = 0; i < descriptionLines.Length; i++)
                                 {
-                                    parsed[i] = parsed[i].Trim();
+                                    descriptionLines[i] = descriptionLines[i].Trim();
                                 }
                                 // Each line is trimmed and rejoined with "\n". Without a Name
                                 // element the first "\n", left by the blanked name line, is
                                 // removed: "Title\r\n  Line A\nLine B" gives Name "Title" and
                                 // Description "Line A\nLine B".
-                                var test2 = string.Join("\n", parsed);
-                                var regex2 = new Regex(Regex.Escape("\n"));
-                                package.Description = xEName == null ? regex2.Replace(test2, "", 1) : test2;
+                                var description = string.Join("\n", descriptionLines);
+                                var newlineRegex = new Regex(Regex.Escape("\n"));
+                                package.Description = nameElement == null ? newlineRegex.Replace(description, "", 1) : description;
                             }
                             //name parsing end
 
@@ -231,25 +231,25 @@ namespace ModInstallerData
                             {
                                 package.Dependencies = new List<PackageDependency>();
 
-                                foreach (XElement dependencyPackage in dependencyElements)
+                                foreach (XElement dependencyElement in dependencyElements)
                                 {
                                     PackageDependency dependency = new PackageDependency();
 
-                                    dependency.Name = dependencyPackage.Attribute("Name")?.Value;
+                                    dependency.Name = dependencyElement.Attribute("Name")?.Value;
                                     // Only the first attribute starting with "Option" counts, and
                                     // its suffix is the option ID. For example, Option2="1" gives
                                     // OptionID "2" and OptionVal "1".
-                                    var packOption = dependencyPackage.Attributes().Where(a => a.Name.ToString().StartsWith("Option")).FirstOrDefault();
-                                    if (packOption != null)
+                                    var optionAttribute = dependencyElement.Attributes().Where(a => a.Name.ToString().StartsWith("Option")).FirstOrDefault();
+                                    if (optionAttribute != null)
                                     {
-                                        dependency.OptionID = packOption.Name.ToString().Replace("Option", "");
-                                        dependency.OptionVal = packOption.Value;
+                                        dependency.OptionID = optionAttribute.Name.ToString().Replace("Option", "");
+                                        dependency.OptionVal = optionAttribute.Value;
 
                                         package.DependencyHasOption = true;
                                     }
                                     // Action is required, and a missing attribute throws. A value
                                     // outside the four listed leaves Action unchanged.
-                                    string dependencyType = dependencyPackage.Attribute("Action").Value;
+                                    string dependencyType = dependencyElement.Attribute("Action").Value;
                                     if (dependencyType == "nothing")
                                     {
                                         dependency.Action = PackageDependency.DepAction.Nothing;
@@ -269,9 +269,9 @@ namespace ModInstallerData
 
 
                                     dependency.Packages = new List<string>();
-                                    foreach (XElement packages in dependencyPackage.Elements("Package"))
+                                    foreach (XElement packageElement in dependencyElement.Elements("Package"))
                                     {
-                                        dependency.Packages.Add(packages.Value);
+                                        dependency.Packages.Add(packageElement.Value);
                                     }
 
                                     package.Dependencies.Add(dependency);
@@ -283,8 +283,8 @@ namespace ModInstallerData
                                 // Nothing and no package list, so they always pass verification.
                                 // An empty Dependencies element in a new-format manifest also ends
                                 // up here, because Value is "" rather than null, and it throws.
-                                var OLDdependencyPackages = xmlElement.Element("Dependencies")?.Value;
-                                if (OLDdependencyPackages != null)
+                                var oldDependencyPackages = xmlElement.Element("Dependencies")?.Value;
+                                if (oldDependencyPackages != null)
                                 {
                                     if (isOldFormat == false)
                                     {
@@ -294,7 +294,7 @@ namespace ModInstallerData
                                     package.Dependencies = new List<PackageDependency>();
 
                                     // Names are not trimmed, so "a.zip, b.zip" yields " b.zip".
-                                    foreach (string dependencyPackage in OLDdependencyPackages.Split(','))
+                                    foreach (string dependencyPackage in oldDependencyPackages.Split(','))
                                     {
                                         PackageDependency dependency = new PackageDependency();
                                         dependency.Name = dependencyPackage;
@@ -441,10 +441,10 @@ namespace ModInstallerData
                                             if (packageFile.OptionVal != null)
                                             {
                                                 package.OptionForFileExist = true;
-                                                var op = pairElement.Element("Option")?.Attribute("ID");
-                                                if (op != null)
+                                                var optionIdAttribute = pairElement.Element("Option")?.Attribute("ID");
+                                                if (optionIdAttribute != null)
                                                 {
-                                                    packageFile.OptionID = op.Value;
+                                                    packageFile.OptionID = optionIdAttribute.Value;
                                                 }
                                                 else
                                                 {
@@ -478,10 +478,10 @@ namespace ModInstallerData
                                     // inside a path are removed too.
                                     foreach (string requiredFile in replaceElement.Attribute("RequiredFile").Value.Split(','))
                                     {
-                                        string text2 = requiredFile.Replace(" ", "");
-                                        text2 = text2.Replace("/", "\\");
-                                        text2 = text2.Replace("\t", "");
-                                        package.RequiredFile.Add(text2.ToLowerInvariant());
+                                        string requiredPath = requiredFile.Replace(" ", "");
+                                        requiredPath = requiredPath.Replace("/", "\\");
+                                        requiredPath = requiredPath.Replace("\t", "");
+                                        package.RequiredFile.Add(requiredPath.ToLowerInvariant());
                                     }
                                     package.Replace.Add(replaceElement);
                                 }
