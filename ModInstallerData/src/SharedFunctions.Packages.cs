@@ -474,7 +474,7 @@ namespace ModInstallerData
                                 foreach (XElement replaceElement in xmlElement.Element("Replaces").Elements("Replace"))
                                 {
                                     // For example, " Data/A.xml,\tb/C.xml" gives "data\a.xml" and
-                                    // "b\c.xml", the same form as file Targets in list. Spaces
+                                    // "b\c.xml", the same form as file Targets in includedTargets. Spaces
                                     // inside a path are removed too.
                                     foreach (string requiredFile in replaceElement.Attribute("RequiredFile").Value.Split(','))
                                     {
@@ -553,11 +553,11 @@ namespace ModInstallerData
         {
             Logging.Write("Verifying selected packages...");
             EnablePack = true;
-            // list collects targets of included packages, with "$overwrite" appended for
-            // overwriting files, plus their prepacked files. list2 holds "filename$value" pairs
+            // includedTargets collects targets of included packages, with "$overwrite" appended for
+            // overwriting files, plus their prepacked files. onlyOneEntries holds "filename$value" pairs
             // for OnlyOne.
-            List<string> list = new List<string>();
-            List<string> list2 = new List<string>();
+            List<string> includedTargets = new List<string>();
+            List<string> onlyOneEntries = new List<string>();
             for (int i = 0; i < Packages.Count; i++)
             {
                 // States are rebuilt from Include on every run, so an earlier error does not
@@ -569,7 +569,7 @@ namespace ModInstallerData
                     List<PackageFile> files = Packages[i].Files;
                     if (files != null)
                     {
-                        list.AddRange(Packages[i].Internal_PrepackedFiles);
+                        includedTargets.AddRange(Packages[i].Internal_PrepackedFiles);
                         for (int j = 0; j < files.Count; j++)
                         {
                             // Option-bound files count only when their value equals the value
@@ -580,11 +580,11 @@ namespace ModInstallerData
                                 {
                                     if (files[j].Overwrite)
                                     {
-                                        list.Add(files[j].Target + "$overwrite");
+                                        includedTargets.Add(files[j].Target + "$overwrite");
                                     }
                                     else
                                     {
-                                        list.Add(files[j].Target);
+                                        includedTargets.Add(files[j].Target);
                                     }
                                 }
                             }
@@ -592,37 +592,37 @@ namespace ModInstallerData
                             {
                                 if (files[j].Overwrite)
                                 {
-                                    list.Add(files[j].Target + "$overwrite");
+                                    includedTargets.Add(files[j].Target + "$overwrite");
                                 }
                                 else
                                 {
-                                    list.Add(files[j].Target);
+                                    includedTargets.Add(files[j].Target);
                                 }
                             }
                         }
                     }
                     if (Packages[i].OnlyOne != null)
                     {
-                        foreach (string text in Packages[i].OnlyOne)
+                        foreach (string onlyOneValue in Packages[i].OnlyOne)
                         {
-                            list2.Add(Packages[i].Filename + "$" + text);
+                            onlyOneEntries.Add(Packages[i].Filename + "$" + onlyOneValue);
                         }
                     }
                 }
             }
-            var dupls = EnumerableHelper.DuplicatesToList(list);
-            string text2 = "";
-            if (dupls.Count > 0)
+            var duplicates = EnumerableHelper.DuplicatesToList(includedTargets);
+            string conflictText = "";
+            if (duplicates.Count > 0)
             {
-                string text3 = string.Join(Environment.NewLine, dupls.ToArray());
-                text2 = "There are some conflicts between files in selected packages:" + Environment.NewLine + text3 + Environment.NewLine + "In packages:" + Environment.NewLine;
+                string duplicateLines = string.Join(Environment.NewLine, duplicates.ToArray());
+                conflictText = "There are some conflicts between files in selected packages:" + Environment.NewLine + duplicateLines + Environment.NewLine + "In packages:" + Environment.NewLine;
             }
             for (int i = 0; i < Packages.Count; i++)
             {
                 if (!Packages[i].IsReplacePackage && !Packages[i].IsBinaryPackage)
                 {
-                    // This runs after list is built, so files of packages switched on here are not
-                    // in list or dupls. Their Include and State follow the package named by
+                    // This runs after includedTargets is built, so files of packages switched on here are not
+                    // in includedTargets or duplicates. Their Include and State follow the package named by
                     // DependsOnPackage; the nameless manifests of an archive follow its named one.
                     foreach (Package package in Packages.Where(x => x.DependsOnPackage == Packages[i].Filename || (x.Name == noName && Packages[i].Name != noName && x.Filename == Packages[i].Filename)))
                     {
@@ -644,48 +644,48 @@ namespace ModInstallerData
                         // because only "target$overwrite" is duplicated. A plain file with that
                         // target is still marked. One plain and one overwriting file on a target
                         // form no duplicate at all.
-                        if (Packages[i].Files.Any(x => x.OptionVal != null && x.OptionVal == Packages[i].GetSelectedOptionValue(x.OptionID) && (dupls.Contains(x.Target) || (dupls.Contains(x.Target + "$overwrite") && !x.Overwrite))))
+                        if (Packages[i].Files.Any(x => x.OptionVal != null && x.OptionVal == Packages[i].GetSelectedOptionValue(x.OptionID) && (duplicates.Contains(x.Target) || (duplicates.Contains(x.Target + "$overwrite") && !x.Overwrite))))
                         {
                             Packages[i].State = 2;
                             EnablePack = false;
-                            text2 += Packages[i].Filename + Environment.NewLine;
+                            conflictText += Packages[i].Filename + Environment.NewLine;
                         }
                     }
                     else
                     {
-                        if (Packages[i].Files.Any(x => dupls.Contains(x.Target) || (dupls.Contains(x.Target + "$overwrite") && !x.Overwrite)))
+                        if (Packages[i].Files.Any(x => duplicates.Contains(x.Target) || (duplicates.Contains(x.Target + "$overwrite") && !x.Overwrite)))
                         {
                             Packages[i].State = 2;
                             EnablePack = false;
-                            text2 += Packages[i].Filename + Environment.NewLine;
+                            conflictText += Packages[i].Filename + Environment.NewLine;
                         }
                     }
                     // Prepacked files are checked separately, so a package can be appended to
-                    // text2 twice.
+                    // conflictText twice.
                     if (Packages[i].Internal_PrepackedFiles.Count > 0)
                     {
-                        if (Packages[i].Internal_PrepackedFiles.Any(x => dupls.Contains(x)))
+                        if (Packages[i].Internal_PrepackedFiles.Any(x => duplicates.Contains(x)))
                         {
                             Packages[i].State = 2;
                             EnablePack = false;
-                            text2 += Packages[i].Filename + Environment.NewLine;
+                            conflictText += Packages[i].Filename + Environment.NewLine;
                         }
                     }
                 }
                 if (!Packages[i].IsReplacePackage && !Packages[i].IsBinaryPackage)
                 {
                     // Packages whose OnlyInGameVersion names this one must find all their
-                    // RequiredFile paths in list. If any is missing, this package gets the error,
+                    // RequiredFile paths in includedTargets. If any is missing, this package gets the error,
                     // not them.
-                    foreach (Package text2Package in Packages.Where(x => x.OnlyInGameVersion == Packages[i].Filename))
+                    foreach (Package dependentPackage in Packages.Where(x => x.OnlyInGameVersion == Packages[i].Filename))
                     {
                         if (Packages[i].Include)
                         {
-                            foreach (string file in text2Package.RequiredFile)
+                            foreach (string file in dependentPackage.RequiredFile)
                             {
                                 // The same whole-string match applies here: an overwriting target
                                 // does not count as the required file.
-                                if (!list.Contains(file))
+                                if (!includedTargets.Contains(file))
                                 {
                                     Packages[i].State = 2;
                                     EnablePack = false;
@@ -701,7 +701,7 @@ namespace ModInstallerData
                     {
                         // A target stored with "$overwrite" does not satisfy a required path,
                         // because Contains compares whole strings.
-                        if (!list.Contains(file))
+                        if (!includedTargets.Contains(file))
                         {
                             Packages[i].State = 2;
                             EnablePack = false;
@@ -766,12 +766,12 @@ namespace ModInstallerData
                 }
                 if (Packages[i].Include && Packages[i].OnlyOne != null)
                 {
-                    foreach (var onlyVal in list2)
+                    foreach (var onlyVal in onlyOneEntries)
                     {
-                        var package = onlyVal.Split('$');
+                        var onlyOneParts = onlyVal.Split('$');
                         // Two included packages sharing any OnlyOne value both get the error.
                         // Entries from the package itself are ignored.
-                        if (Packages[i].OnlyOne.Contains(package[1]) && package[0] != Packages[i].Filename)
+                        if (Packages[i].OnlyOne.Contains(onlyOneParts[1]) && onlyOneParts[0] != Packages[i].Filename)
                         {
                             Packages[i].State = 2;
                             EnablePack = false;
@@ -780,9 +780,9 @@ namespace ModInstallerData
                 }
             }
             // The conflict text is only logged; the packages involved already carry State 2.
-            if (text2 != "")
+            if (conflictText != "")
             {
-                Logging.Write(text2);
+                Logging.Write(conflictText);
             }
             // A replace package with the same Name, a different file and State above 0, error
             // included, marks only this top-level one.
