@@ -149,7 +149,7 @@ namespace ModInstallerData
                         if (s[1] == "patch") {
                             // When the .rtroBak copy exists, values are read from it rather than
                             // from the live patch archive.
-                            datF = File.Exists(sharedFunctions.FatPath + ".rtroBak") ? sharedFunctions.FatPath + ".rtroBak" : sharedFunctions.FatPath;
+                            datF = File.Exists(sharedFunctions.FatPath + SharedFunctions.fatBakExt) ? sharedFunctions.FatPath + SharedFunctions.fatBakExt : sharedFunctions.FatPath;
                             fromDat = sharedFunctions.FCMainModifyFile + ".fat";
                         } else {
                             // Non-patch entries are read from the worlds folder beside the main
