@@ -76,7 +76,7 @@ namespace ModInstallerData
                 ZipArchive archivePackage = ZipFile.OpenRead(SharedFunctions.BaseDir + sharedFunctions.FCModifiedFiles + "\\" + customSightFile);
 
                 // The entry is matched by file name without case, whatever folder it sits in.
-                var zipInfo = archivePackage.Entries.Where(e => $"{e.Name.ToLowerInvariant()}" == "info_replace.xml").FirstOrDefault();
+                var zipInfo = archivePackage.Entries.Where(e => e.Name.ToLowerInvariant() == "info_replace.xml").FirstOrDefault();
                 Stream zipInfoStream = zipInfo.Open();
                 convertedXMLUser = XDocument.Load(zipInfoStream);
                 sharedFunctions.CheckXMLDeclaration(convertedXMLUser, customSightFile);
@@ -546,7 +546,7 @@ namespace ModInstallerData
             ZipArchive archivePackage = ZipFile.OpenRead(packageFilename);
             // The picture is matched by entry file name, trimmed and without case, in any folder.
             // If two entries share that name, SingleOrDefault throws.
-            ZipArchiveEntry foundPic = archivePackage.Entries.Where(e => $"{e.Name.ToLowerInvariant()}" == picture.ToLowerInvariant().Trim()).SingleOrDefault();
+            ZipArchiveEntry foundPic = archivePackage.Entries.Where(e => e.Name.ToLowerInvariant() == picture.ToLowerInvariant().Trim()).SingleOrDefault();
 
             if (foundPic == null)
             {
