@@ -63,7 +63,7 @@ namespace ModInstallerData
 
         public void SightEditorInit(ListView sightsList, System.Windows.Controls.Grid mainControls, System.Windows.Controls.Grid sightsEditorControls)
         {
-            XDocument convertedXMLUser = null;
+            XDocument customSightsXml = null;
 
             mainControls.Visibility = Visibility.Hidden;
             sightsEditorControls.Visibility = Visibility.Visible;
@@ -78,8 +78,8 @@ namespace ModInstallerData
                 // The entry is matched by file name without case, whatever folder it sits in.
                 var zipInfo = archivePackage.Entries.Where(e => e.Name.ToLowerInvariant() == "info_replace.xml").FirstOrDefault();
                 Stream zipInfoStream = zipInfo.Open();
-                convertedXMLUser = XDocument.Load(zipInfoStream);
-                sharedFunctions.CheckXMLDeclaration(convertedXMLUser, customSightFile);
+                customSightsXml = XDocument.Load(zipInfoStream);
+                sharedFunctions.CheckXMLDeclaration(customSightsXml, customSightFile);
                 // XDocument.Load has already read the whole stream, so the archive can be closed
                 // right away.
                 archivePackage.Dispose();
@@ -96,7 +96,7 @@ namespace ModInstallerData
             // Get the archetypelibrary data from fat
             Logging.Write("SightEditor - Searching and getting archetype files...", false);
             List<SightEntry> sightEntries = new List<SightEntry>();
-            string[][] SightsArchetypes =
+            string[][] sightArchetypes =
             {
                 new string[] { "9015276555641610", "patch", "RIFLES / SNIPER - Tactical Scope" },
                 new string[] { "9015276494801984", "patch", "RIFLES / SNIPER - Marksman Sight" },
@@ -140,13 +140,13 @@ namespace ModInstallerData
             BackgroundWorker bw = new BackgroundWorker();
             bw.DoWork += (o, ea) =>
             {
-                foreach (string[] s in SightsArchetypes) {
-                    string arkF = @"entityarchetypeslibrary\" + s[0] + ".ark.fcb";
+                foreach (string[] sightArchetype in sightArchetypes) {
+                    string arkFile = @"entityarchetypeslibrary\" + sightArchetype[0] + ".ark.fcb";
                     string fromDat = "";
                     string datF = "";
 
                     try {
-                        if (s[1] == "patch") {
+                        if (sightArchetype[1] == "patch") {
                             // When the .rtroBak copy exists, values are read from it rather than
                             // from the live patch archive.
                             datF = File.Exists(sharedFunctions.FatPath + SharedFunctions.fatBakExt) ? sharedFunctions.FatPath + SharedFunctions.fatBakExt : sharedFunctions.FatPath;
@@ -155,8 +155,8 @@ namespace ModInstallerData
                             // Non-patch entries are read from the worlds folder beside the main
                             // archive. For "installpkg", the main archive file name in FatPath
                             // becomes "worlds\installpkg.fat".
-                            datF = sharedFunctions.FatPath.Replace(sharedFunctions.FCMainModifyFile + ".fat", @"worlds\" + s[1] + ".fat");
-                            fromDat = @"\worlds\" + s[1] + ".fat";
+                            datF = sharedFunctions.FatPath.Replace(sharedFunctions.FCMainModifyFile + ".fat", @"worlds\" + sightArchetype[1] + ".fat");
+                            fromDat = @"\worlds\" + sightArchetype[1] + ".fat";
                         }
                     } catch (Exception ex) {
                         Logging.Write(SharedFunctions.devNote + ex.ToString(), false);
@@ -166,7 +166,7 @@ namespace ModInstallerData
                         break;
                     }
 
-                    var arkFileFcb = new MemoryStream(sharedFunctions.GetFileFromDat(datF, arkF));
+                    var arkFileFcb = new MemoryStream(sharedFunctions.GetFileFromDat(datF, arkFile));
                     var arkFileBin = new Gibbed.Dunia2.FileFormats.BinaryObjectFile();
                     arkFileBin.Deserialize(arkFileFcb);
 
@@ -182,9 +182,9 @@ namespace ModInstallerData
                     // A Replace element in the custom package for this exact archetype path takes
                     // the place of the archive XML. The values below are then read from the saved
                     // copy.
-                    if (convertedXMLUser != null) {
-                        XElement replace = convertedXMLUser.Descendants("Replace")
-                            .Where(e => e.Attribute("RequiredFile").Value == arkF)
+                    if (customSightsXml != null) {
+                        XElement replace = customSightsXml.Descendants("Replace")
+                            .Where(e => e.Attribute("RequiredFile").Value == arkFile)
                             .FirstOrDefault();
                         if (replace != null) {
                             rootXml = replace;
@@ -193,32 +193,32 @@ namespace ModInstallerData
                     }
 
                     // extract interested data
-                    string zF = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "2C114A0D").FirstOrDefault()?.Value ?? "0"; // ZoomFOV
-                    string z2X = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "E9658F1C").FirstOrDefault()?.Value ?? "0"; // ZoomFOV2x
-                    string zNF = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "974D0403").FirstOrDefault()?.Value ?? "0"; // ZoomNearFOV
-                    string zN2X = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "7C7CA9AF").FirstOrDefault()?.Value ?? "0"; // ZoomNearFOV2x
-                    string hB = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "9A7E385F").FirstOrDefault()?.Value ?? "0"; // HoldBreath
-                    string cS = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "511D8CA1").FirstOrDefault()?.Value ?? "0"; // CanSwitch
-                    string lsmI = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "0D485530").FirstOrDefault()?.Value ?? "0"; // LookSpeedMultiplierIronsight
-                    string lsmIM = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "F8217CCA").FirstOrDefault()?.Value ?? "0"; // LookSpeedMultiplierIronsightMouse
+                    string zoomFov = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "2C114A0D").FirstOrDefault()?.Value ?? "0"; // ZoomFOV
+                    string zoomFov2X = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "E9658F1C").FirstOrDefault()?.Value ?? "0"; // ZoomFOV2x
+                    string zoomNearFov = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "974D0403").FirstOrDefault()?.Value ?? "0"; // ZoomNearFOV
+                    string zoomNearFov2X = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "7C7CA9AF").FirstOrDefault()?.Value ?? "0"; // ZoomNearFOV2x
+                    string holdBreath = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "9A7E385F").FirstOrDefault()?.Value ?? "0"; // HoldBreath
+                    string canSwitch = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "511D8CA1").FirstOrDefault()?.Value ?? "0"; // CanSwitch
+                    string lookSpeedIronsight = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "0D485530").FirstOrDefault()?.Value ?? "0"; // LookSpeedMultiplierIronsight
+                    string lookSpeedIronsightMouse = rootXml.Descendants().Where(e => e.Attribute("hash").Value == "F8217CCA").FirstOrDefault()?.Value ?? "0"; // LookSpeedMultiplierIronsightMouse
 
                     SightEntry curSightEntry;
                     if (isCustom) {
                         // From custom sight package
                         curSightEntry = new SightEntry() {
                             ID = 0,
-                            ArchetypeFile = arkF,
+                            ArchetypeFile = arkFile,
                             FromDatFile = fromDat,
-                            Name = s[2] + Helpers.PadString(80),
+                            Name = sightArchetype[2] + Helpers.PadString(80),
                             Edited = Application.Current.FindResource("ui_mainGradient") as LinearGradientBrush,
-                            ZoomFOV = float.Parse(zF, CultureInfo.InvariantCulture),
-                            ZoomFOV2X = float.Parse(z2X, CultureInfo.InvariantCulture),
-                            ZoomNearFOV = float.Parse(zNF, CultureInfo.InvariantCulture),
-                            ZoomNearFOV2X = float.Parse(zN2X, CultureInfo.InvariantCulture),
-                            HoldBreath = int.Parse(hB),
-                            CanSwitch = int.Parse(cS),
-                            LookSpeedMultiplierIronsight = float.Parse(lsmI, CultureInfo.InvariantCulture),
-                            LookSpeedMultiplierIronsightMouse = float.Parse(lsmIM, CultureInfo.InvariantCulture),
+                            ZoomFOV = float.Parse(zoomFov, CultureInfo.InvariantCulture),
+                            ZoomFOV2X = float.Parse(zoomFov2X, CultureInfo.InvariantCulture),
+                            ZoomNearFOV = float.Parse(zoomNearFov, CultureInfo.InvariantCulture),
+                            ZoomNearFOV2X = float.Parse(zoomNearFov2X, CultureInfo.InvariantCulture),
+                            HoldBreath = int.Parse(holdBreath),
+                            CanSwitch = int.Parse(canSwitch),
+                            LookSpeedMultiplierIronsight = float.Parse(lookSpeedIronsight, CultureInfo.InvariantCulture),
+                            LookSpeedMultiplierIronsightMouse = float.Parse(lookSpeedIronsightMouse, CultureInfo.InvariantCulture),
                             DefaultZoomFOV = -9999f,
                             DefaultZoomFOV2X = -9999f,
                             DefaultZoomNearFOV = -9999f,
@@ -232,25 +232,25 @@ namespace ModInstallerData
                         // From dat file
                         curSightEntry = new SightEntry() {
                             ID = 0,
-                            ArchetypeFile = arkF,
+                            ArchetypeFile = arkFile,
                             FromDatFile = fromDat,
-                            Name = s[2] + Helpers.PadString(80),
-                            ZoomFOV = Helpers.FloatFromHexString(Helpers.ReverseHexString(zF)),
-                            ZoomFOV2X = Helpers.FloatFromHexString(Helpers.ReverseHexString(z2X)),
-                            ZoomNearFOV = Helpers.FloatFromHexString(Helpers.ReverseHexString(zNF)),
-                            ZoomNearFOV2X = Helpers.FloatFromHexString(Helpers.ReverseHexString(zN2X)),
-                            HoldBreath = int.Parse(hB),
-                            CanSwitch = int.Parse(cS),
-                            LookSpeedMultiplierIronsight = Helpers.FloatFromHexString(Helpers.ReverseHexString(lsmI)),
-                            LookSpeedMultiplierIronsightMouse = Helpers.FloatFromHexString(Helpers.ReverseHexString(lsmIM)),
-                            DefaultZoomFOV = Helpers.FloatFromHexString(Helpers.ReverseHexString(zF)),
-                            DefaultZoomFOV2X = Helpers.FloatFromHexString(Helpers.ReverseHexString(z2X)),
-                            DefaultZoomNearFOV = Helpers.FloatFromHexString(Helpers.ReverseHexString(zNF)),
-                            DefaultZoomNearFOV2X = Helpers.FloatFromHexString(Helpers.ReverseHexString(zN2X)),
-                            DefaultHoldBreath = int.Parse(hB),
-                            DefaultCanSwitch = int.Parse(cS),
-                            DefaultLookSpeedMultiplierIronsight = Helpers.FloatFromHexString(Helpers.ReverseHexString(lsmI)),
-                            DefaultLookSpeedMultiplierIronsightMouse = Helpers.FloatFromHexString(Helpers.ReverseHexString(lsmIM)),
+                            Name = sightArchetype[2] + Helpers.PadString(80),
+                            ZoomFOV = Helpers.FloatFromHexString(Helpers.ReverseHexString(zoomFov)),
+                            ZoomFOV2X = Helpers.FloatFromHexString(Helpers.ReverseHexString(zoomFov2X)),
+                            ZoomNearFOV = Helpers.FloatFromHexString(Helpers.ReverseHexString(zoomNearFov)),
+                            ZoomNearFOV2X = Helpers.FloatFromHexString(Helpers.ReverseHexString(zoomNearFov2X)),
+                            HoldBreath = int.Parse(holdBreath),
+                            CanSwitch = int.Parse(canSwitch),
+                            LookSpeedMultiplierIronsight = Helpers.FloatFromHexString(Helpers.ReverseHexString(lookSpeedIronsight)),
+                            LookSpeedMultiplierIronsightMouse = Helpers.FloatFromHexString(Helpers.ReverseHexString(lookSpeedIronsightMouse)),
+                            DefaultZoomFOV = Helpers.FloatFromHexString(Helpers.ReverseHexString(zoomFov)),
+                            DefaultZoomFOV2X = Helpers.FloatFromHexString(Helpers.ReverseHexString(zoomFov2X)),
+                            DefaultZoomNearFOV = Helpers.FloatFromHexString(Helpers.ReverseHexString(zoomNearFov)),
+                            DefaultZoomNearFOV2X = Helpers.FloatFromHexString(Helpers.ReverseHexString(zoomNearFov2X)),
+                            DefaultHoldBreath = int.Parse(holdBreath),
+                            DefaultCanSwitch = int.Parse(canSwitch),
+                            DefaultLookSpeedMultiplierIronsight = Helpers.FloatFromHexString(Helpers.ReverseHexString(lookSpeedIronsight)),
+                            DefaultLookSpeedMultiplierIronsightMouse = Helpers.FloatFromHexString(Helpers.ReverseHexString(lookSpeedIronsightMouse)),
                         };
                     }
                     sightEntries.Add(curSightEntry);
