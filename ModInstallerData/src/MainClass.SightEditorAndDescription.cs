@@ -292,16 +292,16 @@ namespace ModInstallerData
             NumberFormatInfo numInfo = new NumberFormatInfo();
             numInfo.NumberDecimalSeparator = ".";
 
-            XmlDocument editors = new XmlDocument();
-            XmlDeclaration docLead = editors.CreateXmlDeclaration("1.0", "utf-8", "yes");
+            XmlDocument infoReplaceXml = new XmlDocument();
+            XmlDeclaration docLead = infoReplaceXml.CreateXmlDeclaration("1.0", "utf-8", "yes");
 
-            XmlNode rootNode = editors.CreateElement("InfoReplace");
-            editors.AppendChild(rootNode);
+            XmlNode rootNode = infoReplaceXml.CreateElement("InfoReplace");
+            infoReplaceXml.AppendChild(rootNode);
             // The declaration is inserted before the root that was already appended, so it ends up
             // first in the document.
-            editors.InsertBefore(docLead, rootNode);
+            infoReplaceXml.InsertBefore(docLead, rootNode);
 
-            XmlNode replaces = editors.CreateElement("Replaces");
+            XmlNode replaces = infoReplaceXml.CreateElement("Replaces");
             rootNode.AppendChild(replaces);
 
             foreach (SightEntry se in sightsList.Items)
@@ -321,79 +321,79 @@ namespace ModInstallerData
                     if (se.CanSwitch > 1 || se.CanSwitch < 0) { se.CanSwitch = 0; }
                     if (se.HoldBreath > 1 || se.HoldBreath < 0) { se.HoldBreath = 0; }
 
-                    XmlNode replace = editors.CreateElement("Replace");
-                    XmlAttribute attribute = editors.CreateAttribute("RequiredFile");
+                    XmlNode replace = infoReplaceXml.CreateElement("Replace");
+                    XmlAttribute attribute = infoReplaceXml.CreateAttribute("RequiredFile");
                     attribute.Value = se.ArchetypeFile;
                     replace.Attributes.Append(attribute);
                     replaces.AppendChild(replace);
 
-                    XmlNode advanced = EditorSaveWriteNode(editors, replace, 0, "3890F0D8");
-                    EditorSaveWriteNode(editors, advanced, 1, "2C114A0D", se.ZoomFOV.ToString(numInfo), "Float32");
-                    EditorSaveWriteNode(editors, advanced, 1, "E9658F1C", se.ZoomFOV2X.ToString(numInfo), "Float32");
-                    EditorSaveWriteNode(editors, advanced, 1, "511D8CA1", "0" + se.CanSwitch.ToString(), "BinHex");
-                    EditorSaveWriteNode(editors, advanced, 1, "974D0403", se.ZoomNearFOV.ToString(numInfo), "Float32");
-                    EditorSaveWriteNode(editors, advanced, 1, "7C7CA9AF", se.ZoomNearFOV2X.ToString(numInfo), "Float32");
+                    XmlNode advanced = EditorSaveWriteNode(infoReplaceXml, replace, 0, "3890F0D8");
+                    EditorSaveWriteNode(infoReplaceXml, advanced, 1, "2C114A0D", se.ZoomFOV.ToString(numInfo), "Float32");
+                    EditorSaveWriteNode(infoReplaceXml, advanced, 1, "E9658F1C", se.ZoomFOV2X.ToString(numInfo), "Float32");
+                    EditorSaveWriteNode(infoReplaceXml, advanced, 1, "511D8CA1", "0" + se.CanSwitch.ToString(), "BinHex");
+                    EditorSaveWriteNode(infoReplaceXml, advanced, 1, "974D0403", se.ZoomNearFOV.ToString(numInfo), "Float32");
+                    EditorSaveWriteNode(infoReplaceXml, advanced, 1, "7C7CA9AF", se.ZoomNearFOV2X.ToString(numInfo), "Float32");
 
-                    XmlNode weaponMod = EditorSaveWriteNode(editors, replace, 0, "D8A9FE73");
-                    EditorSaveWriteNode(editors, weaponMod, 1, "9A7E385F", "0" + se.HoldBreath.ToString(), "BinHex");
-                    EditorSaveWriteNode(editors, weaponMod, 1, "0D485530", se.LookSpeedMultiplierIronsight.ToString(numInfo), "Float32");
-                    EditorSaveWriteNode(editors, weaponMod, 1, "F8217CCA", se.LookSpeedMultiplierIronsightMouse.ToString(numInfo), "Float32");
+                    XmlNode weaponMod = EditorSaveWriteNode(infoReplaceXml, replace, 0, "D8A9FE73");
+                    EditorSaveWriteNode(infoReplaceXml, weaponMod, 1, "9A7E385F", "0" + se.HoldBreath.ToString(), "BinHex");
+                    EditorSaveWriteNode(infoReplaceXml, weaponMod, 1, "0D485530", se.LookSpeedMultiplierIronsight.ToString(numInfo), "Float32");
+                    EditorSaveWriteNode(infoReplaceXml, weaponMod, 1, "F8217CCA", se.LookSpeedMultiplierIronsightMouse.ToString(numInfo), "Float32");
 
                 }
             }
             // The stream is rewound so CopyTo starts at the beginning. Without it, an empty entry
             // would be written.
             MemoryStream modInfoReplace = new MemoryStream();
-            editors.Save(modInfoReplace);
+            infoReplaceXml.Save(modInfoReplace);
             modInfoReplace.Seek(0, SeekOrigin.Begin);
 
 
             // The main info
 
-            XmlDocument settings = new XmlDocument();
-            XmlDeclaration docLead2 = settings.CreateXmlDeclaration("1.0", "utf-8", "yes");
+            XmlDocument infoXml = new XmlDocument();
+            XmlDeclaration infoDocLead = infoXml.CreateXmlDeclaration("1.0", "utf-8", "yes");
 
-            XmlNode rootNode2 = settings.CreateElement("Info");
-            settings.AppendChild(rootNode2);
-            settings.InsertBefore(docLead2, rootNode2);
+            XmlNode infoRootNode = infoXml.CreateElement("Info");
+            infoXml.AppendChild(infoRootNode);
+            infoXml.InsertBefore(infoDocLead, infoRootNode);
 
-            XmlNode defInc = settings.CreateElement("DefaultInclude");
+            XmlNode defInc = infoXml.CreateElement("DefaultInclude");
             defInc.InnerText = "false";
-            rootNode2.AppendChild(defInc);
+            infoRootNode.AppendChild(defInc);
 
-            XmlNode pTitle = settings.CreateElement("Description");
+            XmlNode pTitle = infoXml.CreateElement("Description");
             pTitle.InnerText = "My Sights";
-            rootNode2.AppendChild(pTitle);
+            infoRootNode.AppendChild(pTitle);
 
-            XmlNode category = settings.CreateElement("Category");
+            XmlNode category = infoXml.CreateElement("Category");
             category.InnerText = "19";
-            rootNode2.AppendChild(category);
+            infoRootNode.AppendChild(category);
 
-            XmlNode filesMain = settings.CreateElement("Pairs");
-            rootNode2.AppendChild(filesMain);
+            XmlNode filesMain = infoXml.CreateElement("Pairs");
+            infoRootNode.AppendChild(filesMain);
 
             // Every sight gets a Pair, changed or not. Only info_replace.xml is limited to the
             // changed entries.
             foreach (SightEntry se in sightsList.Items)
             {
-                XmlNode file = settings.CreateElement("Pair");
+                XmlNode file = infoXml.CreateElement("Pair");
                 filesMain.AppendChild(file);
 
-                XmlNode fileFromDatFile = settings.CreateElement("FromDatFile");
+                XmlNode fileFromDatFile = infoXml.CreateElement("FromDatFile");
                 fileFromDatFile.InnerText = se.FromDatFile;
                 file.AppendChild(fileFromDatFile);
 
-                XmlNode fileSource = settings.CreateElement("Source");
+                XmlNode fileSource = infoXml.CreateElement("Source");
                 fileSource.InnerText = se.ArchetypeFile;
                 file.AppendChild(fileSource);
 
-                XmlNode fileTarget = settings.CreateElement("Target");
+                XmlNode fileTarget = infoXml.CreateElement("Target");
                 fileTarget.InnerText = se.ArchetypeFile;
                 file.AppendChild(fileTarget);
             }
             // The stream is rewound for the same reason as modInfoReplace.
             MemoryStream modInfo = new MemoryStream();
-            settings.Save(modInfo);
+            infoXml.Save(modInfo);
             modInfo.Seek(0, SeekOrigin.Begin);
 
             // ZipArchiveMode.Create will not open a file that already exists, so the old package
