@@ -13,7 +13,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 using CompressionMode = System.IO.Compression.CompressionMode;
-using LZODecompression = LZ4Sharp.LZ4Decompressor64;
 using static Gibbed.Dunia2.FileFormats.CRC64;
 using System.IO.Compression;
 
@@ -316,7 +315,7 @@ namespace ModInstallerData {
                         var tw1 = new BinaryReader(fs);
                         var lz4Bytes = new byte[fileEntry.CompressedSize];
                         tw1.Read(lz4Bytes, 0, (int)fileEntry.CompressedSize);
-                        var decoderLZ4 = new LZODecompression();
+                        var decoderLZ4 = new LZ4Decompressor64();
                         decoderLZ4.Decompress(lz4Bytes, file);
                         Logging.Write("Getting file completed.");
                         fs.Dispose();
@@ -367,7 +366,7 @@ namespace ModInstallerData {
                     var lz4Bytes = new byte[fileEntry.CompressedSize];
                     outputDat.Read(lz4Bytes, 0, (int)fileEntry.CompressedSize);
                     outputDat.Seek(tmpOffset, SeekOrigin.Begin);
-                    var decoderLZ4 = new LZODecompression();
+                    var decoderLZ4 = new LZ4Decompressor64();
                     decoderLZ4.Decompress(lz4Bytes, file);
                     Logging.Write("Getting file completed.");
                     return file;
