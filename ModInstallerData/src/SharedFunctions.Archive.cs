@@ -191,7 +191,7 @@ namespace ModInstallerData {
                 // field_0x8 hold bits 0-1, which leaves 30 bits for the compressed size.
                 offset = ((ulong)field_0x4) << 2;
                 offset |= (field_0x8 & 0xC0000000) >> 30;
-                field_0x8 = (uint)(field_0x8 & 0x3FFFFFFF);
+                field_0x8 = (field_0x8 & 0x3FFFFFFF);
                 field_0x0 = ((field_0x0 & 0xFFFFFFFC) >> 2);
             }
 
