@@ -29,31 +29,31 @@ namespace ModInstallerData {
             Logging.Write("Creating hashes of patch files...");
             try {
                 MD5 md5 = MD5.Create();
-                var datPath = FatPath;
-                var filefat = datPath.Replace(".fat", ".dat");
+                var tablePath = FatPath;
+                var datPath = tablePath.Replace(".fat", ".dat");
                 if (fatPath != "")
-                    datPath = fatPath;
-                var byteFat = File.ReadAllBytes(datPath);
+                    tablePath = fatPath;
+                var byteFat = File.ReadAllBytes(tablePath);
                 if (fatSkip > 0) {
                     byteFat = byteFat.Skip(fatSkip).ToArray();
                 }
 
                 var hashFat = (md5.ComputeHash(byteFat).ByteArrayToHexViaLookup32());
-                long filePos = new FileInfo(filefat).Length;
+                long filePos = new FileInfo(datPath).Length;
                 if (datSeek > 0)
                     filePos = datSeek;
-                var hashdat = new byte[datHashLastBytes];
-                using (var tw = new BinaryReader(new FileStream(filefat, FileMode.Open))) {
+                var datTail = new byte[datHashLastBytes];
+                using (var datReader = new BinaryReader(new FileStream(datPath, FileMode.Open))) {
                     // This hashes the datHashLastBytes bytes before filePos. A smaller filePos
                     // makes the seek throw, which ends in the error result.
-                    tw.BaseStream.Seek(filePos - datHashLastBytes, SeekOrigin.Begin);
-                    tw.Read(hashdat, 0, (int)datHashLastBytes);
-                    tw.Close();
+                    datReader.BaseStream.Seek(filePos - datHashLastBytes, SeekOrigin.Begin);
+                    datReader.Read(datTail, 0, (int)datHashLastBytes);
+                    datReader.Close();
                 }
 
-                var hashdatF = (md5.ComputeHash(hashdat).ByteArrayToHexViaLookup32());
+                var hashDat = (md5.ComputeHash(datTail).ByteArrayToHexViaLookup32());
                 Logging.Write("Creating hashes of patch files completed.");
-                return new[] { hashFat, hashdatF };
+                return new[] { hashFat, hashDat };
             } catch (Exception ex) {
                 Logging.Write("Error when creating hashes." + devNote + ex.ToString());
                 // Callers see a failure as a single "error" element instead of two hashes.
@@ -240,9 +240,9 @@ namespace ModInstallerData {
                     fileToPack.Source.ToLowerInvariant()).FirstOrDefault();
                 // A file not found in the zip yields an empty array.
                 if (zipArchiveEntry != null) {
-                    var outputStream = zipArchiveEntry.Open();
+                    var entryStream = zipArchiveEntry.Open();
                     MemoryStream ms = new MemoryStream();
-                    outputStream.CopyTo(ms);
+                    entryStream.CopyTo(ms);
                     file = ms.ToArray();
                 }
                 inputzip.Dispose();
@@ -255,12 +255,12 @@ namespace ModInstallerData {
             Logging.Write("Getting file " + fileName + " from " + fatFile + "...");
             // The whole table is parsed on every call. A name ending in the backup extension is
             // read as a backup, with its header first.
-            var entryses = GetFatEntries(fatFile, fatFile.EndsWith(fatBakExt), out long datLength);
+            var entries = GetFatEntries(fatFile, fatFile.EndsWith(fatBakExt), out long datLength);
             // An invalid table yields an empty array, the same as a name that is not found.
-            if (entryses == null) return Array.Empty<byte>();
+            if (entries == null) return Array.Empty<byte>();
             var key = Helpers.FileNameToHash(fileName);
             var fileToReturn = Array.Empty<byte>();
-            if (entryses.TryGetValue(key, out FatEntry fileEntry)) {
+            if (entries.TryGetValue(key, out FatEntry fileEntry)) {
                 fileToReturn = GetFileFromDatByEntry(fatFile, fileName, fileEntry, false);
             }
 
@@ -290,9 +290,9 @@ namespace ModInstallerData {
                         fs.Close();
                         return file;
                     case CompressionScheme.LZO1x:
-                        var tw = new BinaryReader(fs);
+                        var lzoReader = new BinaryReader(fs);
                         var lzoBytes = new byte[fileEntry.CompressedSize];
-                        tw.Read(lzoBytes, 0, (int)fileEntry.CompressedSize);
+                        lzoReader.Read(lzoBytes, 0, (int)fileEntry.CompressedSize);
                         var count = (int)fileEntry.UncompressedSize;
                         // Decompress returns nonzero on failure and leaves the number of bytes
                         // written in count, which must equal the stored size.
@@ -312,9 +312,9 @@ namespace ModInstallerData {
                         fs.Close();
                         return file;
                     case CompressionScheme.LZ4:
-                        var tw1 = new BinaryReader(fs);
+                        var lz4Reader = new BinaryReader(fs);
                         var lz4Bytes = new byte[fileEntry.CompressedSize];
-                        tw1.Read(lz4Bytes, 0, (int)fileEntry.CompressedSize);
+                        lz4Reader.Read(lz4Bytes, 0, (int)fileEntry.CompressedSize);
                         var decoderLZ4 = new LZ4Decompressor64();
                         decoderLZ4.Decompress(lz4Bytes, file);
                         Logging.Write("Getting file completed.");
@@ -380,20 +380,20 @@ namespace ModInstallerData {
             var fatBytes = File.ReadAllBytes(fatFilePath);
             // CreateNew throws if the backup already exists, so an earlier backup is never
             // overwritten.
-            FileStream tmpFatStream = new FileStream(fatBakFilePath,
+            FileStream fatBakStream = new FileStream(fatBakFilePath,
                 FileMode.CreateNew);
             // The layout is a 4-byte marker, the 8-byte current data-file length, the 8-byte table
             // length, then the table bytes. A restore truncates the data file back to the recorded
             // length.
-            tmpFatStream.Write(BitConverter.GetBytes(fatBakHeader), 0, 4);
-            tmpFatStream.Seek(0, SeekOrigin.Current);
-            tmpFatStream.Write(BitConverter.GetBytes(fileLength), 0, 8);
-            tmpFatStream.Seek(0, SeekOrigin.Current);
-            tmpFatStream.Write(BitConverter.GetBytes((long)fatBytes.Length), 0, 8);
-            tmpFatStream.Seek(0, SeekOrigin.Current);
-            tmpFatStream.Write(fatBytes, 0, fatBytes.Length);
-            tmpFatStream.Seek(0, SeekOrigin.Current);
-            tmpFatStream.Close();
+            fatBakStream.Write(BitConverter.GetBytes(fatBakHeader), 0, 4);
+            fatBakStream.Seek(0, SeekOrigin.Current);
+            fatBakStream.Write(BitConverter.GetBytes(fileLength), 0, 8);
+            fatBakStream.Seek(0, SeekOrigin.Current);
+            fatBakStream.Write(BitConverter.GetBytes((long)fatBytes.Length), 0, 8);
+            fatBakStream.Seek(0, SeekOrigin.Current);
+            fatBakStream.Write(fatBytes, 0, fatBytes.Length);
+            fatBakStream.Seek(0, SeekOrigin.Current);
+            fatBakStream.Close();
         }
 
         public void CreateNewFat(string fatFilePath, SortedDictionary<ulong, FatEntry> Entries) {
@@ -592,19 +592,19 @@ namespace ModInstallerData {
             if (CurrentGame == GameType.FarCry6) {
                 // This throws if no string has category CREDIT_IMAGE_. Credits are inserted after
                 // that string, each one after the previous, so their order is kept.
-                var element1 = element
+                var previous = element
                     .Elements("string")
                     .Where((a) =>  a.Attribute("category").Value == "CREDIT_IMAGE_")
                     .First();
                 var creds = Credits.ReturnCredits(CurrentGame, version);
                 foreach (var creditEntry in creds) {
                     var cat = creditEntry.Header ? "CREDIT_JOBTITLE_" : "CREDIT_NAME_";
-                    var ele2 = new XElement("string",
+                    var creditElement = new XElement("string",
                         new XAttribute("category", cat),
                         new XAttribute("platform", 63),
                         new XAttribute("value", creditEntry.Credit));
-                    element1!.AddAfterSelf(ele2);
-                    element1 = ele2;
+                    previous!.AddAfterSelf(creditElement);
+                    previous = creditElement;
                 }
             } else {
                 // The children are detached and re-added in order so the credits can be spliced in
@@ -638,8 +638,8 @@ namespace ModInstallerData {
                             credCount--;
                         }
 
-                        var opException = xElement.Attribute("enum").Value.Substring(0, s.LastIndexOf('_'));
-                        xElement.Attribute("enum").Value = String.Format("{0}_{1}", opException, currentValue + credCount);
+                        var enumPrefix = xElement.Attribute("enum").Value.Substring(0, s.LastIndexOf('_'));
+                        xElement.Attribute("enum").Value = String.Format("{0}_{1}", enumPrefix, currentValue + credCount);
                         element.Add(xElement);
                     }
                 }
