@@ -133,7 +133,7 @@ namespace ModInstallerData
             rhParam = rhParam.Replace(":resource:", tempPathRsc);
 
             using Process rh = new Process();
-            rh.StartInfo.FileName = @tempPath;
+            rh.StartInfo.FileName = tempPath;
             rh.StartInfo.Arguments = "-open \"" + fileName + "\" -save \"" + packageFilePath + "\" " + rhParam;
             rh.Start();
             // The exe cannot be deleted while it is running, so the delete waits for the process
@@ -274,18 +274,18 @@ namespace ModInstallerData
                 {
                     // Maps a CRC32 object name to the CRC32 of the field whose values must be
                     // unique.
-                    Dictionary<uint, uint> buff = new Dictionary<uint, uint>();
+                    Dictionary<uint, uint> idFields = new Dictionary<uint, uint>();
                     if (fileName.EndsWith("patch.dbt.fcb") || fileName.EndsWith(".ndb"))
                     {
-                        buff.Add(CRC32.Hash("ManagedObject"), CRC32.Hash("disLibItemId"));
+                        idFields.Add(CRC32.Hash("ManagedObject"), CRC32.Hash("disLibItemId"));
                     }
 
                     if (fileName.EndsWith("nomadobjecttemplates_rt.fcb"))
                     {
-                        buff.Add(CRC32.Hash("Template"), CRC32.Hash("FullName"));
+                        idFields.Add(CRC32.Hash("Template"), CRC32.Hash("FullName"));
                     }
                     
-                    var dupl = bof.Root.GetDescendantFields(buff).DuplicatesToList();
+                    var dupl = bof.Root.GetDescendantFields(idFields).DuplicatesToList();
                     if (dupl.Any())
                     {
                         string duplicated = Environment.NewLine;
@@ -325,18 +325,18 @@ namespace ModInstallerData
         /// values equals one of the given IDs. The search stops at the first source that matches,
         /// and each file name is listed once.
         /// </summary>
-        private List<string> ConfigIDCheckerPkg(string fileName, string[] id)
+        private List<string> ConfigIDCheckerPkg(string fileName, string[] ids)
         {
             List<string> duplPackages = new List<string>();
             foreach (Package currPkg in Packages.Where(a => a.RequiredFile != null && a.RequiredFile.Contains(fileName) && a.Include))
             {
-                bool? found = currPkg.Replace?.Descendants().Where(d => id.Contains(d.Value)).Any();
+                bool? found = currPkg.Replace?.Descendants().Where(d => ids.Contains(d.Value)).Any();
                 if (found == false)
-                    found = currPkg.Replace?.Descendants().Attributes().Where(d => id.Contains(d.Value)).Any();
+                    found = currPkg.Replace?.Descendants().Attributes().Where(d => ids.Contains(d.Value)).Any();
                 if (found == false)
-                    found = currPkg.Templates?.Descendants().Where(d => id.Contains(d.Value)).Any();
+                    found = currPkg.Templates?.Descendants().Where(d => ids.Contains(d.Value)).Any();
                 if (found == false)
-                    found = currPkg.Templates?.Descendants().Attributes().Where(d => id.Contains(d.Value)).Any();
+                    found = currPkg.Templates?.Descendants().Attributes().Where(d => ids.Contains(d.Value)).Any();
 
                 if (found == true)
                 {
