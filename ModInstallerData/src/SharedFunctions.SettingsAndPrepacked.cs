@@ -43,18 +43,18 @@ namespace ModInstallerData
                 bool zipInclude = (element.Attribute("Include")?.Value.ToLowerInvariant() ?? throw new InvalidOperationException()) == "true";
                 if (!IncludeFile.ContainsKey(zipName)) IncludeFile.Add(zipName, zipInclude);
 
-                Dictionary<string, int> b = new();
+                Dictionary<string, int> chosenOptions = new();
                 IEnumerable<XElement> options = element.Elements("Options");
                 // A pair without Options has no chosen options; an Option without ID or with a
                 // value that is not a number throws and settings loading stops.
                 foreach (XElement option in options?.Elements("Option") ?? throw new InvalidOperationException())
                 {
                     string optionID = option.Attribute("ID")?.Value ?? throw new InvalidOperationException();
-                    b.Add(optionID, int.Parse(option.Value));
+                    chosenOptions.Add(optionID, int.Parse(option.Value));
                 }
                 // Options are stored only when at least one exists, and only the first
                 // entry for a file name counts, as with IncludeFile above.
-                if (options != null && options.Elements("Option").Any() && !IncludeFileOption.ContainsKey(zipName)) IncludeFileOption.Add(zipName, b);
+                if (options != null && options.Elements("Option").Any() && !IncludeFileOption.ContainsKey(zipName)) IncludeFileOption.Add(zipName, chosenOptions);
 
                 Logging.Write("Package " + zipName + " is " + (zipInclude ? "enabled." : "disabled."));
             }
