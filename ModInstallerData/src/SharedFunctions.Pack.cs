@@ -144,21 +144,21 @@ namespace ModInstallerData
                 RestoreOnlyRtroBakBackup(false, HDFatPath + fatBakExt, HDFatPath.Replace(".fat", ".dat"), HDFatPath);
             }
             List<string> failed = new List<string>();
-            foreach (string item in Directory.GetFiles(GameRoot + "bin", "*.rtroBak"))
+            foreach (string backupFile in Directory.GetFiles(GameRoot + "bin", "*.rtroBak"))
             {
-                string item2 = item.Replace(".rtroBak", "");
+                string binFile = backupFile.Replace(".rtroBak", "");
                 try //rare case ?
                 {
                     // File.Move fails if the target exists, so the current
                     // file is deleted first.
-                    File.Delete(item2);
-                    File.Move(item, item2);
-                    Logging.Write("File " + item + " was restored.");
+                    File.Delete(binFile);
+                    File.Move(backupFile, binFile);
+                    Logging.Write("File " + backupFile + " was restored.");
                 }
                 catch (Exception e)
                 {
-                    Logging.Write("AV probably blocking file " + item2 + devNote + e.ToString());
-                    failed.Add(item2);
+                    Logging.Write("AV probably blocking file " + binFile + devNote + e.ToString());
+                    failed.Add(binFile);
                 }
             }
             return failed;
