@@ -45,7 +45,7 @@ namespace ModInstallerData
                         {
                             // Set when this key was used to duplicate or remove the instance, so
                             // the instance is not also queued for editing below.
-                            bool eso = false;
+                            bool processed = false;
 
                             if (pkValue.Attribute("makeParentDuplicate")?.Value == "1")
                             {
@@ -58,7 +58,7 @@ namespace ModInstallerData
                                 {
                                     var duplicateInstance = BinaryObject.MakeNewInstance(null, instance, -10);
                                     workingObjectDuplicates.Add(new KeyValuePair<BinaryObject, BinaryObject>(instance.Parent, duplicateInstance));
-                                    eso = true;
+                                    processed = true;
                                 }
                             }
                             var removeParent = pkValue.Attribute("removeParent")?.Value;
@@ -83,12 +83,11 @@ namespace ModInstallerData
                                     {
                                         nodesToClear.Add(instance.Parent.Parent);
                                     }
-                                    eso = true;
+                                    processed = true;
                                 }
                             }
 
                             // Processed
-                            var createDuplicate = eso;
                             var contains = pkValue.Attribute("contains")?.Value;
                             KeyValuePair<uint, byte[]> kvp;
 
@@ -104,7 +103,7 @@ namespace ModInstallerData
                             // Keys act as alternatives, not as a combined condition. Each matching
                             // key adds the instance again, so two matching keys apply the edits
                             // twice.
-                            if (kvp.Key > 0 && !createDuplicate)
+                            if (kvp.Key > 0 && !processed)
                             {
                                 objectInstances.Add(instance);
                             }
@@ -223,12 +222,12 @@ namespace ModInstallerData
 
                         foreach (XElement newField in obj.Elements("field").Where(e => e.Attribute("addNode")?.Value == "1")) // New Field
                         {
-                            var uh = newField.Attribute("ModInstallerOption");
-                            if (uh != null)
+                            var optionAttribute = newField.Attribute("ModInstallerOption");
+                            if (optionAttribute != null)
                             {
                                 // As in the edit path below, option "1" reads options["0"].
                                 // options must be non-null whenever ModInstallerOption is present.
-                                newField.Value = uh.Value == "1" ? options["0"] : options[uh.Value];
+                                newField.Value = optionAttribute.Value == "1" ? options["0"] : options[optionAttribute.Value];
                             }
                             var fieldType = newField.Attribute("type")?.Value;
                             if (fieldType == null)
@@ -270,10 +269,10 @@ namespace ModInstallerData
                                 }
                                 else // Edit value
                                 {
-                                    var ufh = childField.Attribute("ModInstallerOption");
-                                    if (ufh != null)
+                                    var optionAttribute = childField.Attribute("ModInstallerOption");
+                                    if (optionAttribute != null)
                                     {
-                                        childField.Value = ufh.Value == "1" ? options["0"] : options[ufh.Value];
+                                        childField.Value = optionAttribute.Value == "1" ? options["0"] : options[optionAttribute.Value];
 
                                     }
                                     var fieldType = childField.Attribute("type")?.Value;
@@ -325,10 +324,10 @@ namespace ModInstallerData
                                 // For example, templateValue="2" on a field takes its value from
                                 // the templateValue2 attribute of the template reference. If that
                                 // attribute is missing, the template's own value stays.
-                                string kv = "templateValue" + templateValue.Attribute("templateValue").Value;
-                                if (childTemplate.Attribute(kv) != null)
+                                string valueAttributeName = "templateValue" + templateValue.Attribute("templateValue").Value;
+                                if (childTemplate.Attribute(valueAttributeName) != null)
                                 {
-                                    templateValue.Value = childTemplate.Attribute(kv).Value;
+                                    templateValue.Value = childTemplate.Attribute(valueAttributeName).Value;
                                 }
                             }
                         }
@@ -340,7 +339,7 @@ namespace ModInstallerData
                         else// Make it an object and add it
                         {
                             var import = new Importing();
-                            var o = import.Import(replacedTemplate.CreateNavigator());
+                            var importedObject = import.Import(replacedTemplate.CreateNavigator());
                             // With process="1", the template's objects are run as edit
                             // instructions against docObject instead of being added as new
                             // children; what they remove joins the caller's removal queue.
@@ -351,7 +350,7 @@ namespace ModInstallerData
                             }
                             else
                             {
-                                docObject.Children.Add(o);
+                                docObject.Children.Add(importedObject);
                             }
                         }
                     }
@@ -381,13 +380,13 @@ namespace ModInstallerData
             }
             foreach (XElement sec in parentSection)
             {
-                foreach (XElement ncSec in docParent.Elements("section").Where((e) => e.Attribute("hash")?.Value.ToUpper() == sec.Attribute("hash").Value.ToUpper()).ToList())
+                foreach (XElement docSection in docParent.Elements("section").Where((e) => e.Attribute("hash")?.Value.ToUpper() == sec.Attribute("hash").Value.ToUpper()).ToList())
                 {
                     foreach (XElement childString in sec.Elements("string"))
                     {
                         // A string is matched on id, enum and main (Far Cry 4 only) together. Mod
                         // strings with no match are ignored, never added.
-                        XElement targetString = ncSec.Elements("string").Where((e) => e.Attribute("id").Value == childString.Attribute("id").Value && (e.Attribute("enum").Value == childString.Attribute("enum").Value) && ((string)childString.Attribute("main") == (string)e.Attribute("main"))).SingleOrDefault();
+                        XElement targetString = docSection.Elements("string").Where((e) => e.Attribute("id").Value == childString.Attribute("id").Value && (e.Attribute("enum").Value == childString.Attribute("enum").Value) && ((string)childString.Attribute("main") == (string)e.Attribute("main"))).SingleOrDefault();
                         if (targetString != null) // only replaces the matching strings in a section
                         {
                             targetString.Attribute("value").Value = childString.Attribute("value").Value;
