@@ -15,12 +15,12 @@ namespace ModInstallerData
         /// Maps the CRC32 hash of each known resource type name back to the name. A type whose hash
         /// is absent here travels as 8-digit hex text instead.
         /// </summary>
-        public Dictionary<uint, string> strings;
+        public Dictionary<uint, string> typeNamesByHash;
 
         public Depload()
         {
             // Known resource type names
-            var validEnums = new String[] {
+            var typeNames = new String[] {
                 "CNomadResource",
                 "CMarkupResource",
                 "CSoundResource",
@@ -48,14 +48,14 @@ namespace ModInstallerData
                 "CFireUiBlobResource",
                 "CVectorDisplacementResource",
             };
-            strings = new Dictionary<uint, string>();
+            typeNamesByHash = new Dictionary<uint, string>();
 
-            foreach (string enumString in validEnums)
+            foreach (string typeName in typeNames)
             {
                 // Dictionary.Add throws on a repeated key, so the name list must not contain
                 // duplicates or two names with the same hash.
-                uint hash = CRC32.Hash(enumString);
-                strings.Add(hash, enumString);
+                uint hash = CRC32.Hash(typeName);
+                typeNamesByHash.Add(hash, typeName);
             }
         }
 
@@ -65,7 +65,7 @@ namespace ModInstallerData
         public List<DependencyLoaderItem> ConvertDat(Stream inFile)
         {
             // Disposing this reader further down also closes inFile.
-            BinaryReader r = new BinaryReader(inFile);
+            BinaryReader reader = new BinaryReader(inFile);
 
             List<DependentFile> dependentFileTable = new List<DependentFile>();
             List<ulong> dependencyFileNames = new List<ulong>();
@@ -75,12 +75,12 @@ namespace ModInstallerData
             // The read layout is: the entry count, then start index, child count and 64-bit hash
             // for each entry. Next come the child hash table, the per-child type index bytes and
             // the 32-bit type name hashes, each section led by its own count.
-            int dependencyFileCount = r.ReadInt32();
+            int dependencyFileCount = reader.ReadInt32();
             for (int i = 0; i < dependencyFileCount; i++)
             {
-                int dependentFilesStartIndex = r.ReadInt32();
-                int countOfDependentFiles = r.ReadInt32();
-                ulong fileHash = r.ReadUInt64();
+                int dependentFilesStartIndex = reader.ReadInt32();
+                int countOfDependentFiles = reader.ReadInt32();
+                ulong fileHash = reader.ReadUInt64();
 
                 dependentFileTable.Add(new DependentFile
                 {
@@ -89,28 +89,28 @@ namespace ModInstallerData
                     FileHash = fileHash
                 });
             }
-            int dependencyFileNamesTableCount = r.ReadInt32();
+            int dependencyFileNamesTableCount = reader.ReadInt32();
             for (int i = 0; i < dependencyFileNamesTableCount; i++)
             {
-                var fileName = r.ReadUInt64();
+                var fileName = reader.ReadUInt64();
                 dependencyFileNames.Add(fileName);
             }
-            int dependencyTypeIndicesCount = r.ReadInt32();
+            int dependencyTypeIndicesCount = reader.ReadInt32();
             for (int i = 0; i < dependencyTypeIndicesCount; i++)
             {
-                var fileType = r.ReadByte();
-                dependencyTypeIndices.Add(fileType);
+                var typeIndex = reader.ReadByte();
+                dependencyTypeIndices.Add(typeIndex);
             }
-            int dependencyTypeStringsCount = r.ReadInt32();
+            int dependencyTypeStringsCount = reader.ReadInt32();
             for (int i = 0; i < dependencyTypeStringsCount; i++)
             {
-                var typeString = r.ReadUInt32();
+                var typeHash = reader.ReadUInt32();
                 // An unknown hash becomes uppercase 8-digit hex, so 0x1A2B3C4D gives "1A2B3C4D".
                 // ConvertXml parses that text back to the same number.
-                dependencyTypeTable.Add((strings.ContainsKey(typeString)) ? strings[typeString] : typeString.ToString("X8"));
+                dependencyTypeTable.Add((typeNamesByHash.ContainsKey(typeHash)) ? typeNamesByHash[typeHash] : typeHash.ToString("X8"));
             }
 
-            r.Dispose();
+            reader.Dispose();
 
             //Put the exposed data into a less convoluted data structure before returning it.
             List<DependencyLoaderItem> dependencyLoaderItems = new List<DependencyLoaderItem>();
@@ -207,7 +207,7 @@ namespace ModInstallerData
                 uint hash = 0;
                 // Known names are hashed again with CRC32. Any other name must be the hex form
                 // that ConvertDat produces, or uint.Parse throws FormatException.
-                if (strings.ContainsValue(dependencyTypeTable[i]))
+                if (typeNamesByHash.ContainsValue(dependencyTypeTable[i]))
                     hash = CRC32.Hash(dependencyTypeTable[i]);
                 else
                     hash = uint.Parse(dependencyTypeTable[i], System.Globalization.NumberStyles.AllowHexSpecifier);
