@@ -170,14 +170,14 @@ namespace ModInstallerData
 		/// </summary>
 		private void OffsetsHashesArray_Deserialize(Dictionary<uint, byte[]> node)
 		{
-		    var offsetsHashesArrayBytes = node[CRC32.Hash("offsetsArray")];
+		    var offsetsArrayBytes = node[CRC32.Hash("offsetsArray")];
 		    var hashesArrayBytes = node[CRC32.Hash("hashesArray")];
-		    List<byte[]> listOffsetsHashesArrayBytes = Helpers.UnpackArray(offsetsHashesArrayBytes, 4);
+		    List<byte[]> listOffsetsArrayBytes = Helpers.UnpackArray(offsetsArrayBytes, 4);
 		    List<byte[]> listHashesArrayBytes = Helpers.UnpackArray(hashesArrayBytes, 8);
 		
-		    for (int i = 0; i < listOffsetsHashesArrayBytes.Count(); i++)
+		    for (int i = 0; i < listOffsetsArrayBytes.Count(); i++)
 		    {
-		        offsetsHashesDict.Add(BitConverter.ToUInt32(listOffsetsHashesArrayBytes[i], 0), BitConverter.ToUInt64(listHashesArrayBytes[i], 0));
+		        offsetsHashesDict.Add(BitConverter.ToUInt32(listOffsetsArrayBytes[i], 0), BitConverter.ToUInt64(listHashesArrayBytes[i], 0));
 		    }
 		}
 		
