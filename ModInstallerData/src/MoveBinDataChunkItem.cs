@@ -24,21 +24,19 @@ namespace ModInstallerData
         /// </summary>
         public IEnumerable<MoveBinDataChunkItem> GetDescendantChild(string uniqueID)
         {
-            var children = Children;
-
-            foreach (var binaryObject in children)
+            foreach (var child in Children)
             {
-                var fields = binaryObject.Fields;
+                var fields = child.Fields;
 
                 // The ContainsKey check skips items without a uniqueID instead of throwing.
                 if (fields.ContainsKey("uniqueID") && fields["uniqueID"] == uniqueID)
                 {
-                    yield return binaryObject;
+                    yield return child;
                 }
 
-                foreach (var c in binaryObject.GetDescendantChild(uniqueID))
+                foreach (var descendant in child.GetDescendantChild(uniqueID))
                 {
-                    yield return c;
+                    yield return descendant;
                 }
             }
         }
