@@ -13,15 +13,15 @@ namespace ModInstallerData
         public static XElement GetConfig(string requestedElement)
         {
             XElement element = null;
-            using var n = ZipFile.OpenRead(SharedFunctions.BaseDir + "ModInstaller.bin");
-            var cfg = n.Entries.Where(a => a.FullName == "config.xml").SingleOrDefault();
+            using var archive = ZipFile.OpenRead(SharedFunctions.BaseDir + "ModInstaller.bin");
+            var cfg = archive.Entries.Where(a => a.FullName == "config.xml").SingleOrDefault();
 
             if (cfg != null)
             {
                 element = XDocument.Load(cfg.Open()).Element("ModInstaller").Element(requestedElement);
             }
 
-            n.Dispose();
+            archive.Dispose();
             return element;
         }
     }
