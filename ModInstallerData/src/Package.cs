@@ -93,7 +93,7 @@ namespace ModInstallerData
                 string[] allOptVal = optVal.Split(',');
                 // A true flag here means some token failed, so the result is true only when every
                 // token passes.
-                bool isAllowed = false;
+                bool anyTokenFailed = false;
 
                 foreach (string val in allOptVal)
                 {
@@ -104,7 +104,7 @@ namespace ModInstallerData
                     {
                         if (optSel == pureOptVal)
                         {
-                            isAllowed = true;
+                            anyTokenFailed = true;
                         }
                     }
                     else if (val.StartsWith(">") || val.StartsWith("<"))
@@ -117,14 +117,14 @@ namespace ModInstallerData
                         {
                             if (optCurrent <= optNeeds)
                             {
-                                isAllowed = true;
+                                anyTokenFailed = true;
                             }
                         }
                         if (val.StartsWith("<"))
                         {
                             if (optCurrent >= optNeeds)
                             {
-                                isAllowed = true;
+                                anyTokenFailed = true;
                             }
                         }
                     }
@@ -133,12 +133,12 @@ namespace ModInstallerData
                         // A bare token requires the selection to equal it exactly.
                         if (optSel != val)
                         {
-                            isAllowed = true;
+                            anyTokenFailed = true;
                         }
                     }
                 }
 
-                if (isAllowed)
+                if (anyTokenFailed)
                     return false;
             }
 
