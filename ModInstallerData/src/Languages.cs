@@ -83,14 +83,14 @@ namespace ModInstallerData {
                 }
 
                 ZipArchiveEntry languageFile = archive.Entries.Where(a => a.FullName == filename).Single();
-                using Stream stream2 = languageFile.Open();
-                XDocument languageDocument = XDocument.Load(stream2);
+                using Stream languageStream = languageFile.Open();
+                XDocument languageDocument = XDocument.Load(languageStream);
 
-                XElement info2 = languageDocument.Element("ModInstallerLanguage").Element("Info");
-                iso = info2.Element("iso").Value;
-                name = info2.Element("name").Value;
-                name_en = info2.Element("name_en").Value;
-                author = info2.Element("author").Value;
+                XElement languageInfo = languageDocument.Element("ModInstallerLanguage").Element("Info");
+                iso = languageInfo.Element("iso").Value;
+                name = languageInfo.Element("name").Value;
+                name_en = languageInfo.Element("name_en").Value;
+                author = languageInfo.Element("author").Value;
 
                 if (Path.GetFileNameWithoutExtension(languageFile.Name).ToLowerInvariant() != name_en.ToLowerInvariant()) {
                     Logging.Write("Language file " + languageFile.Name + " doesn't have right format!");
@@ -117,8 +117,8 @@ namespace ModInstallerData {
                 currentLanguage = iso;
 
                 var defaultFile = archive.Entries.Where(a => a.FullName == defaultLang).Single();
-                using Stream stream3 = defaultFile.Open();
-                IEnumerable<XElement> defaultStrings = XDocument.Load(stream3).Root.Element("Strings").Descendants("string");
+                using Stream defaultStream = defaultFile.Open();
+                IEnumerable<XElement> defaultStrings = XDocument.Load(defaultStream).Root.Element("Strings").Descendants("string");
 
                 // Fills IDs missing from the chosen language with the default texts; IDs already
                 // present are kept.
