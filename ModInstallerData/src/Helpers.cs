@@ -63,14 +63,14 @@ namespace ModInstallerData
         /// </summary>
         public static string PadString(int count)
         {
-            string tbReturn = "";
+            string padding = "";
 
             for (int i = 0; i < count; i++)
             {
-                tbReturn += "  .";
+                padding += "  .";
             }
 
-            return tbReturn;
+            return padding;
         }
 
         /// <summary>
@@ -94,10 +94,10 @@ namespace ModInstallerData
         /// </summary>
         public static string ReverseHexString(string hexString)
         {
-            byte[] numArray = BitConverter.GetBytes(Convert.ToInt32(hexString, 16));
+            byte[] bytes = BitConverter.GetBytes(Convert.ToInt32(hexString, 16));
             string s = "";
-            foreach (byte num in numArray)
-                s += num.ToString("X2");
+            foreach (byte b in bytes)
+                s += b.ToString("X2");
             return s;
         }
 
