@@ -30,7 +30,7 @@ namespace FC5ModInstaller {
             // Dims the window while the modal dialog is open. Because this layer is visible,
             // Window_KeyDown also ignores keys until the dialog returns.
             headerPictureViewerBg.Visibility = Visibility.Visible;
-            bool? _newDialog = new InfoDialog() {
+            bool? dialogResult = new InfoDialog() {
                 Owner = Window.GetWindow(this),
                 DialogHeader = DialogHeader,
                 DialogButtonOK = DialogOK,
@@ -43,7 +43,7 @@ namespace FC5ModInstaller {
             }.ShowDialog();
             // ShowDialog returns bool?, and a null result, for example a window closed without a
             // button, counts as false just like the second button.
-            bool _retValue = (bool)(_newDialog == true);
+            bool _retValue = dialogResult == true;
             headerPictureViewerBg.Visibility = Visibility.Hidden;
             return _retValue;
         }
