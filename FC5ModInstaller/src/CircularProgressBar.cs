@@ -40,7 +40,7 @@ internal class AngleToIsLargeConverter : IValueConverter {
         return (double)value > 180;
     }
 
-    public object ConvertBack(object value, Type targetTypes, object parameter, System.Globalization.CultureInfo culture) {
+    public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) {
         throw new NotSupportedException();
     }
 }
@@ -68,15 +68,15 @@ public class CircularProgressBar : ProgressBar {
     /// over 100 ms.
     /// </summary>
     private void CircularProgressBar_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
-        CircularProgressBar ProgressBar = sender as CircularProgressBar;
+        CircularProgressBar progressBar = sender as CircularProgressBar;
 
-        double from = ProgressBar.Angle;
+        double from = progressBar.Angle;
         // The scale tops out at 359.999 instead of 360. A full 360 puts the arc's end on its start
         // point, and the arc would draw nothing. Value 50 with Maximum 100 gives about 180.
-        double to = e.NewValue / ProgressBar.Maximum * 359.999;
+        double to = e.NewValue / progressBar.Maximum * 359.999;
 
         DoubleAnimation anim = new DoubleAnimation(from, to, TimeSpan.FromMilliseconds(100));
-        ProgressBar.BeginAnimation(AngleProperty, anim);
+        progressBar.BeginAnimation(AngleProperty, anim);
     }
 
     public double Angle {
