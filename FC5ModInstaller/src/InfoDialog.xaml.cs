@@ -120,18 +120,18 @@ namespace FC5ModInstaller;
             if(DialogLoadingVisible) {
                 Random r = new();
                 // Next(1, 4) returns 1, 2 or 3, which picks one of the three loading pictures.
-                int l = r.Next(1, 4);
-                if(l == 1) {
+                int choice = r.Next(1, 4);
+                if(choice == 1) {
                     loadingPic1.Visibility = Visibility.Hidden;
                     loadingPic2.Visibility = Visibility.Visible;
                     loadingPic3.Visibility = Visibility.Hidden;
                 }
-                if(l == 2) {
+                if(choice == 2) {
                     loadingPic1.Visibility = Visibility.Visible;
                     loadingPic2.Visibility = Visibility.Hidden;
                     loadingPic3.Visibility = Visibility.Hidden;
                 }
-                if(l == 3) {
+                if(choice == 3) {
                     loadingPic1.Visibility = Visibility.Hidden;
                     loadingPic2.Visibility = Visibility.Hidden;
                     loadingPic3.Visibility = Visibility.Visible;
