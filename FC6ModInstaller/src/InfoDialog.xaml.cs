@@ -211,18 +211,18 @@ public partial class InfoDialog : Window
                 this.loadingPic2.Visibility = Visibility.Hidden;
                 this.loadingPic3.Visibility = Visibility.Visible;
             }
-            DispatcherTimer dispatcherTimer = new();
-            dispatcherTimer.Tick += dispatcherTimer_Tick;
+            DispatcherTimer progressTimer = new();
+            progressTimer.Tick += ProgressTimer_Tick;
             // With real progress already reported the first tick comes at once; otherwise the bar
             // stays hidden for 15 seconds.
-            dispatcherTimer.Interval = new TimeSpan(0, 0, MainClass.progressValue > 0 ? 0 : 15);
-            dispatcherTimer.Start();
+            progressTimer.Interval = new TimeSpan(0, 0, MainClass.progressValue > 0 ? 0 : 15);
+            progressTimer.Start();
 
-            var dispatcherTimer2 = new DispatcherTimer();
-            dispatcherTimer2.Tick += dispatcherTimer2_Tick;
-            dispatcherTimer2.Interval = new TimeSpan(0, 0, 5);
-            dispatcherTimer2.Start();
-            Closed += (s, a) => { dispatcherTimer.Stop(); dispatcherTimer2.Stop(); };
+            var loadingTextTimer = new DispatcherTimer();
+            loadingTextTimer.Tick += LoadingTextTimer_Tick;
+            loadingTextTimer.Interval = new TimeSpan(0, 0, 5);
+            loadingTextTimer.Start();
+            Closed += (s, a) => { progressTimer.Stop(); loadingTextTimer.Stop(); };
 
             Cursor = Cursors.Wait;
 
@@ -234,7 +234,7 @@ public partial class InfoDialog : Window
         }
 
     }
-    void dispatcherTimer_Tick(object? sender, EventArgs e)
+    void ProgressTimer_Tick(object? sender, EventArgs e)
     {
         (sender as DispatcherTimer).Interval = new TimeSpan(0, 0, 0, 0, MainClass.progressValue > 0 ? 100 : 1000);
         // Without real progress a simulated value is shown that rises ever more slowly.
@@ -250,7 +250,7 @@ public partial class InfoDialog : Window
         }
     }
 
-    void dispatcherTimer2_Tick(object? sender, EventArgs e)
+    void LoadingTextTimer_Tick(object? sender, EventArgs e)
     {
         // The changing loading texts only rotate while no file name is reported.
         if (MainClass.updaterFile == "")
