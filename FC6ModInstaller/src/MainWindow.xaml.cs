@@ -13,7 +13,6 @@ namespace FC6ModInstaller;
 public partial class MainWindow : Window
 {
     private MainClass mainClass;
-    // Position of the backup picked in the saves list (its ButtonID); -1 while none is picked.
 
     public MainWindow()
     {

@@ -87,7 +87,6 @@ namespace ModInstallerData
                                 }
                             }
 
-                            // Processed
                             var contains = pkValue.Attribute("contains")?.Value;
                             KeyValuePair<uint, byte[]> kvp;
 
