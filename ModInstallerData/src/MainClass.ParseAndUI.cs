@@ -469,12 +469,12 @@ namespace ModInstallerData
                     Logging.Write("Restoring patch files...");
 
                     string originalPFatPath = sharedFunctions.FatPath;
-                    string backupPFatPath = originalPFatPath + ".rtroBak";
+                    string backupPFatPath = originalPFatPath + SharedFunctions.fatBakExt;
 
                     // Removes "\<main file>.fat" to get the data folder, then appends HDFileName
                     // with no separator added.
                     string originalHDFatPath = sharedFunctions.FatPath.Replace("\\" + sharedFunctions.FCMainModifyFile + ".fat", "") + sharedFunctions.HDFileName;
-                    string backupHDFatPath = originalHDFatPath + ".rtroBak";
+                    string backupHDFatPath = originalHDFatPath + SharedFunctions.fatBakExt;
 
                     string fcpath = sharedFunctions.FatPath.Replace(sharedFunctions.FCDataPath + sharedFunctions.FCMainModifyFile + ".fat", "") + "bin";
                     // Any *.rtroBak in bin counts as a changed file that needs restoring.

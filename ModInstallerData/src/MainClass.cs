@@ -497,7 +497,7 @@ namespace ModInstallerData
                 {
                     // State 2 is the value this view shows as conflicting; packages named
                     // "--noname--" never get a row in any view.
-                    if (sharedFunctions.Packages[i].State == 2 && sharedFunctions.Packages[i].Name != "--noname--")
+                    if (sharedFunctions.Packages[i].State == 2 && sharedFunctions.Packages[i].Name != SharedFunctions.noName)
                     {
                         listViewButton.Add(new ListButton { ButtonContent = sharedFunctions.Packages[i].Name + (sharedFunctions.Packages[i].ReplaceMissingFile ? " " + Languages.GetString(49901) : ""), ButtonID = sharedFunctions.Packages[i].ID.ToString(), ButtonState = sharedFunctions.Packages[i].State, ButtonStyle = itemContainerStyle });
                         sharedFunctions.Packages[i].ListItemIndex = cnt;
@@ -513,7 +513,7 @@ namespace ModInstallerData
                     // A package joins a category by matching ID or by its own category name, so
                     // one package can show under two categories; a category with no listed
                     // packages gets no header.
-                    IEnumerable<Package>? categoryPackages = sharedFunctions.Packages.Where(pkg => ((pkg.Category == categories[i].ID || pkg.OwnCategory == categories[i].Name) && pkg.Name != "--noname--"));
+                    IEnumerable<Package>? categoryPackages = sharedFunctions.Packages.Where(pkg => ((pkg.Category == categories[i].ID || pkg.OwnCategory == categories[i].Name) && pkg.Name != SharedFunctions.noName));
                     if (categoryPackages != null && categoryPackages.Any())
                     {
                         listViewButton.Add(new ListButton { ButtonContent = categories[i].Name, ButtonID = "category-" + categories[i].ListID, ButtonState = 0, ButtonStyle = Application.Current.FindResource("ListButtonHeader") as Style, ButtonIsCollapsed = categories[i].IsCollapsed });
@@ -562,7 +562,7 @@ namespace ModInstallerData
                     // when its name or description does.
                     if ((!sharedFunctions.Packages[i].Name.ToLowerInvariant().Contains(toSearch.ToLowerInvariant()) || all || onlySelected) && (!((sharedFunctions.Packages[i].Name.ToLowerInvariant().Contains(toSearch.ToLowerInvariant()) ||
                         sharedFunctions.Packages[i].Description.ToLowerInvariant().Contains(toSearch.ToLowerInvariant())) && all) || onlySelected)) continue;
-                    if (sharedFunctions.Packages[i].Name != "--noname--")
+                    if (sharedFunctions.Packages[i].Name != SharedFunctions.noName)
                     {
                         listViewButton.Add(new ListButton { ButtonContent = sharedFunctions.Packages[i].Name, ButtonID = sharedFunctions.Packages[i].ID.ToString(), ButtonState = sharedFunctions.Packages[i].State, ButtonStyle = itemContainerStyle });
                         sharedFunctions.Packages[i].ListItemIndex = cnt;

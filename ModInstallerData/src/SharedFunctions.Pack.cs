@@ -146,7 +146,7 @@ namespace ModInstallerData
             List<string> failed = new List<string>();
             foreach (string backupFile in Directory.GetFiles(GameRoot + "bin", "*.rtroBak"))
             {
-                string binFile = backupFile.Replace(".rtroBak", "");
+                string binFile = backupFile.Replace(fatBakExt, "");
                 try //rare case ?
                 {
                     // File.Move fails if the target exists, so the current
