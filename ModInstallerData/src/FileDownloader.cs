@@ -69,7 +69,7 @@ namespace ModInstallerData
                                     MainClass.progressValue = (((totalRead * 1d) / (totalSize * 1d)) * 100d);
                             }
                         }
-                        while (isMoreToRead && (MainClass.cancelPacking == true ? false : true));
+                        while (isMoreToRead && !MainClass.cancelPacking);
                     }
                 }
             }
